@@ -111,10 +111,9 @@ namespace TelleTec
                         }
 
 
-                        // With no hit on a page, this message becomes the accumulated text.
-                        // Barcodes found on later pages are prepended to it, so it can appear
-                        // inside a multi-result CodeText.
-                        if (DecodedTexts.Length == 0)
+                        // When the last page is done with nothing found, this message becomes
+                        // the text.
+                        if (DecodedTexts.Length == 0 && pageId == pages - 1)
                         {
                             DecodedTexts = "Nothing found with the CodeType : " + CodeType.ToString();
                         }
