@@ -1,0 +1,1085 @@
+// Stand-in for Aspose.Words (not served here): the members src/ calls. DocumentFormat.OpenXml holds the
+// document as a .docx package, HtmlAgilityPack imports HTML, MimeKit reads MHTML, and the plain renderer
+// (PageRenderer.cs) lays out and writes the PDF. The old binary .doc is not read.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using Aspose.Words.Drawing;
+using Aspose.Words.Loading;
+using Aspose.Words.Markup;
+using Aspose.Words.Saving;
+using Aspose.Words.Settings;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using HtmlAgilityPack;
+using MimeKit;
+using A = DocumentFormat.OpenXml.Drawing;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+
+namespace Aspose.Words
+{
+    /// <summary>Licensing is not available in the stand-in: every licence is refused.</summary>
+    public class License
+    {
+        public void SetLicense(string licenseName)
+        {
+            throw new InvalidOperationException("No licence can be applied: this is a stand-in for Aspose.Words.");
+        }
+    }
+
+    public enum SaveFormat { Docx, Text }
+
+    public enum LoadFormat { Auto, Mhtml }
+
+    public enum NodeType { StructuredDocumentTag, Shape }
+
+    public enum BreakType { PageBreak, SectionBreakNewPage }
+
+    public enum StyleIdentifier { Normal, Heading1, Heading2, Heading3 }
+
+    public interface IWarningCallback
+    {
+        void Warning(WarningInfo info);
+    }
+
+    public class WarningInfo
+    {
+    }
+
+    public static class ConvertUtil
+    {
+        public static double MillimeterToPoint(double millimeters)
+        {
+            return millimeters * 72 / 25.4;
+        }
+    }
+
+    /// <summary>A .docx package held open and editable in memory.</summary>
+    public class Document
+    {
+        internal const double Emu = 12700;
+        WordprocessingDocument word;
+
+        /// <summary>An empty document: one section of 612x792 pt with 72 pt margins.</summary>
+        public Document()
+        {
+            word = WordprocessingDocument.Create(new MemoryStream(), WordprocessingDocumentType.Document);
+            word.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.SectionProperties(
+                new W.PageSize { Width = 12240, Height = 15840 },
+                new W.PageMargin { Top = 1440, Right = 1440, Bottom = 1440, Left = 1440, Header = 720, Footer = 720, Gutter = 0 })));
+        }
+
+        public Document(string fileName) : this(File.ReadAllBytes(fileName), new LoadOptions()) { }
+
+        public Document(Stream stream) : this(stream, new LoadOptions()) { }
+
+        /// <summary>The stream is read whole from its start.</summary>
+        public Document(Stream stream, LoadOptions loadOptions) : this(ReadAll(stream), loadOptions) { }
+
+        Document(byte[] data, LoadOptions options) : this()
+        {
+            string text = Encoding.UTF8.GetString(data).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
+            if (data.Length > 1 && data[0] == 'P' && data[1] == 'K')
+            {
+                var copy = new MemoryStream();
+                copy.Write(data, 0, data.Length);
+                word.Dispose();
+                word = WordprocessingDocument.Open(copy, true);
+            }
+            else if (data.Length > 3 && data[0] == 0xD0 && data[1] == 0xCF && data[2] == 0x11 && data[3] == 0xE0)
+                throw new NotSupportedException("The binary .doc format is not read by this stand-in.");
+            else if (options.LoadFormat == LoadFormat.Mhtml || !(options is HtmlLoadOptions) && !text.StartsWith("<"))
+                LoadMhtml(data);
+            else
+                new HtmlImport(this, new Dictionary<string, byte[]>()).Run(text);
+        }
+
+        static byte[] ReadAll(Stream stream)
+        {
+            var copy = new MemoryStream();
+            if (stream.CanSeek)
+                stream.Position = 0;
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        }
+
+        /// <summary>MHTML: the text/html part (else the text part) with the pictures of its cid: parts.</summary>
+        void LoadMhtml(byte[] data)
+        {
+            MimeMessage message = MimeMessage.Load(new MemoryStream(data));
+            var images = new Dictionary<string, byte[]>();
+            foreach (MimePart part in message.BodyParts.OfType<MimePart>().Where(p => p.ContentId != null))
+            {
+                var content = new MemoryStream();
+                part.Content.DecodeTo(content);
+                images["cid:" + part.ContentId] = content.ToArray();
+            }
+            string html = message.HtmlBody ?? "<p>" + WebUtility.HtmlEncode(message.TextBody ?? "").Replace("\n", "<br>") + "</p>";
+            new HtmlImport(this, images).Run(html);
+        }
+
+        internal MainDocumentPart Main { get { return word.MainDocumentPart; } }
+
+        internal W.Body Body { get { return Main.Document.Body; } }
+
+        /// <summary>The body's own section properties, those of the last section (added when missing).</summary>
+        internal W.SectionProperties LastSection
+        {
+            get { return Body.GetFirstChild<W.SectionProperties>() ?? Body.AppendChild(new W.SectionProperties()); }
+        }
+
+        /// <summary>The first child of that type, added in its schema place when missing.</summary>
+        internal static T Child<T>(OpenXmlElement parent) where T : OpenXmlElement, new()
+        {
+            T child = parent.GetFirstChild<T>();
+            if (child == null)
+            {
+                child = new T();
+                ((OpenXmlCompositeElement)parent).AddChild(child);
+            }
+            return child;
+        }
+
+        public CustomXmlPartCollection CustomXmlParts
+        {
+            get { return new CustomXmlPartCollection(Main); }
+        }
+
+        public StyleCollection Styles
+        {
+            get { return new StyleCollection(Main); }
+        }
+
+        public CompatibilityOptions CompatibilityOptions
+        {
+            get { return new CompatibilityOptions(Main); }
+        }
+
+        /// <summary>Every content control (body, headers, footers) or every picture of the body.</summary>
+        public NodeCollection GetChildNodes(NodeType nodeType, bool isDeep)
+        {
+            if (nodeType == NodeType.Shape)
+                return new NodeCollection(Body.Descendants<W.Drawing>().Select(d => new Shape(this, d)));
+            IEnumerable<OpenXmlElement> roots = new OpenXmlElement[] { Body }
+                .Concat(Main.HeaderParts.Select(h => h.Header)).Concat(Main.FooterParts.Select(f => f.Footer));
+            return new NodeCollection(roots.SelectMany(r => r.Descendants<W.SdtElement>()).Select(s => new StructuredDocumentTag(s)));
+        }
+
+        public bool HasRevisions
+        {
+            get { return Body.Descendants<W.InsertedRun>().Any() || Body.Descendants<W.DeletedRun>().Any(); }
+        }
+
+        /// <summary>Inserted runs are kept (their w:ins unwrapped), deleted runs removed.</summary>
+        public void AcceptAllRevisions()
+        {
+            foreach (W.InsertedRun ins in Body.Descendants<W.InsertedRun>().ToList())
+            {
+                foreach (OpenXmlElement child in ins.ChildElements.ToList())
+                    ins.InsertBeforeSelf(child.CloneNode(true));
+                ins.Remove();
+            }
+            foreach (W.DeletedRun del in Body.Descendants<W.DeletedRun>().ToList())
+                del.Remove();
+        }
+
+        public int PageCount
+        {
+            get { return Layout().Count; }
+        }
+
+        public void UpdatePageLayout()
+        {
+            Layout();
+        }
+
+        /// <summary>DATE fields get today's date, NUMPAGES fields the page count.</summary>
+        public void UpdateFields()
+        {
+            foreach (W.SimpleField field in Body.Descendants<W.SimpleField>())
+            {
+                string name = (field.Instruction?.Value ?? "").Trim().Split(' ')[0].ToUpperInvariant();
+                string result = name == "DATE" ? DateTime.Now.ToShortDateString() : name == "NUMPAGES" ? PageCount.ToString() : null;
+                if (result != null)
+                {
+                    field.RemoveAllChildren();
+                    field.AppendChild(new W.Run(new W.Text(result)));
+                }
+            }
+        }
+
+        /// <summary>Unused styles and lists are kept: the stand-in has nothing to clean up.</summary>
+        public void Cleanup()
+        {
+        }
+
+        /// <summary>By extension: .pdf the plain renderer, .txt the text, else the package.</summary>
+        public void Save(string fileName)
+        {
+            string extension = Path.GetExtension(fileName).ToLowerInvariant();
+            if (extension == ".pdf")
+                Save(fileName, new PdfSaveOptions());
+            else if (extension == ".txt")
+                Save(fileName, SaveFormat.Text);
+            else
+                File.WriteAllBytes(fileName, Package());
+        }
+
+        /// <summary>Text: a paragraph a line, CRLF.</summary>
+        public void Save(string fileName, SaveFormat saveFormat)
+        {
+            if (saveFormat != SaveFormat.Text)
+            {
+                File.WriteAllBytes(fileName, Package());
+                return;
+            }
+            var text = new StringBuilder();
+            foreach (W.Paragraph paragraph in Body.Descendants<W.Paragraph>())
+                text.Append(string.Concat(Items(paragraph).Select(i => i.Text))).Append("\r\n");
+            File.WriteAllText(fileName, text.ToString());
+        }
+
+        /// <summary>The package; the compliance is kept as a setting (the markup stays transitional).</summary>
+        public void Save(string fileName, OoxmlSaveOptions saveOptions)
+        {
+            File.WriteAllBytes(fileName, Package());
+        }
+
+        public void Save(string fileName, PdfSaveOptions saveOptions)
+        {
+            File.WriteAllBytes(fileName, Pdf(saveOptions));
+        }
+
+        public void Save(Stream stream, PdfSaveOptions saveOptions)
+        {
+            byte[] pdf = Pdf(saveOptions);
+            stream.Write(pdf, 0, pdf.Length);
+        }
+
+        byte[] Package()
+        {
+            using (var output = new MemoryStream())
+            {
+                word.Clone(output).Dispose();
+                return output.ToArray();
+            }
+        }
+
+        /// <summary>The plain renderer's pages, those of the page set only.</summary>
+        byte[] Pdf(PdfSaveOptions options)
+        {
+            PageRange range = options.PageSet.Range;
+            return PageRenderer.Write(Layout().Skip(range.From).Take(range.Count));
+        }
+
+        /// <summary>Each section laid out on pages of its own size and margins.</summary>
+        List<RenderedPage> Layout()
+        {
+            var pages = new List<RenderedPage>();
+            var items = new List<PageItem>();
+            foreach (W.Paragraph paragraph in Body.Descendants<W.Paragraph>())
+            {
+                items.AddRange(Items(paragraph));
+                W.SectionProperties section = paragraph.ParagraphProperties?.SectionProperties;
+                if (section != null)
+                {
+                    pages.AddRange(PageRenderer.Layout(items, new PageSetup(section).Format));
+                    items = new List<PageItem>();
+                }
+            }
+            pages.AddRange(PageRenderer.Layout(items, new PageSetup(LastSection).Format));
+            return pages;
+        }
+
+        /// <summary>A paragraph's text (deleted text left out), cut by its page breaks, and its pictures.</summary>
+        IEnumerable<PageItem> Items(W.Paragraph paragraph)
+        {
+            var text = new StringBuilder();
+            foreach (OpenXmlElement element in paragraph.Descendants())
+            {
+                var br = element as W.Break;
+                var drawing = element as W.Drawing;
+                if (element is W.Text)
+                    text.Append(element.InnerText);
+                else if (element is W.TabChar)
+                    text.Append('\t');
+                else if (br != null && br.Type?.Value != W.BreakValues.Page)
+                    text.Append('\n');
+                else if (br != null || drawing != null && new Shape(this, drawing).HasImage)
+                {
+                    yield return new PageItem { Text = text.ToString() };
+                    text.Clear();
+                    if (br != null)
+                        yield return new PageItem { Break = true };
+                    else
+                    {
+                        var shape = new Shape(this, drawing);
+                        yield return new PageItem { Image = shape.ImageData.Bytes, Width = shape.Width, Height = shape.Height };
+                    }
+                }
+            }
+            yield return new PageItem { Text = text.ToString() };
+        }
+
+        /// <summary>An inline picture of the image (stored as PNG), sized in points, else by its pixels.</summary>
+        internal W.Drawing NewPicture(byte[] image, double width, double height)
+        {
+            ImagePart part = Main.AddImagePart(ImagePartType.Png);
+            using (var bitmap = new Bitmap(new MemoryStream(image)))
+            using (var png = new MemoryStream())
+            {
+                bitmap.Save(png, ImageFormat.Png);
+                png.Position = 0;
+                part.FeedData(png);
+                var size = new ImageSize(bitmap);
+                width = width > 0 ? width : size.WidthPoints;
+                height = height > 0 ? height : size.HeightPoints;
+            }
+            uint id = (uint)Body.Descendants<W.Drawing>().Count() + 1;
+            long cx = (long)(width * Emu), cy = (long)(height * Emu);
+            var picture = new PIC.Picture(
+                new PIC.NonVisualPictureProperties(new PIC.NonVisualDrawingProperties { Id = 0U, Name = "image" + id }, new PIC.NonVisualPictureDrawingProperties()),
+                new PIC.BlipFill(new A.Blip { Embed = Main.GetIdOfPart(part) }, new A.Stretch(new A.FillRectangle())),
+                new PIC.ShapeProperties(new A.Transform2D(new A.Offset { X = 0, Y = 0 }, new A.Extents { Cx = cx, Cy = cy }),
+                    new A.PresetGeometry { Preset = A.ShapeTypeValues.Rectangle }));
+            return new W.Drawing(new DW.Inline(new DW.Extent { Cx = cx, Cy = cy }, new DW.DocProperties { Id = id, Name = "Picture " + id },
+                new A.Graphic(new A.GraphicData(picture) { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" })));
+        }
+    }
+
+    /// <summary>
+    /// HTML import: p, div, br, li, tr, h1-h6 and table start a paragraph; head, style and script are
+    /// skipped; an img with a cid: or data: source becomes an inline picture (external ones are not fetched).
+    /// </summary>
+    class HtmlImport
+    {
+        static readonly string[] Blocks = { "p", "div", "br", "li", "tr", "h1", "h2", "h3", "h4", "h5", "h6", "table" };
+        readonly Document doc;
+        readonly Dictionary<string, byte[]> images;
+        readonly StringBuilder text = new StringBuilder();
+        W.Paragraph paragraph = new W.Paragraph();
+
+        public HtmlImport(Document doc, Dictionary<string, byte[]> images)
+        {
+            this.doc = doc;
+            this.images = images;
+        }
+
+        public void Run(string html)
+        {
+            var page = new HtmlAgilityPack.HtmlDocument();
+            page.LoadHtml(html);
+            Walk(page.DocumentNode);
+            EndParagraph();
+        }
+
+        void Walk(HtmlNode node)
+        {
+            foreach (HtmlNode child in node.ChildNodes)
+            {
+                if (child.NodeType == HtmlNodeType.Text)
+                    text.Append(HtmlEntity.DeEntitize(child.InnerText));
+                if (child.NodeType != HtmlNodeType.Element || child.Name == "head" || child.Name == "style" || child.Name == "script")
+                    continue;
+                bool block = Blocks.Contains(child.Name);
+                if (block)
+                    EndParagraph();
+                if (child.Name == "td" || child.Name == "th")
+                    text.Append(' ');
+                if (child.Name == "img")
+                    Image(child);
+                Walk(child);
+                if (block)
+                    EndParagraph();
+            }
+        }
+
+        void Image(HtmlNode img)
+        {
+            string src = img.GetAttributeValue("src", "");
+            byte[] data;
+            if (src.StartsWith("data:"))
+                data = System.Convert.FromBase64String(src.Substring(src.IndexOf(',') + 1));
+            else if (!images.TryGetValue(src, out data))
+                return;
+            EndText();
+            // width and height are CSS pixels, 0.75 pt each.
+            W.Drawing drawing = doc.NewPicture(data, img.GetAttributeValue("width", 0) * 0.75, img.GetAttributeValue("height", 0) * 0.75);
+            paragraph.AppendChild(new W.Run(drawing));
+        }
+
+        void EndText()
+        {
+            string run = Regex.Replace(text.ToString(), @"\s+", " ");
+            if (!paragraph.HasChildren)
+                run = run.TrimStart();
+            if (run.Trim() != "")
+                paragraph.AppendChild(new W.Run(new W.Text(run) { Space = SpaceProcessingModeValues.Preserve }));
+            text.Clear();
+        }
+
+        void EndParagraph()
+        {
+            EndText();
+            if (paragraph.HasChildren)
+                doc.Body.InsertBefore(paragraph, doc.LastSection);
+            paragraph = new W.Paragraph();
+        }
+    }
+
+    /// <summary>A content control or a picture.</summary>
+    public abstract class Node
+    {
+    }
+
+    public class NodeCollection : IEnumerable
+    {
+        readonly List<Node> nodes;
+
+        internal NodeCollection(IEnumerable<Node> nodes)
+        {
+            this.nodes = nodes.ToList();
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return nodes.GetEnumerator();
+        }
+    }
+
+    public class Paragraph
+    {
+        readonly W.Paragraph paragraph;
+
+        internal Paragraph(W.Paragraph paragraph)
+        {
+            this.paragraph = paragraph;
+        }
+
+        /// <summary>The section whose w:sectPr governs the paragraph: the next one at body level.</summary>
+        public Section ParentSection
+        {
+            get
+            {
+                OpenXmlElement top = paragraph;
+                while (!(top.Parent is W.Body))
+                    top = top.Parent;
+                W.SectionProperties properties = new[] { top }.Concat(top.ElementsAfter())
+                    .Select(e => e as W.SectionProperties ?? (e as W.Paragraph)?.ParagraphProperties?.SectionProperties)
+                    .FirstOrDefault(s => s != null);
+                return new Section(properties ?? top.Parent.AppendChild(new W.SectionProperties()));
+            }
+        }
+    }
+
+    public class Section
+    {
+        internal Section(W.SectionProperties properties)
+        {
+            PageSetup = new PageSetup(properties);
+        }
+
+        public PageSetup PageSetup { get; }
+    }
+
+    /// <summary>Page size and margins in points, read from and written to w:pgSz and w:pgMar (twips).</summary>
+    public class PageSetup
+    {
+        readonly W.SectionProperties section;
+
+        internal PageSetup(W.SectionProperties section)
+        {
+            this.section = section;
+        }
+
+        W.PageSize Size { get { return section.GetFirstChild<W.PageSize>() ?? new W.PageSize(); } }
+
+        W.PageMargin Margin { get { return section.GetFirstChild<W.PageMargin>() ?? new W.PageMargin(); } }
+
+        W.PageMargin NewMargin { get { return Document.Child<W.PageMargin>(section); } }
+
+        public double PageWidth { get { return (Size.Width?.Value ?? 12240) / 20.0; } }
+
+        public double PageHeight { get { return (Size.Height?.Value ?? 15840) / 20.0; } }
+
+        public double LeftMargin
+        {
+            get { return (Margin.Left?.Value ?? 1440) / 20.0; }
+            set { NewMargin.Left = (uint)Math.Round(value * 20); }
+        }
+
+        public double RightMargin
+        {
+            get { return (Margin.Right?.Value ?? 1440) / 20.0; }
+            set { NewMargin.Right = (uint)Math.Round(value * 20); }
+        }
+
+        public double TopMargin
+        {
+            get { return (Margin.Top?.Value ?? 1440) / 20.0; }
+            set { NewMargin.Top = (int)Math.Round(value * 20); }
+        }
+
+        public double BottomMargin
+        {
+            get { return (Margin.Bottom?.Value ?? 1440) / 20.0; }
+            set { NewMargin.Bottom = (int)Math.Round(value * 20); }
+        }
+
+        internal PageFormat Format
+        {
+            get { return new PageFormat { Width = PageWidth, Height = PageHeight, Left = LeftMargin, Right = RightMargin, Top = TopMargin, Bottom = BottomMargin }; }
+        }
+    }
+
+    /// <summary>Appends to the end of the body.</summary>
+    public class DocumentBuilder
+    {
+        readonly Document doc;
+        W.Paragraph paragraph;
+
+        public DocumentBuilder(Document doc)
+        {
+            this.doc = doc;
+            paragraph = doc.Body.Elements<W.Paragraph>().LastOrDefault() ?? doc.Body.InsertBefore(new W.Paragraph(), doc.LastSection);
+        }
+
+        public ParagraphFormat ParagraphFormat { get; } = new ParagraphFormat();
+
+        public PageSetup PageSetup
+        {
+            get { return new PageSetup(doc.LastSection); }
+        }
+
+        public void Write(string text)
+        {
+            Append(new W.Run(new W.Text(text) { Space = SpaceProcessingModeValues.Preserve }));
+        }
+
+        public void Writeln(string text)
+        {
+            Write(text);
+            Writeln();
+        }
+
+        public void Writeln()
+        {
+            paragraph = paragraph.InsertAfterSelf(new W.Paragraph());
+        }
+
+        /// <summary>A page break run, or a new-page section break ending the current paragraph.</summary>
+        public void InsertBreak(BreakType breakType)
+        {
+            if (breakType == BreakType.PageBreak)
+                Append(new W.Run(new W.Break { Type = W.BreakValues.Page }));
+            else
+            {
+                Document.Child<W.ParagraphProperties>(paragraph).AddChild(doc.LastSection.CloneNode(true));
+                Writeln();
+            }
+        }
+
+        /// <summary>A simple field holding its instruction.</summary>
+        public void InsertField(string fieldCode)
+        {
+            Append(new W.SimpleField { Instruction = fieldCode });
+        }
+
+        public void InsertTableOfContents(string switches)
+        {
+            InsertField("TOC " + switches);
+        }
+
+        void Append(OpenXmlElement element)
+        {
+            if (ParagraphFormat.StyleIdentifier != StyleIdentifier.Normal)
+                Document.Child<W.ParagraphStyleId>(Document.Child<W.ParagraphProperties>(paragraph)).Val = ParagraphFormat.StyleIdentifier.ToString();
+            paragraph.AppendChild(element);
+        }
+    }
+
+    public class ParagraphFormat
+    {
+        public StyleIdentifier StyleIdentifier { get; set; }
+    }
+
+    public class StyleCollection
+    {
+        readonly MainDocumentPart main;
+
+        internal StyleCollection(MainDocumentPart main)
+        {
+            this.main = main;
+        }
+
+        public Font DefaultFont
+        {
+            get { return new Font(main); }
+        }
+    }
+
+    public class Font
+    {
+        readonly MainDocumentPart main;
+
+        internal Font(MainDocumentPart main)
+        {
+            this.main = main;
+        }
+
+        /// <summary>w:lang of the document defaults, the culture name of the LCID.</summary>
+        public int LocaleId
+        {
+            set
+            {
+                StyleDefinitionsPart part = main.StyleDefinitionsPart ?? main.AddNewPart<StyleDefinitionsPart>();
+                if (part.Styles == null)
+                    part.Styles = new W.Styles();
+                W.RunPropertiesBaseStyle properties = Document.Child<W.RunPropertiesBaseStyle>(
+                    Document.Child<W.RunPropertiesDefault>(Document.Child<W.DocDefaults>(part.Styles)));
+                Document.Child<W.Languages>(properties).Val = new CultureInfo(value).Name;
+            }
+        }
+    }
+}
+
+namespace Aspose.Words.Settings
+{
+    public enum MsWordVersion { Word2013 }
+
+    public class CompatibilityOptions
+    {
+        readonly MainDocumentPart main;
+
+        internal CompatibilityOptions(MainDocumentPart main)
+        {
+            this.main = main;
+        }
+
+        /// <summary>Word 2013: the compatibilityMode setting 15.</summary>
+        public void OptimizeFor(MsWordVersion version)
+        {
+            DocumentSettingsPart part = main.DocumentSettingsPart ?? main.AddNewPart<DocumentSettingsPart>();
+            if (part.Settings == null)
+                part.Settings = new W.Settings();
+            W.Compatibility compatibility = Document.Child<W.Compatibility>(part.Settings);
+            W.CompatibilitySetting mode = compatibility.Elements<W.CompatibilitySetting>().FirstOrDefault(s => s.Name?.Value == W.CompatSettingNameValues.CompatibilityMode)
+                ?? compatibility.AppendChild(new W.CompatibilitySetting { Name = W.CompatSettingNameValues.CompatibilityMode, Uri = "http://schemas.microsoft.com/office/word" });
+            mode.Val = "15";
+        }
+    }
+}
+
+namespace Aspose.Words.Markup
+{
+    /// <summary>A custom XML part of the main document part.</summary>
+    public class CustomXmlPart
+    {
+        readonly DocumentFormat.OpenXml.Packaging.CustomXmlPart part;
+
+        internal CustomXmlPart(DocumentFormat.OpenXml.Packaging.CustomXmlPart part)
+        {
+            this.part = part;
+        }
+
+        public byte[] Data
+        {
+            get
+            {
+                using (Stream stream = part.GetStream())
+                using (var copy = new MemoryStream())
+                {
+                    stream.CopyTo(copy);
+                    return copy.ToArray();
+                }
+            }
+            set
+            {
+                part.FeedData(new MemoryStream(value));
+            }
+        }
+    }
+
+    public class CustomXmlPartCollection : IEnumerable
+    {
+        readonly MainDocumentPart main;
+
+        internal CustomXmlPartCollection(MainDocumentPart main)
+        {
+            this.main = main;
+        }
+
+        List<DocumentFormat.OpenXml.Packaging.CustomXmlPart> Parts
+        {
+            get { return main.CustomXmlParts.ToList(); }
+        }
+
+        public int Count
+        {
+            get { return Parts.Count; }
+        }
+
+        public CustomXmlPart this[int index]
+        {
+            get { return new CustomXmlPart(Parts[index]); }
+        }
+
+        public void RemoveAt(int index)
+        {
+            main.DeletePart(Parts[index]);
+        }
+
+        /// <summary>A new part holding the XML, its properties part holding the item id.</summary>
+        public void Add(string id, string xml)
+        {
+            DocumentFormat.OpenXml.Packaging.CustomXmlPart part = main.AddCustomXmlPart(CustomXmlPartType.CustomXml);
+            new CustomXmlPart(part).Data = Encoding.UTF8.GetBytes(xml);
+            part.AddNewPart<CustomXmlPropertiesPart>().DataStoreItem =
+                new DocumentFormat.OpenXml.CustomXmlDataProperties.DataStoreItem(new DocumentFormat.OpenXml.CustomXmlDataProperties.SchemaReferences()) { ItemId = id };
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return Parts.Select(p => new CustomXmlPart(p)).GetEnumerator();
+        }
+    }
+
+    /// <summary>A w:sdt: its tag and its lock.</summary>
+    public class StructuredDocumentTag : Node
+    {
+        readonly W.SdtProperties properties;
+        bool lockContents, lockControl;
+
+        internal StructuredDocumentTag(W.SdtElement sdt)
+        {
+            properties = Document.Child<W.SdtProperties>(sdt);
+            W.LockingValues? value = properties.GetFirstChild<W.Lock>()?.Val?.Value;
+            lockContents = value == W.LockingValues.ContentLocked || value == W.LockingValues.SdtContentLocked;
+            lockControl = value == W.LockingValues.SdtLocked || value == W.LockingValues.SdtContentLocked;
+        }
+
+        public string Tag
+        {
+            get { return properties.GetFirstChild<W.Tag>()?.Val?.Value ?? ""; }
+        }
+
+        public bool LockContents
+        {
+            get { return lockContents; }
+            set { lockContents = value; WriteLock(); }
+        }
+
+        public bool LockContentControl
+        {
+            get { return lockControl; }
+            set { lockControl = value; WriteLock(); }
+        }
+
+        void WriteLock()
+        {
+            Document.Child<W.Lock>(properties).Val = lockContents && lockControl ? W.LockingValues.SdtContentLocked
+                : lockContents ? W.LockingValues.ContentLocked : lockControl ? W.LockingValues.SdtLocked : W.LockingValues.Unlocked;
+        }
+    }
+}
+
+namespace Aspose.Words.Drawing
+{
+    /// <summary>A picture (w:drawing): its size in points from wp:extent.</summary>
+    public class Shape : Node
+    {
+        readonly Document doc;
+        readonly W.Drawing drawing;
+
+        internal Shape(Document doc, W.Drawing drawing)
+        {
+            this.doc = doc;
+            this.drawing = drawing;
+        }
+
+        public bool IsInline
+        {
+            get { return drawing.Inline != null; }
+        }
+
+        /// <summary>When set, setting one side makes the other follow.</summary>
+        public bool AspectRatioLocked { get; set; }
+
+        DW.Extent Extent
+        {
+            get { return drawing.Descendants<DW.Extent>().First(); }
+        }
+
+        public double Width
+        {
+            get { return Extent.Cx / Document.Emu; }
+            set { Resize(value, AspectRatioLocked ? Height * value / Width : Height); }
+        }
+
+        public double Height
+        {
+            get { return Extent.Cy / Document.Emu; }
+            set { Resize(AspectRatioLocked ? Width * value / Height : Width, value); }
+        }
+
+        void Resize(double width, double height)
+        {
+            long cx = (long)(width * Document.Emu), cy = (long)(height * Document.Emu);
+            Extent.Cx = cx;
+            Extent.Cy = cy;
+            foreach (A.Extents extents in drawing.Descendants<A.Extents>())
+            {
+                extents.Cx = cx;
+                extents.Cy = cy;
+            }
+        }
+
+        ImagePart Image
+        {
+            get
+            {
+                OpenXmlPart part = null;
+                string id = drawing.Descendants<A.Blip>().FirstOrDefault()?.Embed?.Value;
+                if (id != null)
+                    doc.Main.TryGetPartById(id, out part);
+                return part as ImagePart;
+            }
+        }
+
+        public bool HasImage
+        {
+            get { return Image != null; }
+        }
+
+        public ImageData ImageData
+        {
+            get { return new ImageData(Image); }
+        }
+
+        public Paragraph ParentParagraph
+        {
+            get { return new Paragraph(drawing.Ancestors<W.Paragraph>().First()); }
+        }
+    }
+
+    public class ImageData
+    {
+        readonly ImagePart part;
+
+        internal ImageData(ImagePart part)
+        {
+            this.part = part;
+        }
+
+        internal byte[] Bytes
+        {
+            get
+            {
+                using (Stream stream = part.GetStream())
+                using (var copy = new MemoryStream())
+                {
+                    stream.CopyTo(copy);
+                    return copy.ToArray();
+                }
+            }
+        }
+
+        public ImageSize ImageSize
+        {
+            get
+            {
+                using (var bitmap = new Bitmap(new MemoryStream(Bytes)))
+                    return new ImageSize(bitmap);
+            }
+        }
+    }
+
+    /// <summary>An image's size in points, from its pixels and resolution.</summary>
+    public class ImageSize
+    {
+        internal ImageSize(Bitmap bitmap)
+        {
+            WidthPoints = bitmap.Width * 72.0 / bitmap.HorizontalResolution;
+            HeightPoints = bitmap.Height * 72.0 / bitmap.VerticalResolution;
+        }
+
+        public double WidthPoints { get; }
+
+        public double HeightPoints { get; }
+    }
+}
+
+namespace Aspose.Words.Fonts
+{
+    public abstract class FontSourceBase
+    {
+    }
+
+    public class FolderFontSource : FontSourceBase
+    {
+        public FolderFontSource(string folderPath, bool scanSubfolders)
+        {
+            FolderPath = folderPath;
+            ScanSubfolders = scanSubfolders;
+        }
+
+        internal string FolderPath { get; }
+
+        internal bool ScanSubfolders { get; }
+    }
+
+    /// <summary>Font sources and substitutes are kept; the plain renderer draws Helvetica whatever they say.</summary>
+    public class FontSettings
+    {
+        FontSourceBase[] sources = new FontSourceBase[0];
+
+        public FontSourceBase[] GetFontsSources()
+        {
+            return sources;
+        }
+
+        public void SetFontsSources(FontSourceBase[] sources)
+        {
+            this.sources = sources;
+        }
+
+        public FontSubstitutionSettings SubstitutionSettings { get; } = new FontSubstitutionSettings();
+    }
+
+    public class FontSubstitutionSettings
+    {
+        public TableSubstitutionRule TableSubstitution { get; } = new TableSubstitutionRule();
+    }
+
+    public class TableSubstitutionRule
+    {
+        internal Dictionary<string, List<string>> Substitutes = new Dictionary<string, List<string>>();
+
+        public void AddSubstitutes(string originalFontName, params string[] substituteFontNames)
+        {
+            if (!Substitutes.ContainsKey(originalFontName))
+                Substitutes[originalFontName] = new List<string>();
+            Substitutes[originalFontName].AddRange(substituteFontNames);
+        }
+    }
+}
+
+namespace Aspose.Words.Loading
+{
+    public class LoadOptions
+    {
+        public LoadFormat LoadFormat { get; set; }
+
+        public Fonts.FontSettings FontSettings { get; set; }
+    }
+
+    /// <summary>HTML input; external resources are never fetched, so the timeout is only kept.</summary>
+    public class HtmlLoadOptions : LoadOptions
+    {
+        public int WebRequestTimeout { get; set; }
+    }
+
+    public enum ResourceLoadingAction { Default, Skip }
+
+    public class ResourceLoadingArgs
+    {
+    }
+
+    public interface IResourceLoadingCallback
+    {
+        ResourceLoadingAction ResourceLoading(ResourceLoadingArgs args);
+    }
+}
+
+namespace Aspose.Words.Saving
+{
+    /// <summary>Pages from From on, Count of them (int.MaxValue: to the end).</summary>
+    public class PageRange
+    {
+        public PageRange(int from, int count)
+        {
+            From = from;
+            Count = count;
+        }
+
+        internal int From { get; }
+
+        internal int Count { get; }
+    }
+
+    public class PageSet
+    {
+        public PageSet(PageRange range)
+        {
+            Range = range;
+        }
+
+        internal PageRange Range { get; }
+    }
+
+    public enum PdfImageCompression { Jpeg }
+
+    public enum PdfTextCompression { Flate }
+
+    public enum OoxmlCompliance { Iso29500_2008_Strict }
+
+    public class FixedPageSaveOptions
+    {
+        public PageSet PageSet { get; set; } = new PageSet(new PageRange(0, int.MaxValue));
+    }
+
+    /// <summary>The plain renderer; compression and quality are kept as settings.</summary>
+    public class PdfSaveOptions : FixedPageSaveOptions
+    {
+        public PdfImageCompression ImageCompression { get; set; }
+
+        public int JpegQuality { get; set; }
+
+        public PdfTextCompression TextCompression { get; set; }
+    }
+
+    public class OoxmlSaveOptions
+    {
+        public OoxmlCompliance Compliance { get; set; }
+
+        public SaveFormat SaveFormat { get; set; }
+    }
+}
+
+namespace Aspose.Words.Layout
+{
+    class Namespace
+    {
+    }
+}
+
+namespace Aspose.Words.Tables
+{
+    class Namespace
+    {
+    }
+}
+
+namespace Aspose.Words.Lists
+{
+    class Namespace
+    {
+    }
+}
+
+namespace Aspose.Words.Rendering
+{
+    class Namespace
+    {
+    }
+}
