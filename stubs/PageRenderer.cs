@@ -113,49 +113,25 @@ namespace Aspose
             }
         }
 
-        const string WinAnsiHigh = "\u20ac\u201a\u0192\u201e\u2026\u2020\u2021\u02c6\u2030\u0160\u2039\u0152\u017d\u2018\u2019\u201c\u201d\u2022\u2013\u2014\u02dc\u2122\u0161\u203a\u0153\u017e\u0178";
-
-        /// <summary>The WinAnsi characters that PdfPig's Standard 14 Helvetica draws (it lacks some, such as à, ç, €).</summary>
-        static readonly HashSet<char> Drawable = Probe();
-
-        static HashSet<char> Probe()
-        {
-            var drawable = new HashSet<char>();
-            using (var builder = new PdfDocumentBuilder())
-            {
-                var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-                PdfPageBuilder page = builder.AddPage(100, 100);
-                foreach (char c in Enumerable.Range(0x20, 0xe0).Select(i => (char)i).Where(c => c < 0x7f || c >= 0xa0).Concat(WinAnsiHigh))
-                {
-                    try
-                    {
-                        page.AddText(c.ToString(), FontSize, new PdfPoint(0, 0), font);
-                        drawable.Add(c);
-                    }
-                    catch (InvalidOperationException)
-                    {
-                    }
-                }
-            }
-            return drawable;
-        }
-
         /// <summary>
-        /// A character outside WinAnsi, which the Standard 14 font cannot draw, becomes '?'; so does one
-        /// the font lacks, unless it is a space (a no-break space becomes ' ') or an accented letter whose
-        /// base letter is drawn (à becomes a).
+        /// PdfPig writes a Standard 14 font with StandardEncoding, which matches only printable ASCII; any
+        /// other character would come out as another glyph or make PdfPig throw. So a space becomes ' ', an
+        /// accented letter its base letter (é becomes e), anything else '?'.
         /// </summary>
         public static string WinAnsi(string text)
         {
-            return new string(text.Select(c => Drawable.Contains(c) ? c : Base(c)).ToArray());
+            return new string(text.Select(c => Ascii(c) ? c : char.IsWhiteSpace(c) ? ' ' : Base(c)).ToArray());
+        }
+
+        static bool Ascii(char c)
+        {
+            return c >= ' ' && c < 0x7f;
         }
 
         static char Base(char c)
         {
-            if (char.IsWhiteSpace(c))
-                return ' ';
             char letter = c.ToString().Normalize(System.Text.NormalizationForm.FormD)[0];
-            return Drawable.Contains(letter) ? letter : '?';
+            return Ascii(letter) ? letter : '?';
         }
     }
 }

@@ -745,7 +745,7 @@ namespace Aspose.Words.Markup
             DocumentFormat.OpenXml.Packaging.CustomXmlPart part = main.AddCustomXmlPart(CustomXmlPartType.CustomXml);
             new CustomXmlPart(part).Data = Encoding.UTF8.GetBytes(xml);
             part.AddNewPart<CustomXmlPropertiesPart>().DataStoreItem =
-                new DocumentFormat.OpenXml.CustomXmlDataProperties.DataStoreItem(new DocumentFormat.OpenXml.CustomXmlDataProperties.SchemaReferences()) { ItemId = id };
+                new DocumentFormat.OpenXml.CustomXmlDataProperties.DataStoreItem(new DocumentFormat.OpenXml.CustomXmlDataProperties.SchemaReferences()) { ItemId = id.ToUpperInvariant() };
         }
 
         public IEnumerator GetEnumerator()

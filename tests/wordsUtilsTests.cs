@@ -132,13 +132,13 @@ namespace TelleTec.Tests
         public void Convert_HtmlWithFontsAndCultureFallback()
         {
             string html = Path.Combine(dir, "in.htm"), pdf = Path.Combine(dir, "out.pdf");
-            File.WriteAllText(html, "<p>Hello <b>world</b> &agrave;&nbsp;bient&ocirc;t</p><p>Bye</p>");
+            File.WriteAllText(html, "<p>Caf&eacute; <b>noir</b> &agrave;&nbsp;bient&ocirc;t</p><p>Bye</p>");
             File.WriteAllText(Path.Combine(dir, "substitution.conf"), "Arial=DejaVu Sans\n");
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             foreach (string language in new[] { "", "zz-Unknown" })
             {
                 Assert.Equal(0, Convert(html, pdf, "", 0, -1, language, dir + Path.DirectorySeparatorChar));
-                Assert.Equal(new[] { "Hello world a bientot Bye" }, Fixtures.PdfPages(pdf));
+                Assert.Equal(new[] { "Cafe noir a bientot Bye" }, Fixtures.PdfPages(pdf));
                 Assert.Same(culture, Thread.CurrentThread.CurrentCulture);
             }
         }
