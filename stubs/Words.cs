@@ -86,6 +86,7 @@ namespace Aspose.Words
         /// <summary>The stream is read whole from its start.</summary>
         public Document(Stream stream, LoadOptions loadOptions) : this(ReadAll(stream), loadOptions) { }
 
+        /// <summary>A zip is a .docx; MHTML when asked for or when the content is no markup; else HTML.</summary>
         Document(byte[] data, LoadOptions options) : this()
         {
             string text = Encoding.UTF8.GetString(data).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
@@ -104,7 +105,7 @@ namespace Aspose.Words
                 new HtmlImport(this, new Dictionary<string, byte[]>()).Run(text);
         }
 
-        static byte[] ReadAll(Stream stream)
+        internal static byte[] ReadAll(Stream stream)
         {
             var copy = new MemoryStream();
             if (stream.CanSeek)
@@ -206,7 +207,7 @@ namespace Aspose.Words
         /// <summary>DATE fields get today's date, NUMPAGES fields the page count.</summary>
         public void UpdateFields()
         {
-            foreach (W.SimpleField field in Body.Descendants<W.SimpleField>())
+            foreach (W.SimpleField field in Body.Descendants<W.SimpleField>().ToList())
             {
                 string name = (field.Instruction?.Value ?? "").Trim().Split(' ')[0].ToUpperInvariant();
                 string result = name == "DATE" ? DateTime.Now.ToShortDateString() : name == "NUMPAGES" ? PageCount.ToString() : null;
@@ -308,24 +309,20 @@ namespace Aspose.Words
             foreach (OpenXmlElement element in paragraph.Descendants())
             {
                 var br = element as W.Break;
-                var drawing = element as W.Drawing;
+                Shape shape = element is W.Drawing ? new Shape(this, (W.Drawing)element) : null;
                 if (element is W.Text)
                     text.Append(element.InnerText);
                 else if (element is W.TabChar)
                     text.Append('\t');
                 else if (br != null && br.Type?.Value != W.BreakValues.Page)
                     text.Append('\n');
-                else if (br != null || drawing != null && new Shape(this, drawing).HasImage)
+                else if (br != null || shape != null && shape.HasImage)
                 {
-                    yield return new PageItem { Text = text.ToString() };
+                    if (text.Length > 0)
+                        yield return new PageItem { Text = text.ToString() };
                     text.Clear();
-                    if (br != null)
-                        yield return new PageItem { Break = true };
-                    else
-                    {
-                        var shape = new Shape(this, drawing);
-                        yield return new PageItem { Image = shape.ImageData.Bytes, Width = shape.Width, Height = shape.Height };
-                    }
+                    yield return br != null ? new PageItem { Break = true }
+                        : new PageItem { Image = shape.ImageData.Bytes, Width = shape.Width, Height = shape.Height };
                 }
             }
             yield return new PageItem { Text = text.ToString() };
@@ -697,11 +694,7 @@ namespace Aspose.Words.Markup
             get
             {
                 using (Stream stream = part.GetStream())
-                using (var copy = new MemoryStream())
-                {
-                    stream.CopyTo(copy);
-                    return copy.ToArray();
-                }
+                    return Document.ReadAll(stream);
             }
             set
             {
@@ -886,11 +879,7 @@ namespace Aspose.Words.Drawing
             get
             {
                 using (Stream stream = part.GetStream())
-                using (var copy = new MemoryStream())
-                {
-                    stream.CopyTo(copy);
-                    return copy.ToArray();
-                }
+                    return Document.ReadAll(stream);
             }
         }
 
