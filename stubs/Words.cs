@@ -428,6 +428,9 @@ namespace Aspose.Words
         void EndParagraph()
         {
             EndText();
+            W.Text last = paragraph.Descendants<W.Text>().LastOrDefault();
+            if (last != null)
+                last.Text = last.Text.TrimEnd();
             if (paragraph.HasChildren)
                 doc.Body.InsertBefore(paragraph, doc.LastSection);
             paragraph = new W.Paragraph();

@@ -54,7 +54,7 @@ namespace TelleTec.Tests
             string output = Path.Combine(dir, "out.txt"), html = Path.Combine(dir, "in.html");
             Assert.Equal(0, wordsUtils.ExtractText(Docx("in.docx", P(R("First")), P(R("Second"))), output, ref errmsg));
             Assert.Equal("First\r\nSecond\r\n", File.ReadAllText(output));
-            File.WriteAllText(html, "<html><head><title>T</title><style>p{}</style></head><body><p>Caf&eacute;  au lait</p><div>One<br>Two</div></body></html>");
+            File.WriteAllText(html, "<html><head><title>T</title><style>p{}</style></head><body><p>Caf&eacute;  au lait</p><div>One <br> Two </div></body></html>");
             Assert.Equal(0, wordsUtils.ExtractText(html, output, ref errmsg));
             Assert.Equal("Café au lait\r\nOne\r\nTwo\r\n", File.ReadAllText(output));
             Assert.Equal(1, wordsUtils.ExtractText(Path.Combine(dir, "missing.docx"), output, ref errmsg));
