@@ -1,14 +1,13 @@
 // Stand-in: the plain renderer shared by the Words, Cells, Slides and Email stand-ins (Aspose's
 // renderer is not rebuilt). Text is laid out as lines on pages of the document's own page size and
-// margins: Helvetica 10 pt, 12 pt a line, about 5 pt a character for wrapping; a break item starts a
-// page; a picture takes its height in lines. The PDF is written with PdfPig's PdfDocumentBuilder.
+// margins: 10 pt, 12 pt a line, about 5 pt a character for wrapping; a break item starts a page; a
+// picture takes its height in lines. The PDF is written with PdfPig's PdfDocumentBuilder.
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 
 namespace Aspose
@@ -36,6 +35,11 @@ namespace Aspose
     internal static class PageRenderer
     {
         public const double FontSize = 10, LineHeight = 12, CharWidth = 5;
+        /// <summary>
+        /// PdfPig writes its Standard 14 Helvetica with StandardEncoding, which garbles or refuses accented
+        /// letters, so the text is drawn in DejaVu Sans (fonts-dejavu-core), embedded as a subset.
+        /// </summary>
+        const string FontFile = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
 
         public static List<RenderedPage> Layout(IEnumerable<PageItem> items, PageFormat format)
         {
@@ -84,7 +88,7 @@ namespace Aspose
         {
             using (var builder = new PdfDocumentBuilder())
             {
-                var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+                var font = builder.AddTrueTypeFont(File.ReadAllBytes(FontFile));
                 foreach (RenderedPage page in pages)
                 {
                     PageFormat f = page.Format;
@@ -115,7 +119,7 @@ namespace Aspose
 
         const string WinAnsiHigh = "\u20ac\u201a\u0192\u201e\u2026\u2020\u2021\u02c6\u2030\u0160\u2039\u0152\u017d\u2018\u2019\u201c\u201d\u2022\u2013\u2014\u02dc\u2122\u0161\u203a\u0153\u017e\u0178";
 
-        /// <summary>A character outside WinAnsi, which the Standard 14 font cannot draw, becomes '?'.</summary>
+        /// <summary>A character outside WinAnsi becomes '?'.</summary>
         public static string WinAnsi(string text)
         {
             return new string(text.Select(c => (c >= ' ' && c < 0x7f) || (c >= 0xa0 && c <= 0xff) || WinAnsiHigh.IndexOf(c) >= 0 ? c : '?').ToArray());

@@ -1,7 +1,7 @@
 // Stand-in for Aspose.Slides (not served here): the members src/ calls. DocumentFormat.OpenXml reads the
 // .pptx (the texts of each slide, its layout, master and notes; the slide size); a PDF is a page a slide
 // through the plain renderer (PageRenderer.cs). Font folders and substitution rules are accepted and kept;
-// the renderer draws Helvetica whatever they say.
+// the renderer draws its one font whatever they say.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -167,7 +167,7 @@ namespace Aspose.Slides
         }
     }
 
-    /// <summary>Font folders, kept for the renderer (which draws Helvetica).</summary>
+    /// <summary>Font folders, kept for the renderer (which draws its one font).</summary>
     public static class FontsLoader
     {
         internal static readonly List<string> Folders = new List<string>();
