@@ -17,6 +17,8 @@ static class Program
         switch (Path.GetExtension(args[0]).ToLowerInvariant())
         {
             case ".pdf": ret = pdfUtils.ExtractText(args[0], args[1], ref errmsg); break;
+            case ".eml": ret = emailUtils.ExtractText(args[0], args[1], ref errmsg); break;
+            case ".msg": ret = emailUtils.ExtractText(args[0], args[1], ref errmsg); break;
             default: errmsg = "No class reads " + args[0]; break;
         }
         Console.WriteLine("return code: " + ret);

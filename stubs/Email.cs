@@ -473,7 +473,14 @@ namespace Aspose.Email.Mapi
 
     public class MapiMessage
     {
+        byte[] bytes;
         MailMessage mail;
+
+        /// <summary>The message model, read when first needed (an RTF body's OLE attachments need none).</summary>
+        MailMessage Mail
+        {
+            get { return mail ?? (mail = MailMessage.FromBytes(bytes)); }
+        }
 
         /// <summary>The attachments in storage order (the callers get them to ask IsInlineAttachment).</summary>
         public List<MapiAttachment> Attachments { get; } = new List<MapiAttachment>();
@@ -482,14 +489,14 @@ namespace Aspose.Email.Mapi
 
         public string BodyHtml
         {
-            get { return mail.HtmlBody; }
+            get { return Mail.HtmlBody; }
         }
 
         /// <summary>The body type from the MSG's own body streams: HTML, else compressed RTF, else plain text.</summary>
         public static MapiMessage Load(Stream stream, MsgLoadOptions options)
         {
             byte[] bytes = Msg.ReadAll(stream);
-            var message = new MapiMessage { mail = MailMessage.FromBytes(bytes) };
+            var message = new MapiMessage { bytes = bytes };
             using (RootStorage root = RootStorage.Open(new MemoryStream(bytes)))
             {
                 Func<string, bool> has = name => root.ContainsEntry("__substg1.0_" + name);
@@ -503,7 +510,7 @@ namespace Aspose.Email.Mapi
 
         public void Save(Stream stream, MhtSaveOptions options)
         {
-            mail.Save(stream, options);
+            Mail.Save(stream, options);
         }
     }
 }
