@@ -9,6 +9,7 @@ using System.Threading;
 using MimeKit;
 using OpenMcdf;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
 using Xunit;
 using Aspose.Email.Mapi;
 
@@ -66,12 +67,11 @@ namespace TelleTec.Tests
             {
                 m.BodyHtml = "<html><body><p>Body of msg</p><img src=\"cid:img1\"></body></html>";
                 m.Attachments.Add(new MemoryStream(Png(30, 30)), "pic.png", -1, true, "img1");
-                m.Attachments.Add(new MemoryStream(Encoding.ASCII.GetBytes("AB")), "inline.txt", -1, false, "");
-                m.Attachments.Add(new MemoryStream(Encoding.ASCII.GetBytes("CD")), "plain.txt", -1, false, "");
+                m.Attachments.Add(new MemoryStream(new byte[1]), "inline.txt", -1, false, "");
+                m.Attachments.Add(new MemoryStream(new byte[1]), "plain.txt", -1, false, "");
             });
         }
 
-        /// <summary>Changes attachment n of an MSG file in place (OpenMcdf).</summary>
         static void Patch(string msg, int n, Action<OpenMcdf.Storage> change)
         {
             using (RootStorage root = RootStorage.Open(msg, FileMode.Open))
@@ -88,6 +88,12 @@ namespace TelleTec.Tests
             return string.Join("\n", Fixtures.PdfPages(pdf));
         }
 
+        static IPdfImage[] Images(string pdf)
+        {
+            using (PdfDocument doc = PdfDocument.Open(pdf))
+                return doc.GetPages().SelectMany(p => p.GetImages()).ToArray();
+        }
+
         [Fact]
         public void Init_RefusesLicence()
         {
@@ -101,15 +107,11 @@ namespace TelleTec.Tests
         {
             string errmsg = "", output = Path.Combine(dir, "out.txt");
             Assert.Equal(0, emailUtils.ExtractText(Eml(), output, ref errmsg));
-            string text = File.ReadAllText(output);
-            Assert.Contains("From: Alice Martin <alice@example.com>", text);
-            Assert.Contains("To: Bob <bob@example.com>", text);
-            Assert.Contains("Subject: Réunion d'été", text);
-            Assert.Contains("Hello body", text);
+            foreach (string line in new[] { "From: Alice Martin <alice@example.com>", "To: Bob <bob@example.com>", "Subject: Réunion d'été", "Hello body" })
+                Assert.Contains(line, File.ReadAllText(output));
             Assert.Equal(0, emailUtils.ExtractText(HtmlMsg(), output, ref errmsg));
-            text = File.ReadAllText(output);
-            Assert.Contains("Subject: Réunion MSG", text);
-            Assert.Contains("Body of msg", text);
+            foreach (string line in new[] { "From: Alice Martin <alice@example.com>", "Subject: Réunion MSG", "Body of msg" })
+                Assert.Contains(line, File.ReadAllText(output));
             Assert.Equal(1, emailUtils.ExtractText(Path.Combine(dir, "missing.eml"), output, ref errmsg));
             Assert.NotEmpty(errmsg);
         }
@@ -121,11 +123,9 @@ namespace TelleTec.Tests
             Assert.Equal(0, emailUtils.Convert(input, pdf, ref errmsg, 1));
             Assert.Contains("From: Alice Martin <alice@example.com>", Text(pdf));
             Assert.Contains("Hello body", Text(pdf));
-            using (PdfDocument doc = PdfDocument.Open(pdf))
-                Assert.Single(doc.GetPage(1).GetImages());
+            Assert.Single(Images(pdf));
             Assert.Equal(0, emailUtils.Convert(input, pdf, ref errmsg, 0));
-            using (PdfDocument doc = PdfDocument.Open(pdf))
-                Assert.Empty(doc.GetPage(1).GetImages());
+            Assert.Empty(Images(pdf));
         }
 
         [Fact]
@@ -153,13 +153,10 @@ namespace TelleTec.Tests
             Assert.Equal(2, pdfStatus);
             Assert.Equal(0, emailUtils.Convert(big, pdf, "", ref errmsg, ref pdfStatus, 0, -1, 1, "fr-FR"));
             Assert.Equal(1, pdfStatus);
-            using (PdfDocument doc = PdfDocument.Open(pdf))
-            {
-                Assert.True(doc.NumberOfPages >= 3);
-                var image = doc.GetPages().SelectMany(p => p.GetImages()).Single();
-                Assert.Equal(612 - 2 * 72 / 25.4 * 10, image.Bounds.Width, 0);
-                Assert.Equal(image.Bounds.Width / 75, image.Bounds.Height, 0);
-            }
+            Assert.True(Fixtures.PdfPages(pdf).Length >= 3);
+            IPdfImage image = Assert.Single(Images(pdf));
+            Assert.Equal(612 - 2 * 72 / 25.4 * 10, image.Bounds.Width, 0);
+            Assert.Equal(image.Bounds.Width / 75, image.Bounds.Height, 0);
         }
 
         [Fact]
@@ -184,8 +181,6 @@ namespace TelleTec.Tests
             Assert.Contains("Hello body", mail.HtmlBody);
             Assert.Equal("report.txt", mail.Attachments.Single().ContentDisposition.FileName);
             Assert.Equal(0, emailUtils.SetEmailSubject(msg, "Objet MSG", ref errmsg));
-            using (var read = new MsgReader.Outlook.Storage.Message(msg))
-                Assert.Equal("Objet MSG", read.Subject);
             Assert.Equal(0, emailUtils.GetInfos(msg, ini, ref errmsg));
             Assert.Contains("SUBJECT=Objet MSG", File.ReadAllLines(ini));
         }
@@ -227,10 +222,9 @@ namespace TelleTec.Tests
                 {
                     var table = new byte[s.Length];
                     s.Read(table, 0, table.Length);
-                    int at = 8;
-                    while (BitConverter.ToUInt32(table, at) != MapiPropertyTag.PR_ATTACH_METHOD) at += 16;
-                    s.Position = at + 8;
-                    s.WriteByte(6);
+                    for (s.Position = 8; BitConverter.ToUInt32(table, (int)s.Position) != MapiPropertyTag.PR_ATTACH_METHOD; s.Position += 16) { }
+                    s.Position += 8;
+                    s.WriteByte(6); // ATTACH_OLE
                 }
             });
             msg = Mapi(rtf);
@@ -240,16 +234,15 @@ namespace TelleTec.Tests
         [Fact]
         public void ResizebigImage_ShrinksOnlyWhatOverflows()
         {
-            string html = "<html><body><img src=\"data:image/png;base64," + System.Convert.ToBase64String(Png(1000, 200)) + "\" width=\"1000\" height=\"200\">"
-                + "<img src=\"data:image/png;base64," + System.Convert.ToBase64String(Png(40, 20)) + "\" width=\"40\" height=\"20\"></body></html>";
+            Func<int, string> img = width => "<img src=\"data:image/png;base64," + System.Convert.ToBase64String(Png(width, width / 5)) + "\">";
+            string html = "<html><body>" + img(1000) + img(40) + "</body></html>";
             var doc = new Aspose.Words.Document(new MemoryStream(Encoding.UTF8.GetBytes(html)), new Aspose.Words.Loading.HtmlLoadOptions());
             var shapes = doc.GetChildNodes(Aspose.Words.NodeType.Shape, true).Cast<Aspose.Words.Drawing.Shape>().ToList();
             double smallWidth = shapes[1].Width, smallHeight = shapes[1].Height;
             shapes.ForEach(emailUtils.ResizebigImage);
-            Assert.Equal(468, shapes[0].Width, 1);
+            Assert.Equal(468, shapes[0].Width, 1); // the text width of a 612 pt page with 72 pt margins
             Assert.Equal(468 / 5.0, shapes[0].Height, 1);
-            Assert.Equal(smallWidth, shapes[1].Width);
-            Assert.Equal(smallHeight, shapes[1].Height);
+            Assert.Equal(new[] { smallWidth, smallHeight }, new[] { shapes[1].Width, shapes[1].Height });
         }
     }
 }
