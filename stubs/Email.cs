@@ -27,7 +27,6 @@ namespace Aspose.Email
     [Flags]
     public enum MhtFormatOptions
     {
-        None = 0,
         WriteHeader = 1,
         WriteCompleteEmailAddress = 2,
         RenderCalendarEvent = 4,
