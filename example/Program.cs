@@ -19,6 +19,7 @@ static class Program
             case ".pdf": ret = pdfUtils.ExtractText(args[0], args[1], ref errmsg); break;
             case ".pptx": ret = slidesUtils.ExtractText(args[0], args[1], ref errmsg); break;
             case ".docx": case ".htm": case ".html": ret = wordsUtils.ExtractText(args[0], args[1], ref errmsg); break;
+            case ".eml": case ".msg": ret = emailUtils.ExtractText(args[0], args[1], ref errmsg); break;
             default: errmsg = "No class reads " + args[0]; break;
         }
         Console.WriteLine("return code: " + ret);
