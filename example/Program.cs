@@ -17,6 +17,7 @@ static class Program
         switch (Path.GetExtension(args[0]).ToLowerInvariant())
         {
             case ".pdf": ret = pdfUtils.ExtractText(args[0], args[1], ref errmsg); break;
+            case ".xlsx": ret = cellsUtils.ExtractText(args[0], args[1], ref errmsg); break;
             default: errmsg = "No class reads " + args[0]; break;
         }
         Console.WriteLine("return code: " + ret);

@@ -1,0 +1,158 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using Xunit;
+
+namespace TelleTec.Tests
+{
+    public class cellsUtilsTests
+    {
+        const string Model = "<MDXMLPart><MDMODEL><Name>Budget</Name><Title>Mon titre</Title></MDMODEL></MDXMLPart>";
+        readonly string dir = Fixtures.Dir();
+
+        /// <summary>An .xlsx built with OpenXml: a sheet per entry, numbers as numbers, other texts as shared strings.</summary>
+        string Xlsx(string name, params string[][][] sheets)
+        {
+            string path = Path.Combine(dir, name);
+            using (var doc = SpreadsheetDocument.Create(path, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                WorkbookPart book = doc.AddWorkbookPart();
+                book.Workbook = new Workbook(new Sheets());
+                var strings = book.AddNewPart<SharedStringTablePart>();
+                strings.SharedStringTable = new SharedStringTable();
+                for (int s = 0; s < sheets.Length; s++)
+                {
+                    var part = book.AddNewPart<WorksheetPart>();
+                    part.Worksheet = new Worksheet(new SheetData(sheets[s].Select((texts, r) => new Row(texts.Select((text, c) =>
+                    {
+                        var cell = new Cell { CellReference = (char)('A' + c) + (r + 1).ToString(), CellValue = new CellValue(text) };
+                        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                        {
+                            cell.DataType = CellValues.SharedString;
+                            cell.CellValue = new CellValue(strings.SharedStringTable.ChildElements.Count.ToString());
+                            strings.SharedStringTable.Append(new SharedStringItem(new Text(text)));
+                        }
+                        return cell;
+                    })) { RowIndex = (uint)r + 1 })));
+                    book.Workbook.Sheets.Append(new Sheet { Name = "S" + (s + 1), SheetId = (uint)s + 1, Id = book.GetIdOfPart(part) });
+                }
+            }
+            return path;
+        }
+
+        static Cell At(SpreadsheetDocument doc, string reference)
+        {
+            var part = (WorksheetPart)doc.WorkbookPart.GetPartById(doc.WorkbookPart.Workbook.Sheets.GetFirstChild<Sheet>().Id);
+            return part.Worksheet.Descendants<Cell>().FirstOrDefault(c => c.CellReference == reference);
+        }
+
+        static string[] Parts(string path)
+        {
+            using (var doc = SpreadsheetDocument.Open(path, false))
+                return doc.WorkbookPart.CustomXmlParts.Select(p => new StreamReader(p.GetStream()).ReadToEnd()).ToArray();
+        }
+
+        [Fact]
+        public void Init_RefusesLicence()
+        {
+            string errmsg = null;
+            Assert.Equal(1, cellsUtils.Init("any.lic", dir, ref errmsg));
+            Assert.NotEmpty(errmsg);
+        }
+
+        [Fact]
+        public void ExtractText_WritesEverySheet()
+        {
+            string errmsg = "", output = Path.Combine(dir, "out.txt");
+            string input = Xlsx("two.xlsx", new[] { new[] { "Name", "Amount" }, new[] { "Pommes", "12.5" } }, new[] { new[] { "Second", "sheet" } });
+            Assert.Equal(0, cellsUtils.ExtractText(input, output, ref errmsg));
+            Assert.Equal("Name\tAmount\r\nPommes\t12.5\r\nSecond\tsheet\r\n", File.ReadAllText(output));
+            Assert.Equal(1, cellsUtils.ExtractText(Path.Combine(dir, "missing.xlsx"), output, ref errmsg));
+        }
+
+        [Fact]
+        public void Convert_SelectsPagesAndSetsStatus()
+        {
+            string errmsg = "", output = Path.Combine(dir, "out.pdf"), fonts = dir + "/";
+            string input = Xlsx("long.xlsx", Enumerable.Range(1, 120).Select(i => new[] { "Row" + i, i.ToString() }).ToArray());
+            File.WriteAllText(fonts + "substitution.conf", "Arial=DejaVu Sans\nno sign\n");
+            CultureInfo caller = Thread.CurrentThread.CurrentCulture;
+            int status = 0;
+            Assert.Equal(0, cellsUtils.Convert(input, output, "", "", fonts, ref errmsg, ref status, 0, -1, ""));
+            string[] pages = Fixtures.PdfPages(output);
+            Assert.Equal(new[] { 3, 1 }, new[] { pages.Length, status });
+            Assert.StartsWith("Row1 1 Row2 2", pages[0]);
+            Assert.EndsWith("Row120 120", pages[2]);
+            Assert.Equal(0, cellsUtils.Convert(input, output, "", "", "", ref errmsg, ref status, 0, 1, "no-such-culture"));
+            Assert.Equal(new[] { 1, 2 }, new[] { Fixtures.PdfPages(output).Length, status });
+            Assert.Equal(0, cellsUtils.Convert(input, output, "", "", "", ref errmsg, ref status, 1, -1, "en-US"));
+            Assert.StartsWith("Row55 55", Fixtures.PdfPages(output)[0]);
+            Assert.Equal(2, status);
+            Assert.Equal(caller, Thread.CurrentThread.CurrentCulture);
+        }
+
+        [Fact]
+        public void CreateAudittrail_StylesFourteenColumns()
+        {
+            string errmsg = "", header = "Réf;" + string.Join(";", Enumerable.Range(1, 15).Select(i => "Col" + i)) + "\r\n";
+            string row = "Élément;\"12;5\";42;31/01/2024" + string.Concat(Enumerable.Range(4, 12).Select(i => ";v" + i)) + "\r\n";
+            string csv = Path.Combine(dir, "a.csv"), item = csv + "-item", output = Path.Combine(dir, "a.xlsx");
+            File.WriteAllText(csv, header + row + row, new UTF8Encoding(true));
+            File.Copy(csv, item);
+            Assert.Equal(0, cellsUtils.CreateAudittrail(csv, output, ref errmsg));
+            using (var doc = SpreadsheetDocument.Open(output, false))
+            {
+                Stylesheet styles = doc.WorkbookPart.WorkbookStylesPart.Stylesheet;
+                System.Func<string, CellFormat> xf = r => (CellFormat)styles.CellFormats.ElementAt((int)At(doc, r).StyleIndex.Value);
+                System.Func<string, string> fill = r => styles.Fills.ElementAt((int)xf(r).FillId.Value).Descendants<ForegroundColor>().Single().Rgb;
+                var font = (Font)styles.Fonts.ElementAt((int)xf("A1").FontId.Value);
+                Assert.Equal(new[] { "FF4F81BD", "FFFFFFFF", "FFB8CCE4" }, new[] { fill("N1"), font.Color.Rgb.Value, fill("N3") });
+                Assert.NotNull(font.Bold);
+                Assert.Equal(new[] { "Réf", "Élément", "12;5", "31/01/2024", "42" }, new[] { "A1", "A2", "B2", "D2", "C2" }.Select(r => At(doc, r).InnerText));
+                Assert.Null(At(doc, "C2").DataType);
+                Assert.Null(At(doc, "O1"));
+                Assert.True(doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Column>().First().Width >= "Élément".Length);
+            }
+            Assert.Equal(0, cellsUtils.CreateAudittrail(item, output, ref errmsg));
+            using (var doc = SpreadsheetDocument.Open(output, false))
+                Assert.Equal(new[] { "Réf", "Col2", "Col14" }, new[] { "A1", "B1", "N1" }.Select(r => At(doc, r).InnerText));
+            File.WriteAllText(csv, header);
+            Assert.Equal(1, cellsUtils.CreateAudittrail(csv, output, ref errmsg));
+        }
+
+        [Fact]
+        public void Preload_Succeeds()
+        {
+            string errmsg = "";
+            Assert.Equal(0, cellsUtils.Preload(ref errmsg));
+        }
+
+        [Fact]
+        public void CreateModel_AddsOrReplacesThePart()
+        {
+            string errmsg = "", created = Path.Combine(dir, "new.xlsx"), existing = Xlsx("kept.xlsx", new[] { new[] { "Kept" } });
+            Assert.Equal(0, cellsUtils.CreateModel(created, Model, ref errmsg));
+            Assert.Equal(new[] { Model }, Parts(created));
+            Assert.Equal(0, cellsUtils.CreateModel(existing, "<MDXMLPart><Old/></MDXMLPart>", ref errmsg));
+            Assert.Equal(0, cellsUtils.CreateModel(existing, Model, ref errmsg));
+            Assert.Equal(new[] { Model }, Parts(existing));
+            Assert.Equal(0, cellsUtils.ExtractText(existing, existing + ".txt", ref errmsg));
+            Assert.Equal("Kept\r\n", File.ReadAllText(existing + ".txt"));
+        }
+
+        [Fact]
+        public void GetModelInfos_ListsTheModelFields()
+        {
+            string errmsg = "", info = null, input = Path.Combine(dir, "model.xlsx");
+            cellsUtils.CreateModel(input, Model, ref errmsg);
+            Assert.Equal(0, cellsUtils.GetModelInfos(input, ref info, ref errmsg));
+            Assert.Equal("Name=Budget,\"Title=Mon titre\"", info);
+            Assert.Equal(0, cellsUtils.GetModelInfos(Xlsx("plain.xlsx", new[] { new[] { "x" } }), ref info, ref errmsg));
+            Assert.Equal("", info);
+        }
+    }
+}
