@@ -225,6 +225,7 @@ namespace TelleTec
             }
             catch (System.Exception e)
             {
+                Thread.CurrentThread.CurrentCulture = culturecourante;
                 errmsg = e.Message + " | " + e.StackTrace;
                 return 1;
             }
@@ -637,9 +638,9 @@ namespace TelleTec
                 }
 
                 XmlDocument doc2 = new XmlDocument();
-                // A workbook with no MDXMLPart leaves MDXMLPart empty, and LoadXml throws here, so
-                // the whole call fails and nothing is saved.
-                doc2.LoadXml(MDXMLPart);
+                // A workbook with no MDXMLPart leaves MDXMLPart empty: it is not loaded, so root2
+                // stays null and no text box gets rows.
+                if (MDXMLPart != "") { doc2.LoadXml(MDXMLPart); }
                 XmlElement root2 = doc2.DocumentElement;
 
                 string ArraysState = "";

@@ -52,7 +52,7 @@ namespace Aspose.Cells
     public enum BackgroundType { None, Solid }
     public enum BorderType { LeftBorder, RightBorder, TopBorder, BottomBorder }
     public enum CellBorderType { None, Thin }
-    public enum NumberCategoryType { General, Number, Date, Text }
+    public enum NumberCategoryType { General, Number }
     public enum ProtectionType { Contents }
 
     public class LoadOptions
@@ -128,7 +128,7 @@ namespace Aspose.Cells
         {
         }
 
-        /// <summary>A new workbook filled from a CSV file: fields split on SeparatorString, "quoted" fields kept whole.</summary>
+        /// <summary>A new workbook filled from a CSV file.</summary>
         public Workbook(string fileName, TxtLoadOptions options) : this()
         {
             S.SheetData data = Worksheets[0].Data;
@@ -373,7 +373,7 @@ namespace Aspose.Cells
                 (S.Border)styles.Borders.ElementAt((int)(xf.BorderId == null ? 0 : xf.BorderId.Value)).CloneNode(true));
         }
 
-        /// <summary>The cell format index of the style; each font, fill, border and format lands in the stylesheet once.</summary>
+        /// <summary>The style's cell format index; each font, fill, border and format is stored once.</summary>
         internal uint Register(Style style)
         {
             S.Stylesheet styles = Stylesheet;
@@ -479,17 +479,14 @@ namespace Aspose.Cells
         internal readonly Workbook Book;
         internal readonly WorksheetPart Part;
         internal readonly string Name;
+        internal readonly S.Worksheet Xml;
 
         internal Worksheet(Workbook book, WorksheetPart part, string name)
         {
             Book = book;
             Part = part;
             Name = name;
-        }
-
-        internal S.Worksheet Xml
-        {
-            get { return Part.Worksheet; }
+            Xml = part == null ? null : part.Worksheet;
         }
 
         internal S.SheetData Data
@@ -570,7 +567,7 @@ namespace Aspose.Cells
             }
         }
 
-        /// <summary>The texts of rows 0 to the last, each from column 0 to its last cell (null where empty).</summary>
+        /// <summary>Each row's texts from column 0 to its last cell (null where empty).</summary>
         internal List<string[]> Rows()
         {
             var rows = new List<string[]>();
@@ -587,7 +584,7 @@ namespace Aspose.Cells
             return rows;
         }
 
-        /// <summary>The plain layout: a row is a line (cut at the page width), a page holds as many as its height allows.</summary>
+        /// <summary>The plain layout: a row a line (cut at the page width), as many a page as its height allows.</summary>
         internal List<SheetPage> Pages()
         {
             var format = new PageFormat();
@@ -611,32 +608,16 @@ namespace Aspose.Cells
             return pages;
         }
 
-        static readonly Type[] ChildOrder =
-        {
-            typeof(S.SheetProperties), typeof(S.SheetDimension), typeof(S.SheetViews), typeof(S.SheetFormatProperties),
-            typeof(S.Columns), typeof(S.SheetData), typeof(S.SheetCalculationProperties), typeof(S.SheetProtection),
-            typeof(S.ProtectedRanges), typeof(S.Scenarios), typeof(S.AutoFilter), typeof(S.SortState), typeof(S.DataConsolidate),
-            typeof(S.CustomSheetViews), typeof(S.MergeCells), typeof(S.PhoneticProperties), typeof(S.ConditionalFormatting),
-            typeof(S.DataValidations), typeof(S.Hyperlinks), typeof(S.PrintOptions), typeof(S.PageMargins), typeof(S.PageSetup),
-            typeof(S.HeaderFooter)
-        };
-
         /// <summary>The worksheet's child of type T, created in its schema place when missing.</summary>
         internal T Child<T>() where T : OpenXmlElement, new()
         {
             T child = Xml.GetFirstChild<T>();
-            if (child != null)
-                return child;
-            int index = Array.IndexOf(ChildOrder, typeof(T));
-            OpenXmlElement next = Xml.ChildElements.FirstOrDefault(e =>
-            {
-                int i = Array.IndexOf(ChildOrder, e.GetType());
-                return i < 0 || i > index;
-            });
-            return next == null ? Xml.AppendChild(new T()) : Xml.InsertBefore(new T(), next);
+            if (child == null)
+                Xml.AddChild(child = new T());
+            return child;
         }
 
-        /// <summary>Edits the &lt;col&gt; of one column, split out of its range and merged back with equal neighbours.</summary>
+        /// <summary>Edits one column's &lt;col&gt;, split out of its range and merged back with equal neighbours.</summary>
         internal void EditColumn(int index, Action<S.Column> edit)
         {
             uint n = (uint)index + 1;
@@ -887,7 +868,7 @@ namespace Aspose.Cells
             SetStyle(flag.Applied(GetStyle(), style));
         }
 
-        /// <summary>With convert, number text becomes a number and date text a date serial (date format when setStyle).</summary>
+        /// <summary>With convert, number text becomes a number, date text a date (date format when setStyle).</summary>
         public void PutValue(string stringValue, bool isConverted, bool setStyle)
         {
             S.Cell cell = Find(true);
@@ -909,14 +890,13 @@ namespace Aspose.Cells
                 Cells.SetText(cell, stringValue);
         }
 
-        /// <summary>From the built-in number format id: 0 General, 14-22 dates, 49 text, any other a number.</summary>
+        /// <summary>General for number format 0, else Number.</summary>
         public NumberCategoryType NumberCategoryType
         {
             get
             {
                 S.CellFormat xf = GetStyle().Xf;
-                uint id = xf.NumberFormatId == null ? 0 : xf.NumberFormatId.Value;
-                return id == 0 ? NumberCategoryType.General : id >= 14 && id <= 22 ? NumberCategoryType.Date : id == 49 ? NumberCategoryType.Text : NumberCategoryType.Number;
+                return xf.NumberFormatId == null || xf.NumberFormatId.Value == 0 ? NumberCategoryType.General : NumberCategoryType.Number;
             }
         }
     }
@@ -1399,7 +1379,7 @@ namespace Aspose.Cells.Drawing
             }
         }
 
-        /// <summary>Get: the text in a Font tag styled from the first run. Set: P, Font spans, BR and "\n" back to paragraphs and runs.</summary>
+        /// <summary>Get: the text in a Font tag styled as the first run. Set: P, Font, BR and "\n" back to paragraphs and runs.</summary>
         public string HtmlText
         {
             get

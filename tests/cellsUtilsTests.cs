@@ -6,6 +6,8 @@ using System.Threading;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Xunit;
+using A = DocumentFormat.OpenXml.Drawing;
+using Xdr = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 
 namespace TelleTec.Tests
 {
@@ -14,7 +16,7 @@ namespace TelleTec.Tests
         const string Model = "<MDXMLPart><MDMODEL><Name>Budget</Name><Title>Mon titre</Title></MDMODEL></MDXMLPart>";
         readonly string dir = Fixtures.Dir();
 
-        /// <summary>An .xlsx built with OpenXml: a sheet per entry, numbers as numbers, other texts as shared strings.</summary>
+        /// <summary>An .xlsx built with OpenXml: a sheet per entry, texts as shared strings.</summary>
         string Xlsx(string name, params string[][][] sheets)
         {
             string path = Path.Combine(dir, name);
@@ -46,8 +48,31 @@ namespace TelleTec.Tests
 
         static Cell At(SpreadsheetDocument doc, string reference)
         {
-            var part = (WorksheetPart)doc.WorkbookPart.GetPartById(doc.WorkbookPart.Workbook.Sheets.GetFirstChild<Sheet>().Id);
-            return part.Worksheet.Descendants<Cell>().FirstOrDefault(c => c.CellReference == reference);
+            return doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Cell>().FirstOrDefault(c => c.CellReference == reference);
+        }
+
+        /// <summary>Named cells B1:B6, a header holding a key, two-line text boxes MAVersion and MACycle, an MDXMLPart.</summary>
+        string Template(string name, bool model)
+        {
+            string path = Xlsx(name, new[] { new[] { "Titre", "old", "free" } }.Concat("xyzwn".Select(c => new[] { "-", c.ToString() })).ToArray());
+            using (var doc = SpreadsheetDocument.Open(path, true))
+            {
+                string[] names = { "MDTitle", "MDTitle.2", "MDAuthor", "MDTemplateName", "MDOther", "MDAmount" };
+                doc.WorkbookPart.Workbook.Append(new DefinedNames(names.Select((n, i) => new DefinedName("S1!$B$" + (i + 1)) { Name = n })));
+                WorksheetPart sheet = doc.WorkbookPart.WorksheetParts.Single();
+                var drawing = sheet.AddNewPart<DrawingsPart>();
+                System.Func<string, int, string> marker = (tag, row) => "<xdr:" + tag + "><xdr:col>4</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>" + row + "</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:" + tag + ">";
+                drawing.WorksheetDrawing = new Xdr.WorksheetDrawing("<xdr:wsDr xmlns:xdr=\"http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\">"
+                    + string.Concat(new[] { "MAVersion", "MACycle" }.Select((n, i) => "<xdr:twoCellAnchor>" + marker("from", 4 * i) + marker("to", 4 * i + 2) + "<xdr:sp><xdr:nvSpPr><xdr:cNvPr id=\"" + (i + 2) + "\" name=\"" + n
+                    + "\"/><xdr:cNvSpPr txBox=\"1\"/></xdr:nvSpPr><xdr:spPr/><xdr:txBody><a:bodyPr/><a:p><a:r><a:rPr sz=\"1000\"/><a:t>Historique</a:t></a:r></a:p><a:p><a:r><a:t>old</a:t></a:r></a:p></xdr:txBody></xdr:sp><xdr:clientData/></xdr:twoCellAnchor>"))
+                    + "</xdr:wsDr>");
+                sheet.Worksheet.Append(new HeaderFooter(new OddHeader("&LMDAuthor")), new Drawing { Id = sheet.GetIdOfPart(drawing) });
+            }
+            string errmsg = "";
+            if (model)
+                cellsUtils.CreateModel(path, "<MDXMLPart><TEMPLATE><MDTemplateName>Modèle A</MDTemplateName><MDAmount>0</MDAmount></TEMPLATE><INFORMATIONS><MDAuthor>?</MDAuthor></INFORMATIONS>"
+                    + "<MDMODEL><MDTitle>?</MDTitle></MDMODEL><EXCELHEADERFOOTER><HF2>Titre MDTitle</HF2><HF6>MDTemplateName</HF6></EXCELHEADERFOOTER><ARRAYS/></MDXMLPart>", ref errmsg);
+            return path;
         }
 
         static string[] Parts(string path)
@@ -93,6 +118,8 @@ namespace TelleTec.Tests
             Assert.StartsWith("Row55 55", Fixtures.PdfPages(output)[0]);
             Assert.Equal(2, status);
             Assert.Equal(caller, Thread.CurrentThread.CurrentCulture);
+            Assert.Equal(1, cellsUtils.Convert(input + ".no", output, "", "", "", ref errmsg, ref status, 0, -1, ""));
+            Assert.Equal(caller, Thread.CurrentThread.CurrentCulture);
         }
 
         [Fact]
@@ -115,7 +142,7 @@ namespace TelleTec.Tests
                 Assert.Equal(new[] { "Réf", "Élément", "12;5", "31/01/2024", "42" }, new[] { "A1", "A2", "B2", "D2", "C2" }.Select(r => At(doc, r).InnerText));
                 Assert.Null(At(doc, "C2").DataType);
                 Assert.Null(At(doc, "O1"));
-                Assert.True(doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Column>().First().Width >= "Élément".Length);
+                Assert.True(At(doc, "A1").Ancestors<Worksheet>().Single().Descendants<Column>().First().Width >= "Élément".Length);
             }
             Assert.Equal(0, cellsUtils.CreateAudittrail(item, output, ref errmsg));
             using (var doc = SpreadsheetDocument.Open(output, false))
@@ -153,6 +180,57 @@ namespace TelleTec.Tests
             Assert.Equal("Name=Budget,\"Title=Mon titre\"", info);
             Assert.Equal(0, cellsUtils.GetModelInfos(Xlsx("plain.xlsx", new[] { new[] { "x" } }), ref info, ref errmsg));
             Assert.Equal("", info);
+        }
+
+        [Fact]
+        public void SetDocValues_FillsTheTemplate()
+        {
+            string errmsg = "", path = Template("tpl.xlsx", true);
+            string arrays = "<MAVersion><MANumero>1.0</MANumero><MAAuteur>Dupont</MAAuteur><MAHistoDate>2024-01-31</MAHistoDate><MATitre>Création</MATitre></MAVersion>"
+                + "<MACycle><MAStatut>Validé</MAStatut><MAValidateur>Durand</MAValidateur></MACycle>";
+            Assert.Equal(0, cellsUtils.SetDocValues(path, "MDTitle=Rapport\nMDAuthor=Dupont\nMDAmount=12\n", arrays, 1, ref errmsg));
+            foreach (string field in new[] { "<MDAmount>12</MDAmount>", "<MDAuthor>Dupont</MDAuthor>", "<MDTitle>Rapport</MDTitle>", "<MANumero>1.0</MANumero>" })
+                Assert.Contains(field, Parts(path).Single());
+            using (var doc = SpreadsheetDocument.Open(path, false))
+            {
+                Assert.Equal(new[] { "Rapport", "Rapport", "Dupont", "Modèle A", "", "12" }, Enumerable.Range(1, 6).Select(r => At(doc, "B" + r).InnerText));
+                Assert.Null(At(doc, "B6").DataType);
+                Worksheet sheet = doc.WorkbookPart.WorksheetParts.Single().Worksheet;
+                Assert.Equal("&LDupont&CTitre Rapport&RModèle A", sheet.Descendants<HeaderFooter>().Single().InnerText);
+                CellFormats xfs = doc.WorkbookPart.WorkbookStylesPart.Stylesheet.CellFormats;
+                System.Func<string, bool> locked = r => ((CellFormat)xfs.ElementAt((int)At(doc, r).StyleIndex.Value)).Protection?.Locked?.Value ?? true;
+                Assert.Equal(new[] { true, true, false, false }, new[] { "B1", "B5", "A1", "C1" }.Select(locked));
+                SheetProtection protection = sheet.Descendants<SheetProtection>().Single();
+                Assert.True(protection.Sheet && !protection.Sort && !protection.DeleteRows);
+                var boxes = sheet.WorksheetPart.DrawingsPart.WorksheetDrawing.Descendants<Xdr.Shape>().ToList();
+                string[] version = boxes[0].TextBody.Elements<A.Paragraph>().Select(p => p.InnerText).ToArray();
+                Assert.Equal("Historique", version[0]);
+                Assert.Equal(A.TextUnderlineValues.Single, boxes[0].Descendants<A.RunProperties>().First().Underline.Value);
+                Assert.Contains(version, p => p.StartsWith("1.0        \tDupont     \t2024-01-31             \tCréation "));
+                Assert.Contains(boxes[1].TextBody.Elements<A.Paragraph>(), p => p.InnerText.StartsWith("Validé     \tDurand"));
+                Assert.True(int.Parse(((Xdr.TwoCellAnchor)boxes[0].Parent).ToMarker.RowId.Text) > 2);
+            }
+        }
+
+        [Fact]
+        public void SetDocValues_ErrorPaths()
+        {
+            string errmsg = "", path = Template("tpl.xlsx", true), plain = Template("plain.xlsx", false);
+            byte[] before = File.ReadAllBytes(path);
+            Assert.Equal(1, cellsUtils.SetDocValues(path, "MDTitle\n", "", 1, ref errmsg));
+            Assert.Equal(before, File.ReadAllBytes(path));
+            Assert.Equal(0, cellsUtils.SetDocValues(plain, "MDTitle=Rapport\n", "", 1, ref errmsg));
+            using (var doc = SpreadsheetDocument.Open(plain, false))
+                Assert.Equal("Rapport", At(doc, "B2").InnerText);
+        }
+
+        [Fact]
+        public void Convert_ShowsTheFilledValues()
+        {
+            string errmsg = "", output = Path.Combine(dir, "out.pdf");
+            int status = 0;
+            Assert.Equal(0, cellsUtils.Convert(Template("tpl.xlsx", true), output, "MDTitle=Rapport\n", "", "", ref errmsg, ref status, 0, -1, ""));
+            Assert.StartsWith("Titre Rapport free - Rapport", Fixtures.PdfPages(output).Single());
         }
     }
 }
