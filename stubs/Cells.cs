@@ -19,7 +19,7 @@ using A = DocumentFormat.OpenXml.Drawing;
 
 namespace Aspose.Cells
 {
-    /// <summary>Licensing is not available in the stand-in: every licence is refused.</summary>
+    /// <summary>Every licence is refused.</summary>
     public class License
     {
         public void SetLicense(string licenseName)
@@ -218,16 +218,14 @@ namespace Aspose.Cells
                     field.Clear();
                     i += separator.Length - 1;
                 }
-                else if (c == '\r' || c == '\n')
+                else if (c == '\n')
                 {
-                    if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n')
-                        i++;
                     row.Add(field.ToString());
                     field.Clear();
                     rows.Add(row);
                     row = new List<string>();
                 }
-                else
+                else if (c != '\r')
                     field.Append(c);
             }
             if (field.Length > 0 || row.Count > 0)
@@ -1451,11 +1449,16 @@ namespace Aspose.Cells.Drawing
             set { xml.TextBody.BodyProperties.Wrap = value ? A.TextWrappingValues.Square : A.TextWrappingValues.None; }
         }
 
+        OpenXmlElement Anchor
+        {
+            get { return xml.Ancestors().First(a => a.GetFirstChild<Xdr.ClientData>() != null); }
+        }
+
         public PlacementType Placement
         {
             set
             {
-                var anchor = xml.Parent as Xdr.TwoCellAnchor;
+                var anchor = Anchor as Xdr.TwoCellAnchor;
                 if (anchor != null)
                     anchor.EditAs = Xdr.EditAsValues.TwoCell;
             }
@@ -1470,9 +1473,7 @@ namespace Aspose.Cells.Drawing
         {
             set
             {
-                Xdr.ClientData data = xml.Parent == null ? null : xml.Parent.GetFirstChild<Xdr.ClientData>();
-                if (data != null)
-                    data.LockWithSheet = value;
+                Anchor.GetFirstChild<Xdr.ClientData>().LockWithSheet = value;
             }
         }
 
@@ -1484,12 +1485,17 @@ namespace Aspose.Cells.Drawing
             return new[] { (int)Math.Ceiling(lines.Max(l => l.Length) * pixels / 2), (int)Math.Ceiling(lines.Length * pixels * 1.2) };
         }
 
-        /// <summary>The height in pixels: moves the two-cell anchor's bottom row and offset.</summary>
+        /// <summary>The height in pixels: the anchor's extent, or a two-cell anchor's bottom row and offset.</summary>
         public int Height
         {
             set
             {
-                var anchor = (Xdr.TwoCellAnchor)xml.Parent;
+                Xdr.Extent extent = Anchor.GetFirstChild<Xdr.Extent>();
+                if (extent != null)
+                    extent.Cy = value * 9525L;
+                var anchor = Anchor as Xdr.TwoCellAnchor;
+                if (anchor == null)
+                    return;
                 int row = int.Parse(anchor.FromMarker.RowId.Text, CultureInfo.InvariantCulture);
                 long offset = long.Parse(anchor.FromMarker.RowOffset.Text, CultureInfo.InvariantCulture) + value * 9525L;
                 for (long height = sheet.RowHeight(row); offset >= height; height = sheet.RowHeight(++row))

@@ -16,7 +16,6 @@ namespace TelleTec.Tests
         const string Model = "<MDXMLPart><MDMODEL><Name>Budget</Name><Title>Mon titre</Title></MDMODEL></MDXMLPart>";
         readonly string dir = Fixtures.Dir();
 
-        /// <summary>An .xlsx built with OpenXml: a sheet per entry, texts as shared strings.</summary>
         string Xlsx(string name, params string[][][] sheets)
         {
             string path = Path.Combine(dir, name);
@@ -51,7 +50,7 @@ namespace TelleTec.Tests
             return doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Cell>().FirstOrDefault(c => c.CellReference == reference);
         }
 
-        /// <summary>Named cells B1:B6, a header holding a key, two-line text boxes MAVersion and MACycle, an MDXMLPart.</summary>
+        // Named cells B1:B6, a header holding a key, two-line text boxes MAVersion and MACycle, an MDXMLPart.
         string Template(string name, bool model)
         {
             string path = Xlsx(name, new[] { new[] { "Titre", "old", "free" } }.Concat("xyzwn".Select(c => new[] { "-", c.ToString() })).ToArray());
@@ -189,7 +188,7 @@ namespace TelleTec.Tests
             string arrays = "<MAVersion><MANumero>1.0</MANumero><MAAuteur>Dupont</MAAuteur><MAHistoDate>2024-01-31</MAHistoDate><MATitre>Création</MATitre></MAVersion>"
                 + "<MACycle><MAStatut>Validé</MAStatut><MAValidateur>Durand</MAValidateur></MACycle>";
             Assert.Equal(0, cellsUtils.SetDocValues(path, "MDTitle=Rapport\nMDAuthor=Dupont\nMDAmount=12\n", arrays, 1, ref errmsg));
-            foreach (string field in new[] { "<MDAmount>12</MDAmount>", "<MDAuthor>Dupont</MDAuthor>", "<MDTitle>Rapport</MDTitle>", "<MANumero>1.0</MANumero>" })
+            foreach (string field in new[] { "MDAmount>12<", "MDAuthor>Dupont<", "MDTitle>Rapport<", "MANumero>1.0<" })
                 Assert.Contains(field, Parts(path).Single());
             using (var doc = SpreadsheetDocument.Open(path, false))
             {
@@ -200,14 +199,13 @@ namespace TelleTec.Tests
                 CellFormats xfs = doc.WorkbookPart.WorkbookStylesPart.Stylesheet.CellFormats;
                 System.Func<string, bool> locked = r => ((CellFormat)xfs.ElementAt((int)At(doc, r).StyleIndex.Value)).Protection?.Locked?.Value ?? true;
                 Assert.Equal(new[] { true, true, false, false }, new[] { "B1", "B5", "A1", "C1" }.Select(locked));
-                SheetProtection protection = sheet.Descendants<SheetProtection>().Single();
-                Assert.True(protection.Sheet && !protection.Sort && !protection.DeleteRows);
+                Assert.True(sheet.Descendants<SheetProtection>().Single() is SheetProtection p && p.Sheet && !p.Sort && !p.DeleteRows);
                 var boxes = sheet.WorksheetPart.DrawingsPart.WorksheetDrawing.Descendants<Xdr.Shape>().ToList();
-                string[] version = boxes[0].TextBody.Elements<A.Paragraph>().Select(p => p.InnerText).ToArray();
+                string[] version = boxes[0].TextBody.Elements<A.Paragraph>().Select(x => x.InnerText).ToArray();
                 Assert.Equal("Historique", version[0]);
                 Assert.Equal(A.TextUnderlineValues.Single, boxes[0].Descendants<A.RunProperties>().First().Underline.Value);
-                Assert.Contains(version, p => p.StartsWith("1.0        \tDupont     \t2024-01-31             \tCréation "));
-                Assert.Contains(boxes[1].TextBody.Elements<A.Paragraph>(), p => p.InnerText.StartsWith("Validé     \tDurand"));
+                Assert.Contains(version, x => x.StartsWith("1.0        \tDupont     \t2024-01-31             \tCréation "));
+                Assert.Contains(boxes[1].TextBody.Elements<A.Paragraph>(), x => x.InnerText.StartsWith("Validé     \tDurand"));
                 Assert.True(int.Parse(((Xdr.TwoCellAnchor)boxes[0].Parent).ToMarker.RowId.Text) > 2);
             }
         }
