@@ -28,7 +28,7 @@ namespace Aspose.Cells
         }
     }
 
-    /// <summary>Font folders and substitutes are kept; the plain renderer draws Helvetica whatever they say.</summary>
+    /// <summary>Font folders and substitutes are kept; the plain renderer draws its one font whatever they say.</summary>
     public static class FontConfigs
     {
         internal static string FontFolder;
@@ -210,7 +210,7 @@ namespace Aspose.Cells
                     else
                         quoted = false;
                 }
-                else if (c == '"')
+                else if (c == '"' && field.Length == 0)
                     quoted = true;
                 else if (string.CompareOrdinal(text, i, separator, 0, separator.Length) == 0)
                 {
@@ -321,14 +321,8 @@ namespace Aspose.Cells
         /// <summary>The pages of every sheet in order, pageCount of them from pageIndex on.</summary>
         byte[] Pdf(int pageIndex, int pageCount)
         {
-            var items = new List<PageItem>();
-            foreach (SheetPage page in Worksheets.SelectMany(s => s.Pages()).Skip(pageIndex).Take(pageCount))
-            {
-                if (items.Count > 0)
-                    items.Add(new PageItem { Break = true });
-                items.AddRange(page.Lines.Select(line => new PageItem { Text = line }));
-            }
-            return PageRenderer.Write(PageRenderer.Layout(items, new PageFormat()));
+            return PageRenderer.Write(Worksheets.SelectMany(s => s.Pages()).Skip(pageIndex).Take(pageCount)
+                .Select(page => PageRenderer.Layout(page.Lines.Select(line => new PageItem { Text = line }), page.Format)[0]));
         }
 
         internal string Text(S.Cell cell)
@@ -469,6 +463,7 @@ namespace Aspose.Cells
     internal class SheetPage
     {
         public int FirstRow, LastRow, Columns;
+        public PageFormat Format;
         public List<string> Lines = new List<string>();
     }
 
@@ -585,7 +580,13 @@ namespace Aspose.Cells
         /// <summary>The plain layout: a row a line (cut at the page width), as many a page as its height allows.</summary>
         internal List<SheetPage> Pages()
         {
+            // The sheet's own paper (Letter, or A4: paper size 9), orientation and margins (inches).
             var format = new PageFormat();
+            S.PageSetup setup = Xml.GetFirstChild<S.PageSetup>();
+            S.PageMargins margins = Xml.GetFirstChild<S.PageMargins>();
+            if (setup?.PaperSize?.Value == 9) { format.Width = 595; format.Height = 842; }
+            if (setup?.Orientation?.Value == S.OrientationValues.Landscape) { double w = format.Width; format.Width = format.Height; format.Height = w; }
+            if (margins != null) { format.Left = margins.Left * 72; format.Right = margins.Right * 72; format.Top = margins.Top * 72; format.Bottom = margins.Bottom * 72; }
             int chars = Math.Max(1, (int)((format.Width - format.Left - format.Right) / PageRenderer.CharWidth));
             int perPage = Math.Max(1, (int)((format.Height - format.Top - format.Bottom) / PageRenderer.LineHeight));
             List<string[]> rows = Rows();
@@ -599,7 +600,7 @@ namespace Aspose.Cells
                     lines.Add(text.Substring(i, Math.Min(chars, text.Length - i)));
                 SheetPage page = pages.LastOrDefault();
                 if (page == null || page.Lines.Count + lines.Count > perPage)
-                    pages.Add(page = new SheetPage { FirstRow = r, Columns = columns });
+                    pages.Add(page = new SheetPage { FirstRow = r, Columns = columns, Format = format });
                 page.LastRow = r;
                 page.Lines.AddRange(lines);
             }
@@ -623,7 +624,7 @@ namespace Aspose.Cells
             S.Column col = cols.Elements<S.Column>().FirstOrDefault(c => c.Max.Value >= n);
             if (col == null || col.Min.Value > n)
             {
-                var added = new S.Column { Min = n, Max = n, Width = 9.140625 };
+                var added = new S.Column { Min = n, Max = n, Width = Xml.SheetFormatProperties?.DefaultColumnWidth?.Value ?? 9.140625 };
                 if (col == null)
                     cols.Append(added);
                 else
@@ -938,7 +939,7 @@ namespace Aspose.Cells
             uint id = sheet.Book.Register(flag.Applied(GetStyle(), style));
             sheet.EditColumn(index, col => col.Style = id);
             foreach (S.Row row in sheet.Data.Elements<S.Row>())
-                if (row.Elements<S.Cell>().Any(c => Cells.ColumnOf(c) == index))
+                if (row.LastChild is S.Cell last && Cells.ColumnOf(last) >= index && row.Elements<S.Cell>().Any(c => Cells.ColumnOf(c) == index))
                     new Cell(sheet, (int)row.RowIndex.Value - 1, index).ApplyStyle(style, flag);
         }
     }

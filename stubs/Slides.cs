@@ -145,7 +145,7 @@ namespace Aspose.Slides
             for (int i = 0; i < places.Count; i++)
                 shapes[places[i]] = sorted[i];
             return shapes.SelectMany(s => s.TextBody.Elements<A.Paragraph>())
-                .Select(p => string.Concat(p.Descendants<A.Text>().Select(t => t.Text)))
+                .Select(p => string.Concat(p.Descendants().Select(e => e is A.Text ? ((A.Text)e).Text : e is A.Break ? " " : "")))
                 .Where(t => t.Length > 0).ToList();
         }
 

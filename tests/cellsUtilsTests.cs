@@ -125,7 +125,7 @@ namespace TelleTec.Tests
         public void CreateAudittrail_StylesFourteenColumns()
         {
             string errmsg = "", header = "Réf;" + string.Join(";", Enumerable.Range(1, 15).Select(i => "Col" + i)) + "\r\n";
-            string row = "Élément;\"12;5\";42;31/01/2024" + string.Concat(Enumerable.Range(4, 12).Select(i => ";v" + i)) + "\r\n";
+            string row = "Élément;\"12;5\";42;31/01/2024;27\" v" + string.Concat(Enumerable.Range(5, 11).Select(i => ";v" + i)) + "\r\n";
             string csv = Path.Combine(dir, "a.csv"), item = csv + "-item", output = Path.Combine(dir, "a.xlsx");
             File.WriteAllText(csv, header + row + row, new UTF8Encoding(true));
             File.Copy(csv, item);
@@ -138,7 +138,7 @@ namespace TelleTec.Tests
                 var font = (Font)styles.Fonts.ElementAt((int)xf("A1").FontId.Value);
                 Assert.Equal(new[] { "FF4F81BD", "FFFFFFFF", "FFB8CCE4" }, new[] { fill("N1"), font.Color.Rgb.Value, fill("N3") });
                 Assert.NotNull(font.Bold);
-                Assert.Equal(new[] { "Réf", "Élément", "12;5", "31/01/2024", "42" }, new[] { "A1", "A2", "B2", "D2", "C2" }.Select(r => At(doc, r).InnerText));
+                Assert.Equal(new[] { "Réf", "Élément", "12;5", "31/01/2024", "27\" v", "42" }, new[] { "A1", "A2", "B2", "D2", "E2", "C2" }.Select(r => At(doc, r).InnerText));
                 Assert.Null(At(doc, "C2").DataType);
                 Assert.Null(At(doc, "O1"));
                 Assert.True(At(doc, "A1").Ancestors<Worksheet>().Single().Descendants<Column>().First().Width >= "Élément".Length);
