@@ -181,6 +181,8 @@ namespace Aspose.Email
                 }
                 if (m.SentOn.HasValue)
                     mime.Date = m.SentOn.Value;
+                else
+                    mime.Headers.Remove(HeaderId.Date);
                 var body = new BodyBuilder { HtmlBody = m.BodyHtml, TextBody = m.BodyText };
                 foreach (Outlook.Storage.Attachment a in m.Attachments.OfType<Outlook.Storage.Attachment>())
                 {
@@ -208,7 +210,7 @@ namespace Aspose.Email
             {
                 Header subject = Mime.Headers.FirstOrDefault(h => h.Id == HeaderId.Subject);
                 Match m = subject == null ? Match.Empty : Regex.Match(Encoding.ASCII.GetString(subject.RawValue), @"=\?([^?*]+)");
-                return m.Success ? Encoding.GetEncoding(m.Groups[1].Value) : null;
+                try { return m.Success ? Encoding.GetEncoding(m.Groups[1].Value) : null; } catch (ArgumentException) { return null; }
             }
         }
 
@@ -250,7 +252,7 @@ namespace Aspose.Email
 
         public IEnumerable<Attachment> Attachments
         {
-            get { return Mime.Attachments.OfType<MimePart>().Select(p => new Attachment(p)).ToList(); }
+            get { return Mime.BodyParts.OfType<MimePart>().Where(p => p.IsAttachment || p.ContentDisposition == null && p.ContentType.Name != null && p.ContentId == null).Select(p => new Attachment(p)).ToList(); }
         }
 
         public void Save(string fileName, EmlSaveOptions options)
@@ -350,8 +352,9 @@ namespace Aspose.Email
             using (RootStorage root = RootStorage.Open(file, StorageModeFlags.LeaveOpen))
             {
                 byte[] value = Encoding.Unicode.GetBytes(subject);
-                foreach (uint tag in new uint[] { 0x0037001F, 0x0E1D001F })
+                foreach (uint tag in new uint[] { 0x0037001F, 0x0E1D001F, 0x003D001F })
                 {
+                    if (tag == 0x003D001F) value = new byte[0];
                     string name = "__substg1.0_" + tag.ToString("X8");
                     if (tag != 0x0037001F && !root.ContainsEntry(name))
                         continue;

@@ -102,7 +102,7 @@ namespace Aspose.Words
             else if (options.LoadFormat == LoadFormat.Mhtml || !(options is HtmlLoadOptions) && !text.StartsWith("<"))
                 LoadMhtml(data);
             else
-                new HtmlImport(this, new Dictionary<string, byte[]>()).Run(text);
+                new HtmlImport(this, new Dictionary<string, byte[]>()).Run((new HtmlDocument().DetectEncodingHtml(text) ?? Encoding.UTF8).GetString(data));
         }
 
         internal static byte[] ReadAll(Stream stream)
@@ -132,6 +132,8 @@ namespace Aspose.Words
         internal MainDocumentPart Main { get { return word.MainDocumentPart; } }
 
         internal W.Body Body { get { return Main.Document.Body; } }
+
+        IEnumerable<W.Paragraph> Paragraphs { get { return Body.Descendants<W.Paragraph>().Where(p => !p.Ancestors<AlternateContentFallback>().Any()); } }
 
         /// <summary>The body's own section properties, those of the last section (added when missing).</summary>
         internal W.SectionProperties LastSection
@@ -245,7 +247,7 @@ namespace Aspose.Words
                 return;
             }
             var text = new StringBuilder();
-            foreach (W.Paragraph paragraph in Body.Descendants<W.Paragraph>())
+            foreach (W.Paragraph paragraph in Paragraphs)
                 text.Append(string.Concat(Items(paragraph).Select(i => i.Text))).Append("\r\n");
             File.WriteAllText(fileName, text.ToString());
         }
@@ -288,7 +290,7 @@ namespace Aspose.Words
         {
             var pages = new List<RenderedPage>();
             var items = new List<PageItem>();
-            foreach (W.Paragraph paragraph in Body.Descendants<W.Paragraph>())
+            foreach (W.Paragraph paragraph in Paragraphs)
             {
                 items.AddRange(Items(paragraph));
                 W.SectionProperties section = paragraph.ParagraphProperties?.SectionProperties;
@@ -306,7 +308,7 @@ namespace Aspose.Words
         IEnumerable<PageItem> Items(W.Paragraph paragraph)
         {
             var text = new StringBuilder();
-            foreach (OpenXmlElement element in paragraph.Descendants())
+            foreach (OpenXmlElement element in paragraph.Descendants().Where(e => e.Ancestors<W.Paragraph>().First() == paragraph))
             {
                 var br = element as W.Break;
                 Shape shape = element is W.Drawing ? new Shape(this, (W.Drawing)element) : null;
@@ -339,8 +341,8 @@ namespace Aspose.Words
                 png.Position = 0;
                 part.FeedData(png);
                 var size = new ImageSize(bitmap);
-                width = width > 0 ? width : size.WidthPoints;
-                height = height > 0 ? height : size.HeightPoints;
+                width = width > 0 ? width : height > 0 ? size.WidthPoints * height / size.HeightPoints : size.WidthPoints;
+                height = height > 0 ? height : size.HeightPoints * width / size.WidthPoints;
             }
             uint id = (uint)Body.Descendants<W.Drawing>().Count() + 1;
             long cx = (long)(width * Emu), cy = (long)(height * Emu);

@@ -78,6 +78,18 @@ namespace TelleTec.Tests
                 change(root.OpenStorage("__attach_version1.0_#" + n.ToString("X8")));
         }
 
+        /// <summary>Hands the attachment's property table positioned on the entry of the tag.</summary>
+        static void AtProperty(OpenMcdf.Storage a, long tag, Action<CfbStream> write)
+        {
+            using (CfbStream s = a.OpenStream("__properties_version1.0"))
+            {
+                var table = new byte[s.Length];
+                s.Read(table, 0, table.Length);
+                for (s.Position = 8; BitConverter.ToUInt32(table, (int)s.Position) != tag; s.Position += 16) { }
+                write(s);
+            }
+        }
+
         static MapiMessage Mapi(string msg)
         {
             return MapiMessage.Load(new MemoryStream(File.ReadAllBytes(msg)), new Aspose.Email.MsgLoadOptions());
@@ -138,12 +150,15 @@ namespace TelleTec.Tests
             string text = Text(pdf);
             foreach (string line in new[] { "De: Alice Martin <alice@example.com>", "A: Bob <bob@example.com>", "Objet: Réunion d'été", "Pièces jointes: report.txt" })
                 Assert.Contains(line, text);
-            Assert.Contains("Envoyé le: " + Sent.LocalDateTime.ToString(fr.DateTimeFormat.LongDatePattern + " " + fr.DateTimeFormat.LongTimePattern, fr), text);
+            string sent = "Envoyé le: " + Sent.LocalDateTime.ToString(fr.DateTimeFormat.LongDatePattern + " " + fr.DateTimeFormat.LongTimePattern, fr);
+            Assert.Contains(sent, text);
             Assert.Equal(1, pdfStatus);
             Assert.Same(before, Thread.CurrentThread.CurrentCulture);
 
             Assert.Equal(0, emailUtils.Convert(HtmlMsg(), pdf, "", ref errmsg, ref pdfStatus, 0, -1, 1, ""));
-            Assert.Contains("De: Alice Martin <alice@example.com>", Text(pdf));
+            text = Text(pdf);
+            Assert.Contains("De: Alice Martin <alice@example.com>", text);
+            Assert.Contains(sent, text); // "" falls back to fr-FR
 
             // 150 paragraphs fill three pages; the 1500 px picture is shrunk to the text width (10 mm margins).
             string big = Eml("big.eml", 1500, 150);
@@ -205,6 +220,8 @@ namespace TelleTec.Tests
         public void IsInlineAttachment_ByBodyType()
         {
             string html = HtmlMsg();
+            // Without its extension property, the picture is inline only through the content id in the body.
+            Patch(html, 0, a => { a.Delete("__substg1.0_3703001F"); AtProperty(a, MapiPropertyTag.PR_ATTACH_EXTENSION_W, s => s.Write(new byte[4], 0, 4)); });
             Patch(html, 1, a => { using (var s = a.CreateStream("__substg1.0_3716001F")) { byte[] b = Encoding.Unicode.GetBytes("inline"); s.Write(b, 0, b.Length); } });
             MapiMessage msg = Mapi(html);
             Assert.Equal(new[] { true, true, false }, msg.Attachments.Select(a => emailUtils.IsInlineAttachment(a, msg)));
@@ -215,17 +232,7 @@ namespace TelleTec.Tests
             string rtf = Msg("rtf.msg", m => { m.BodyRtf = @"{\rtf1\ansi Hello}"; m.Attachments.Add(new MemoryStream(Png(30, 30)), "pic.png", -1, false, ""); });
             msg = Mapi(rtf);
             Assert.False(emailUtils.IsInlineAttachment(msg.Attachments[0], msg));
-            Patch(rtf, 0, a =>
-            {
-                using (CfbStream s = a.OpenStream("__properties_version1.0"))
-                {
-                    var table = new byte[s.Length];
-                    s.Read(table, 0, table.Length);
-                    for (s.Position = 8; BitConverter.ToUInt32(table, (int)s.Position) != MapiPropertyTag.PR_ATTACH_METHOD; s.Position += 16) { }
-                    s.Position += 8;
-                    s.WriteByte(6); // ATTACH_OLE
-                }
-            });
+            Patch(rtf, 0, a => AtProperty(a, MapiPropertyTag.PR_ATTACH_METHOD, s => { s.Position += 8; s.WriteByte(6); })); // ATTACH_OLE
             msg = Mapi(rtf);
             Assert.True(emailUtils.IsInlineAttachment(msg.Attachments[0], msg));
         }
