@@ -120,7 +120,7 @@ namespace Aspose.Cells
         {
         }
 
-        public Workbook(Stream stream) : this(ReadAll(stream))
+        public Workbook(Stream stream) : this(Streams.ReadAll(stream))
         {
         }
 
@@ -167,15 +167,6 @@ namespace Aspose.Cells
             Package = SpreadsheetDocument.Open(memory, true);
             styleIds = null;
             sharedStrings = null;
-        }
-
-        internal static byte[] ReadAll(Stream stream)
-        {
-            var copy = new MemoryStream();
-            if (stream.CanSeek)
-                stream.Position = 0;
-            stream.CopyTo(copy);
-            return copy.ToArray();
         }
 
         static byte[] EmptyPackage()
@@ -1235,7 +1226,7 @@ namespace Aspose.Cells
             get
             {
                 using (Stream stream = Part.GetStream())
-                    return Workbook.ReadAll(stream);
+                    return Streams.ReadAll(stream);
             }
             set
             {

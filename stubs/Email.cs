@@ -152,7 +152,7 @@ namespace Aspose.Email
 
         public static MailMessage Load(Stream stream)
         {
-            return FromBytes(Msg.ReadAll(stream));
+            return FromBytes(Streams.ReadAll(stream));
         }
 
         /// <summary>A compound file (D0 CF 11 E0) is an Outlook MSG; anything else is MIME.</summary>
@@ -322,25 +322,16 @@ namespace Aspose.Email
     /// <summary>The compound-file side of an MSG, read and written with OpenMcdf.</summary>
     internal static class Msg
     {
-        /// <summary>A stream is read whole from its start.</summary>
-        public static byte[] ReadAll(Stream stream)
-        {
-            var copy = new MemoryStream();
-            if (stream.CanSeek) stream.Position = 0;
-            stream.CopyTo(copy);
-            return copy.ToArray();
-        }
-
         /// <summary>Every MAPI property of a storage: a fixed value's 8 bytes, or a variable one's stream.</summary>
         public static Dictionary<long, byte[]> Properties(Storage storage, int headerSize)
         {
             var props = new Dictionary<long, byte[]>();
-            byte[] table = ReadAll(storage.OpenStream("__properties_version1.0"));
+            byte[] table = Streams.ReadAll(storage.OpenStream("__properties_version1.0"));
             for (int i = headerSize; i + 16 <= table.Length; i += 16)
                 props[BitConverter.ToUInt32(table, i)] = table.Skip(i + 8).Take(8).ToArray();
             foreach (EntryInfo entry in storage.EnumerateEntries().Where(e => e.Name.StartsWith("__substg1.0_")))
                 if (entry.Type == EntryType.Stream)
-                    props[System.Convert.ToUInt32(entry.Name.Substring(12, 8), 16)] = ReadAll(storage.OpenStream(entry.Name));
+                    props[System.Convert.ToUInt32(entry.Name.Substring(12, 8), 16)] = Streams.ReadAll(storage.OpenStream(entry.Name));
             return props;
         }
 
@@ -374,7 +365,7 @@ namespace Aspose.Email
         {
             using (CfbStream s = root.OpenStream("__properties_version1.0"))
             {
-                byte[] table = ReadAll(s);
+                byte[] table = Streams.ReadAll(s);
                 int at = 32;
                 while (at + 16 <= table.Length && BitConverter.ToUInt32(table, at) != tag)
                     at += 16;
@@ -497,7 +488,7 @@ namespace Aspose.Email.Mapi
         /// <summary>The body type from the MSG's own body streams: HTML, else compressed RTF, else plain text.</summary>
         public static MapiMessage Load(Stream stream, MsgLoadOptions options)
         {
-            byte[] bytes = Msg.ReadAll(stream);
+            byte[] bytes = Streams.ReadAll(stream);
             var message = new MapiMessage { bytes = bytes };
             using (RootStorage root = RootStorage.Open(new MemoryStream(bytes)))
             {

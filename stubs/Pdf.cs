@@ -31,14 +31,7 @@ namespace Aspose.Pdf
 
         public Document(string fileName) : this(File.ReadAllBytes(fileName)) { }
 
-        public Document(Stream stream)
-        {
-            var copy = new MemoryStream();
-            if (stream.CanSeek) stream.Position = 0;
-            stream.CopyTo(copy);
-            Bytes = copy.ToArray();
-            using (PdfDocument.Open(Bytes)) { }
-        }
+        public Document(Stream stream) : this(Streams.ReadAll(stream)) { }
 
         Document(byte[] bytes)
         {

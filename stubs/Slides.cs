@@ -98,10 +98,7 @@ namespace Aspose.Slides
         /// <summary>Reads the .pptx whole from the stream's start.</summary>
         public Presentation(Stream stream)
         {
-            var copy = new MemoryStream();
-            if (stream.CanSeek) stream.Position = 0;
-            stream.CopyTo(copy);
-            using (PresentationDocument pptx = PresentationDocument.Open(copy, false))
+            using (PresentationDocument pptx = PresentationDocument.Open(new MemoryStream(Streams.ReadAll(stream)), false))
             {
                 PresentationPart main = pptx.PresentationPart;
                 P.SlideSize size = main.Presentation.SlideSize;

@@ -84,7 +84,7 @@ namespace Aspose.Words
         public Document(Stream stream) : this(stream, new LoadOptions()) { }
 
         /// <summary>The stream is read whole from its start.</summary>
-        public Document(Stream stream, LoadOptions loadOptions) : this(ReadAll(stream), loadOptions) { }
+        public Document(Stream stream, LoadOptions loadOptions) : this(Streams.ReadAll(stream), loadOptions) { }
 
         /// <summary>A zip is a .docx; MHTML when asked for or when the content is no markup; else HTML.</summary>
         Document(byte[] data, LoadOptions options) : this()
@@ -103,15 +103,6 @@ namespace Aspose.Words
                 LoadMhtml(data);
             else
                 new HtmlImport(this, new Dictionary<string, byte[]>()).Run((new HtmlDocument().DetectEncodingHtml(text) ?? Encoding.UTF8).GetString(data));
-        }
-
-        internal static byte[] ReadAll(Stream stream)
-        {
-            var copy = new MemoryStream();
-            if (stream.CanSeek)
-                stream.Position = 0;
-            stream.CopyTo(copy);
-            return copy.ToArray();
         }
 
         /// <summary>MHTML: the text/html part (else the text part) with the pictures of its cid: parts.</summary>
@@ -699,7 +690,7 @@ namespace Aspose.Words.Markup
             get
             {
                 using (Stream stream = part.GetStream())
-                    return Document.ReadAll(stream);
+                    return Streams.ReadAll(stream);
             }
             set
             {
@@ -884,7 +875,7 @@ namespace Aspose.Words.Drawing
             get
             {
                 using (Stream stream = part.GetStream())
-                    return Document.ReadAll(stream);
+                    return Streams.ReadAll(stream);
             }
         }
 
