@@ -80,6 +80,22 @@ namespace Aspose.BarCode.BarCodeRecognition
             if (type.Formats.Length > 0)
                 reader.Options.PossibleFormats = type.Formats.ToList();
             Result[] results = reader.DecodeMultiple(bitmap) ?? new Result[0];
+            if (type.Formats.Length == 0 || type.Formats.Contains(BarcodeFormat.DATA_MATRIX))
+            {
+                // ZXing's DataMatrix detector looks out from the image's centre only, so parts of the page
+                // centred on a grid of points are decoded too.
+                reader.Options.PossibleFormats = new List<BarcodeFormat> { BarcodeFormat.DATA_MATRIX };
+                var page = new BitmapLuminanceSource(bitmap);
+                for (int i = 1; i < 8; i++)
+                    for (int j = 1; j < 8; j++)
+                    {
+                        int x = bitmap.Width * i / 8, y = bitmap.Height * j / 8;
+                        int w = Math.Min(x, bitmap.Width - x), h = Math.Min(y, bitmap.Height - y);
+                        Result part = reader.Decode(page.crop(x - w, y - h, 2 * w, 2 * h));
+                        if (part != null && results.All(r => r.Text != part.Text))
+                            results = results.Concat(new[] { part }).ToArray();
+                    }
+            }
             var found = new List<BarCodeResult>();
             foreach (Result result in results)
             {

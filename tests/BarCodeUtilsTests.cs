@@ -67,12 +67,15 @@ namespace TelleTec.Tests
         [Fact]
         public void ReadBarCodeFromTIFFImages_ByCodeType()
         {
-            string file = Tiff("two.tif", new[] { (BarcodeFormat.QR_CODE, "QR-TEXT") }, new[] { (BarcodeFormat.CODE_128, "C128-TEXT") });
+            // The DataMatrix symbols lie left and right of the page's centre.
+            string file = Tiff("two.tif", new[] { (BarcodeFormat.QR_CODE, "QR-TEXT") }, new[] { (BarcodeFormat.CODE_128, "C128-TEXT") },
+                new[] { (BarcodeFormat.DATA_MATRIX, "DM-LEFT"), (BarcodeFormat.DATA_MATRIX, "DM-RIGHT") });
             int ret;
-            Assert.Equal("C128-TEXT\r\nQR-TEXT", Read(file, -1, out ret));
+            Assert.Equal("DM-RIGHT\r\nDM-LEFT\r\nC128-TEXT\r\nQR-TEXT", Read(file, -1, out ret));
             Assert.Equal(0, ret);
             Assert.Equal("QR-TEXT", Read(file, 0, out ret));
             Assert.Equal("C128-TEXT", Read(file, 5, out ret));
+            Assert.Equal("DM-RIGHT\r\nDM-LEFT", Read(file, 7, out ret));
             Assert.Equal("Nothing found with the CodeType : 0", Read(Tiff("blank.tif", new (BarcodeFormat, string)[0]), 0, out ret));
             Assert.Equal(0, ret);
             Read(Path.Combine(dir, "missing.tif"), 0, out ret);
