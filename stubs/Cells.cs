@@ -866,7 +866,7 @@ namespace Aspose.Cells
             DateTime date;
             if (isConverted && double.TryParse(stringValue, NumberStyles.Float, CultureInfo.CurrentCulture, out number))
                 Cells.SetNumber(cell, number);
-            else if (isConverted && DateTime.TryParse(stringValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out date))
+            else if (isConverted && DateTime.TryParse(stringValue, CultureInfo.CurrentCulture, DateTimeStyles.None, out date) && date.Year >= 1900)
             {
                 Cells.SetNumber(cell, date.ToOADate());
                 if (setStyle)
@@ -880,13 +880,16 @@ namespace Aspose.Cells
                 Cells.SetText(cell, stringValue);
         }
 
-        /// <summary>General for number format 0, else Number.</summary>
+        /// <summary>General for number format 0 or a custom format whose code is General, else Number.</summary>
         public NumberCategoryType NumberCategoryType
         {
             get
             {
-                S.CellFormat xf = GetStyle().Xf;
-                return xf.NumberFormatId == null || xf.NumberFormatId.Value == 0 ? NumberCategoryType.General : NumberCategoryType.Number;
+                uint id = GetStyle().Xf.NumberFormatId?.Value ?? 0;
+                S.NumberingFormats formats = sheet.Book.Stylesheet.NumberingFormats;
+                bool general = id == 0 || formats != null && formats.Elements<S.NumberingFormat>().Any(f => f.NumberFormatId?.Value == id
+                    && string.Equals(f.FormatCode?.Value, "General", StringComparison.OrdinalIgnoreCase));
+                return general ? NumberCategoryType.General : NumberCategoryType.Number;
             }
         }
     }

@@ -223,6 +223,28 @@ namespace TelleTec.Tests
         }
 
         [Fact]
+        public void SetDocValues_DateIntoCustomGeneralCell()
+        {
+            string errmsg = "", path = Template("general.xlsx", false);
+            using (var doc = SpreadsheetDocument.Open(path, true))
+            {
+                // LibreOffice writes General as custom format 164 whose code is General.
+                doc.WorkbookPart.AddNewPart<WorkbookStylesPart>().Stylesheet = new Stylesheet(new NumberingFormats(new NumberingFormat { NumberFormatId = 164, FormatCode = "General" }),
+                    new Fonts(new Font()), new Fills(new Fill()), new Borders(new Border()), new CellFormats(new CellFormat(), new CellFormat { NumberFormatId = 164 }));
+                At(doc, "B3").StyleIndex = 1;
+            }
+            CultureInfo caller = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try { Assert.Equal(0, cellsUtils.SetDocValues(path, "MDAuthor=1/31/2024\nMDAmount=1234,5\n", "", 1, ref errmsg)); }
+            finally { Thread.CurrentThread.CurrentCulture = caller; }
+            using (var doc = SpreadsheetDocument.Open(path, false))
+            {
+                Assert.Equal(new[] { "45322", "1234,5" }, new[] { "B3", "B6" }.Select(r => At(doc, r).InnerText));
+                Assert.Equal(14u, ((CellFormat)doc.WorkbookPart.WorkbookStylesPart.Stylesheet.CellFormats.ElementAt((int)At(doc, "B3").StyleIndex.Value)).NumberFormatId.Value);
+            }
+        }
+
+        [Fact]
         public void Convert_ShowsTheFilledValues()
         {
             string errmsg = "", output = Path.Combine(dir, "out.pdf");
