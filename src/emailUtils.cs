@@ -79,12 +79,11 @@ namespace TelleTec
 				image.AspectRatioLocked = true;
             
 				double newWidth = p.PageWidth - p.LeftMargin - p.RightMargin;
-				// Width takes priority: once the width is reduced, the height is left to the
-				// locked ratio and is not checked again.
+				// Width first: the locked ratio moves the height with it, and the height is
+				// checked after.
 				if (newWidth < image.Width)
 				{
 					image.Width = newWidth;
-					return;
 				}
             
 				double newHeight = p.PageHeight - p.TopMargin - p.BottomMargin;
@@ -247,7 +246,7 @@ namespace TelleTec
 		/// <summary>
 		/// Full PDF conversion with French header labels, optional font folder, and page selection.
 		/// pdfStatus is 1 when the whole document is output and 2 when only part of it is. The
-		/// thread culture is always restored in the finally block.
+		/// thread culture is restored in the finally block, or in the catch when the input fails to open.
 		/// </summary>
 		public static int Convert(string inputFile, string outputFile, string fontsPath, ref string errmsg, ref int pdfStatus, int firstPageIndex, int pageCount, int withImagesFromMsg, string languageCode)
 		{
@@ -399,6 +398,7 @@ namespace TelleTec
 			}
 		  	catch(Exception e)
 			{
+				Thread.CurrentThread.CurrentCulture = initialCultureInfo;
 				errmsg = e.Message + " | " + e.StackTrace;
 				return(1);
 			}

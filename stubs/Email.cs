@@ -121,22 +121,32 @@ namespace Aspose.Email
 
     public class Attachment
     {
-        readonly MimePart part;
+        readonly MimeEntity part;
 
-        internal Attachment(MimePart part)
+        internal Attachment(MimeEntity part)
         {
             this.part = part;
         }
 
+        /// <summary>The file name; an attached message without one is named by its subject.</summary>
         public string Name
         {
-            get { return part.FileName; }
+            get
+            {
+                string name = part.ContentDisposition?.FileName ?? part.ContentType.Name;
+                return name == null && part is MessagePart message ? message.Message.Subject + ".eml" : name;
+            }
         }
 
         public void Save(string fileName)
         {
             using (FileStream file = File.Create(fileName))
-                part.Content.DecodeTo(file);
+            {
+                if (part is MessagePart message)
+                    message.Message.WriteTo(file);
+                else
+                    ((MimePart)part).Content.DecodeTo(file);
+            }
         }
     }
 
@@ -252,7 +262,7 @@ namespace Aspose.Email
 
         public IEnumerable<Attachment> Attachments
         {
-            get { return Mime.BodyParts.OfType<MimePart>().Where(p => p.IsAttachment || p.ContentDisposition == null && p.ContentType.Name != null && p.ContentId == null).Select(p => new Attachment(p)).ToList(); }
+            get { return Mime.BodyParts.Where(p => p.IsAttachment || p.ContentDisposition == null && p.ContentType.Name != null && p.ContentId == null).Select(p => new Attachment(p)).ToList(); }
         }
 
         public void Save(string fileName, EmlSaveOptions options)

@@ -38,6 +38,8 @@ namespace TelleTec.Tests
             var body = new BodyBuilder { HtmlBody = "<html><body>" + string.Concat(Enumerable.Repeat("<p>Hello body</p>", paragraphs)) + "<img src=\"cid:logo\"></body></html>" };
             body.LinkedResources.Add("logo.png", Png(imageWidth, 20)).ContentId = "logo";
             body.Attachments.Add("report.txt", Encoding.ASCII.GetBytes("report text"));
+            var forwarded = new MimeMessage { Subject = "Transféré", Body = new TextPart("plain") { Text = "forwarded text" } };
+            body.Attachments.Add(new MessagePart { Message = forwarded, ContentDisposition = new ContentDisposition("attachment") { FileName = "transfere.eml" } });
             var mail = new MimeMessage { Subject = "Réunion d'été", Body = body.ToMessageBody(), Date = Sent };
             mail.From.Add(new MailboxAddress("Alice Martin", "alice@example.com"));
             mail.To.Add(new MailboxAddress("Bob", "bob@example.com"));
@@ -148,11 +150,13 @@ namespace TelleTec.Tests
             CultureInfo before = Thread.CurrentThread.CurrentCulture, fr = new CultureInfo("fr-FR");
             Assert.Equal(0, emailUtils.Convert(Eml(), pdf, "", ref errmsg, ref pdfStatus, 0, -1, 1, "fr-FR"));
             string text = Text(pdf);
-            foreach (string line in new[] { "De: Alice Martin <alice@example.com>", "A: Bob <bob@example.com>", "Objet: Réunion d'été", "Pièces jointes: report.txt" })
+            foreach (string line in new[] { "De: Alice Martin <alice@example.com>", "A: Bob <bob@example.com>", "Objet: Réunion d'été", "Pièces jointes: report.txt, transfere.eml" })
                 Assert.Contains(line, text);
             string sent = "Envoyé le: " + Sent.LocalDateTime.ToString(fr.DateTimeFormat.LongDatePattern + " " + fr.DateTimeFormat.LongTimePattern, fr);
             Assert.Contains(sent, text);
             Assert.Equal(1, pdfStatus);
+            Assert.Same(before, Thread.CurrentThread.CurrentCulture);
+            Assert.Equal(1, emailUtils.Convert(Path.Combine(dir, "none.eml"), pdf, "", ref errmsg, ref pdfStatus, 0, -1, 1, "fr-FR"));
             Assert.Same(before, Thread.CurrentThread.CurrentCulture);
 
             Assert.Equal(0, emailUtils.Convert(HtmlMsg(), pdf, "", ref errmsg, ref pdfStatus, 0, -1, 1, ""));
@@ -182,7 +186,7 @@ namespace TelleTec.Tests
             Assert.Equal(new[] { "[EMAILMESSAGE]", "SUBJECT=Réunion d'été" }, lines.Take(2));
             Assert.Contains("UTF8", lines[2]);
             Assert.Equal(new[] { "TO=\"Bob\" <bob@example.com>", "CC=carol@example.com", "BCC=", "FROM=\"Alice Martin\" <alice@example.com>",
-                "DATE=" + Sent.LocalDateTime, "ATTACHMENT1=report.txt", "" }, lines.Skip(3));
+                "DATE=" + Sent.LocalDateTime, "ATTACHMENT1=report.txt", "ATTACHMENT2=transfere.eml", "" }, lines.Skip(3));
         }
 
         [Fact]
@@ -193,7 +197,7 @@ namespace TelleTec.Tests
             MimeMessage mail = MimeMessage.Load(eml);
             Assert.Equal("Nouvel objet é", mail.Subject);
             Assert.Contains("Hello body", mail.HtmlBody);
-            Assert.Equal("report.txt", mail.Attachments.Single().ContentDisposition.FileName);
+            Assert.Equal("report.txt", mail.Attachments.First().ContentDisposition.FileName);
             Assert.Equal(0, emailUtils.SetEmailSubject(msg, "Objet MSG", ref errmsg));
             Assert.Equal(0, emailUtils.GetInfos(msg, ini, ref errmsg));
             Assert.Contains("SUBJECT=Objet MSG", File.ReadAllLines(ini));
@@ -205,8 +209,9 @@ namespace TelleTec.Tests
             string errmsg = "", input = Eml(), target = Fixtures.Dir();
             for (int i = 0; i < 3; i++)
                 Assert.Equal(0, emailUtils.ExtractAttachments(input, target, ref errmsg));
-            Assert.Equal(new[] { "report.txt", "report_1.txt", "report_2.txt" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "report.txt", "report_1.txt", "report_2.txt", "transfere.eml", "transfere_1.eml", "transfere_2.eml" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal("report text", File.ReadAllText(Path.Combine(target, "report_2.txt")));
+            Assert.Equal("Transféré", MimeMessage.Load(Path.Combine(target, "transfere.eml")).Subject);
         }
 
         [Fact]
@@ -241,7 +246,7 @@ namespace TelleTec.Tests
         public void ResizebigImage_ShrinksOnlyWhatOverflows()
         {
             Func<int, string> img = width => "<img src=\"data:image/png;base64," + System.Convert.ToBase64String(Png(width, width / 5)) + "\">";
-            string html = "<html><body>" + img(1000) + img(40) + "</body></html>";
+            string html = "<html><body>" + img(1000) + img(40) + img(40).Replace("<img", "<img width=\"1200\" height=\"2400\"") + "</body></html>";
             var doc = new Aspose.Words.Document(new MemoryStream(Encoding.UTF8.GetBytes(html)), new Aspose.Words.Loading.HtmlLoadOptions());
             var shapes = doc.GetChildNodes(Aspose.Words.NodeType.Shape, true).Cast<Aspose.Words.Drawing.Shape>().ToList();
             double smallWidth = shapes[1].Width, smallHeight = shapes[1].Height;
@@ -249,6 +254,7 @@ namespace TelleTec.Tests
             Assert.Equal(468, shapes[0].Width, 1); // the text width of a 612 pt page with 72 pt margins
             Assert.Equal(468 / 5.0, shapes[0].Height, 1);
             Assert.Equal(new[] { smallWidth, smallHeight }, new[] { shapes[1].Width, shapes[1].Height });
+            Assert.Equal(new[] { 324.0, 648.0 }, new[] { shapes[2].Width, shapes[2].Height }); // 900x1800 pt, too wide and too tall
         }
     }
 }
