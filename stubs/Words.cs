@@ -12,6 +12,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml;
 using Aspose.Words.Drawing;
 using Aspose.Words.Loading;
 using Aspose.Words.Markup;
@@ -159,14 +160,56 @@ namespace Aspose.Words
             get { return new CompatibilityOptions(Main); }
         }
 
-        /// <summary>Every content control (body, headers, footers) or every picture of the body.</summary>
+        /// <summary>Every content control of the body, headers and footers.</summary>
+        IEnumerable<W.SdtElement> Controls
+        {
+            get
+            {
+                return new OpenXmlElement[] { Body }.Concat(Main.HeaderParts.Select(h => h.Header))
+                    .Concat(Main.FooterParts.Select(f => f.Footer)).SelectMany(r => r.Descendants<W.SdtElement>());
+            }
+        }
+
+        /// <summary>Every content control or every picture of the body.</summary>
         public NodeCollection GetChildNodes(NodeType nodeType, bool isDeep)
         {
             if (nodeType == NodeType.Shape)
                 return new NodeCollection(Body.Descendants<W.Drawing>().Select(d => new Shape(this, d)));
-            IEnumerable<OpenXmlElement> roots = new OpenXmlElement[] { Body }
-                .Concat(Main.HeaderParts.Select(h => h.Header)).Concat(Main.FooterParts.Select(f => f.Footer));
-            return new NodeCollection(roots.SelectMany(r => r.Descendants<W.SdtElement>()).Select(s => new StructuredDocumentTag(s)));
+            return new NodeCollection(Controls.Select(s => new StructuredDocumentTag(s)));
+        }
+
+        /// <summary>
+        /// Before a save, each control bound to a custom XML part shows the text of the node its XPath
+        /// selects in the part of its store item id; a missing part or node leaves it as it is.
+        /// </summary>
+        void UpdateBindings()
+        {
+            foreach (W.SdtElement sdt in Controls)
+            {
+                W.DataBinding binding = sdt.SdtProperties?.GetFirstChild<W.DataBinding>();
+                DocumentFormat.OpenXml.Packaging.CustomXmlPart part = binding == null ? null : Main.CustomXmlParts.FirstOrDefault(p => string.Equals(
+                    p.CustomXmlPropertiesPart?.DataStoreItem?.ItemId?.Value, binding.StoreItemId?.Value, StringComparison.OrdinalIgnoreCase));
+                OpenXmlElement content = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
+                if (part == null || content == null)
+                    continue;
+                var xml = new XmlDocument();
+                xml.Load(new MemoryStream(new Markup.CustomXmlPart(part).Data));
+                var prefixes = new XmlNamespaceManager(xml.NameTable);
+                foreach (Match mapping in Regex.Matches(binding.PrefixMappings?.Value ?? "", @"xmlns:(\w+)=['""]([^'""]*)['""]"))
+                    prefixes.AddNamespace(mapping.Groups[1].Value, mapping.Groups[2].Value);
+                XmlNode node = xml.SelectSingleNode(binding.XPath?.Value ?? "", prefixes);
+                if (node == null)
+                    continue;
+                List<W.Text> texts = content.Descendants<W.Text>().ToList();
+                if (texts.Count == 0)
+                {
+                    OpenXmlElement parent = content.Descendants<W.Paragraph>().FirstOrDefault() ?? (content is W.SdtContentBlock ? content.AppendChild(new W.Paragraph()) : content);
+                    texts.Add(parent.AppendChild(new W.Run(new W.Text())).GetFirstChild<W.Text>());
+                }
+                texts[0].Text = node.InnerText;
+                texts[0].Space = SpaceProcessingModeValues.Preserve;
+                texts.Skip(1).ToList().ForEach(t => t.Remove());
+            }
         }
 
         public bool HasRevisions
@@ -217,7 +260,7 @@ namespace Aspose.Words
         {
         }
 
-        /// <summary>By extension: .pdf the plain renderer, .txt the text, else the package.</summary>
+        /// <summary>By extension: .pdf the plain renderer, .txt the text, .htm/.html plain HTML, else the package.</summary>
         public void Save(string fileName)
         {
             string extension = Path.GetExtension(fileName).ToLowerInvariant();
@@ -225,6 +268,8 @@ namespace Aspose.Words
                 Save(fileName, new PdfSaveOptions());
             else if (extension == ".txt")
                 Save(fileName, SaveFormat.Text);
+            else if (extension == ".htm" || extension == ".html")
+                File.WriteAllText(fileName, "<html><head><meta charset=\"utf-8\"></head><body>\r\n" + Texts("<p>{0}</p>\r\n", WebUtility.HtmlEncode) + "</body></html>");
             else
                 File.WriteAllBytes(fileName, Package());
         }
@@ -233,14 +278,16 @@ namespace Aspose.Words
         public void Save(string fileName, SaveFormat saveFormat)
         {
             if (saveFormat != SaveFormat.Text)
-            {
                 File.WriteAllBytes(fileName, Package());
-                return;
-            }
-            var text = new StringBuilder();
-            foreach (W.Paragraph paragraph in Paragraphs)
-                text.Append(string.Concat(Items(paragraph).Select(i => i.Text))).Append("\r\n");
-            File.WriteAllText(fileName, text.ToString());
+            else
+                File.WriteAllText(fileName, Texts("{0}\r\n", t => t));
+        }
+
+        /// <summary>Each paragraph's text, escaped, through the format (pictures left out).</summary>
+        string Texts(string format, Func<string, string> escape)
+        {
+            UpdateBindings();
+            return string.Concat(Paragraphs.Select(p => string.Format(format, escape(string.Concat(Items(p).Select(i => i.Text))))));
         }
 
         /// <summary>The package; the compliance is kept as a setting (the markup stays transitional).</summary>
@@ -262,6 +309,7 @@ namespace Aspose.Words
 
         byte[] Package()
         {
+            UpdateBindings();
             using (var output = new MemoryStream())
             {
                 word.Clone(output).Dispose();
@@ -279,6 +327,7 @@ namespace Aspose.Words
         /// <summary>Each section laid out on pages of its own size and margins.</summary>
         List<RenderedPage> Layout()
         {
+            UpdateBindings();
             var pages = new List<RenderedPage>();
             var items = new List<PageItem>();
             foreach (W.Paragraph paragraph in Paragraphs)
@@ -776,7 +825,8 @@ namespace Aspose.Words.Markup
 
         void WriteLock()
         {
-            Document.Child<W.Lock>(properties).Val = lockContents && lockControl ? W.LockingValues.SdtContentLocked
+            // Not Document.Child: w:sdtPr's schema is a choice, where AddChild drops the other children.
+            (properties.GetFirstChild<W.Lock>() ?? properties.AppendChild(new W.Lock())).Val = lockContents && lockControl ? W.LockingValues.SdtContentLocked
                 : lockContents ? W.LockingValues.ContentLocked : lockControl ? W.LockingValues.SdtLocked : W.LockingValues.Unlocked;
         }
     }

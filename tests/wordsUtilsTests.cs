@@ -87,7 +87,7 @@ namespace TelleTec.Tests
         [Fact]
         public void SetDocValues_FillsPartAndLocksControls()
         {
-            W.SdtBlock Control(string tag) { return new W.SdtBlock(new W.SdtProperties(new W.Tag { Val = tag }), new W.SdtContentBlock(P(R(tag)))); }
+            W.SdtBlock Control(string tag) { return new W.SdtBlock(new W.SdtProperties(new W.Tag { Val = tag }, new W.DataBinding { XPath = "/x" }), new W.SdtContentBlock(P(R(tag)))); }
             string docx = Docx("in.docx", Control("MDTitle"), Control("Other"));
             wordsUtils.CreateModel(docx, "<MDXMLPart><TEMPLATE><MDName>T1</MDName></TEMPLATE><METADATA><G><MDTitle /><MDOther>x</MDOther></G></METADATA>"
                 + "<INFORMATIONS><MDAuthor /><MDDate>d</MDDate></INFORMATIONS><MDMODEL><Name>Contrat</Name></MDMODEL><ARRAYS><Old /></ARRAYS></MDXMLPart>", ref errmsg);
@@ -96,8 +96,9 @@ namespace TelleTec.Tests
                 + "<INFORMATIONS><MDAuthor>Dupont</MDAuthor><MDDate> </MDDate></INFORMATIONS><MDMODEL><Name>Contrat</Name></MDMODEL><ARRAYS><Row>1</Row></ARRAYS></MDXMLPart>", Parts(docx).Single());
             using (var word = WordprocessingDocument.Open(docx, false))
             {
-                var locks = word.MainDocumentPart.Document.Body.Descendants<W.SdtProperties>().Select(p => p.GetFirstChild<W.Lock>()?.Val?.Value);
-                Assert.Equal(new W.LockingValues?[] { W.LockingValues.SdtContentLocked, null }, locks);
+                var controls = word.MainDocumentPart.Document.Body.Descendants<W.SdtProperties>();
+                Assert.Equal(new W.LockingValues?[] { W.LockingValues.SdtContentLocked, null }, controls.Select(p => p.GetFirstChild<W.Lock>()?.Val?.Value));
+                Assert.Equal(new[] { "MDTitle/x", "Other/x" }, controls.Select(p => p.GetFirstChild<W.Tag>().Val.Value + p.GetFirstChild<W.DataBinding>().XPath.Value));
             }
             byte[] before = File.ReadAllBytes(docx);
             Assert.Equal(1, wordsUtils.SetDocValues(docx, "MDTitle", "", 1, ref errmsg));
@@ -123,8 +124,11 @@ namespace TelleTec.Tests
             string docx = Docx("in.docx", P(R("Kept "), new W.InsertedRun(R("added")) { Id = "1", Author = "A" },
                 new W.DeletedRun(new W.Run(new W.DeletedText("removed"))) { Id = "2", Author = "A" })), pdf = Path.Combine(dir, "out.pdf");
             wordsUtils.CreateModel(docx, "<MDXMLPart><INFORMATIONS><MDAuthor /></INFORMATIONS></MDXMLPart>", ref errmsg);
+            using (var word = WordprocessingDocument.Open(docx, true))
+                word.MainDocumentPart.Document.Body.AppendChild(new W.SdtBlock(new W.SdtProperties(new W.Tag { Val = "MDAuthor" }, new W.DataBinding { XPath = "/MDXMLPart/INFORMATIONS/MDAuthor",
+                    StoreItemId = word.MainDocumentPart.CustomXmlParts.Single().CustomXmlPropertiesPart.DataStoreItem.ItemId }), new W.SdtContentBlock(P(R("old")))));
             Assert.Equal(0, Convert(docx, pdf, "MDAuthor=Dupont", 0, -1));
-            Assert.Equal(new[] { "Kept added" }, Fixtures.PdfPages(pdf));
+            Assert.Equal(new[] { "Kept added Dupont" }, Fixtures.PdfPages(pdf));
             Assert.Contains("<MDAuthor>Dupont</MDAuthor>", Parts(docx).Single());
         }
 
@@ -137,8 +141,9 @@ namespace TelleTec.Tests
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             foreach (string language in new[] { "", "zz-Unknown" })
             {
-                Assert.Equal(0, Convert(html, pdf, "", 0, -1, language, dir + Path.DirectorySeparatorChar));
+                Assert.Equal(0, Convert(html, pdf, "MDX=1", 0, -1, language, dir + Path.DirectorySeparatorChar));
                 Assert.Equal(new[] { "Café noir à bientôt Bye" }, Fixtures.PdfPages(pdf));
+                Assert.Contains("<p>Bye</p>", File.ReadAllText(html));
                 Assert.Same(culture, Thread.CurrentThread.CurrentCulture);
             }
         }
