@@ -332,6 +332,8 @@ namespace Aspose.Words
             var items = new List<PageItem>();
             foreach (W.Paragraph paragraph in Paragraphs)
             {
+                if (items.Count > 0 && PageBreakBefore(paragraph))
+                    items.Add(new PageItem { Break = true });
                 items.AddRange(Items(paragraph));
                 W.SectionProperties section = paragraph.ParagraphProperties?.SectionProperties;
                 if (section != null)
@@ -342,6 +344,18 @@ namespace Aspose.Words
             }
             pages.AddRange(PageRenderer.Layout(items, new PageSetup(LastSection).Format));
             return pages;
+        }
+
+        /// <summary>w:pageBreakBefore of the paragraph, else of its style (the default one when it names none) and those it is based on.</summary>
+        bool PageBreakBefore(W.Paragraph paragraph)
+        {
+            W.PageBreakBefore found = paragraph.ParagraphProperties?.PageBreakBefore;
+            string id = paragraph.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
+            IEnumerable<W.Style> styles = Main.StyleDefinitionsPart?.Styles?.Elements<W.Style>() ?? new W.Style[0];
+            W.Style style = styles.FirstOrDefault(s => id == null ? s.Default?.Value == true && s.Type?.Value == W.StyleValues.Paragraph : s.StyleId?.Value == id);
+            for (; found == null && style != null; style = styles.FirstOrDefault(s => s.StyleId?.Value == style.BasedOn?.Val?.Value))
+                found = style.StyleParagraphProperties?.PageBreakBefore;
+            return found != null && (found.Val == null || found.Val.Value);
         }
 
         /// <summary>A paragraph's text (deleted text left out), cut by its page breaks, and its pictures.</summary>

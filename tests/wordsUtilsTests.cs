@@ -108,8 +108,12 @@ namespace TelleTec.Tests
         [Fact]
         public void Convert_TextAndPageRange()
         {
-            var pages = Enumerable.Range(1, 5).Select(i => P(new W.Run(new W.Break { Type = i > 1 ? W.BreakValues.Page : W.BreakValues.TextWrapping }), R("Page " + i)));
+            var pages = Enumerable.Range(1, 5).Select(i => P(new W.ParagraphProperties(i == 4 ? (OpenXmlElement)new W.PageBreakBefore() : new W.ParagraphStyleId { Val = i % 4 == 1 ? "H1" : "N" }),
+                new W.Run(new W.Break { Type = i == 2 || i == 3 ? W.BreakValues.Page : W.BreakValues.TextWrapping }), R("Page " + i)));
             string docx = Docx("in.docx", pages.ToArray()), pdf = Path.Combine(dir, "out.pdf");
+            using (var word = WordprocessingDocument.Open(docx, true))
+                word.MainDocumentPart.AddNewPart<StyleDefinitionsPart>().Styles = new W.Styles(new W.Style(new W.BasedOn { Val = "B" }) { StyleId = "H1" },
+                    new W.Style(new W.StyleParagraphProperties(new W.PageBreakBefore())) { StyleId = "B" });
             Assert.Equal(0, Convert(docx, pdf, "", 1, 2));
             Assert.Equal(new[] { "Page 2", "Page 3" }, Fixtures.PdfPages(pdf));
             Assert.Equal(2, pdfStatus);
