@@ -7,10 +7,10 @@ namespace TelleTec
     {
         public ResourceLoadingAction ResourceLoading(ResourceLoadingArgs args)
         {
-           
-            // Every external resource, not only images, is skipped, so linked content never loads
-            // and stays missing from the document.
-            return ResourceLoadingAction.Skip;
+            // Images are skipped; any other resource loads as usual.
+            if (args.ResourceType == ResourceType.Image)
+                return ResourceLoadingAction.Skip;
+            return ResourceLoadingAction.Default;
         }
     }
 }

@@ -31,6 +31,8 @@ namespace TelleTec
                 using (FileStream fstr = new FileStream(inputFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     Aspose.Words.Loading.LoadOptions _loadOptions = new Aspose.Words.Loading.LoadOptions();
+                    _loadOptions.WarningCallback = new HandleDocumentWarnings();
+                    _loadOptions.ResourceLoadingCallback = new ImageHandler();
                     Document _doc = new Document(fstr, _loadOptions);
                     _doc.Save(outputFile, SaveFormat.Text);
                     _doc.Cleanup();

@@ -101,13 +101,13 @@ namespace Aspose.Words
             else if (data.Length > 3 && data[0] == 0xD0 && data[1] == 0xCF && data[2] == 0x11 && data[3] == 0xE0)
                 throw new NotSupportedException("The binary .doc format is not read by this stand-in.");
             else if (options.LoadFormat == LoadFormat.Mhtml || !(options is HtmlLoadOptions) && !text.StartsWith("<"))
-                LoadMhtml(data);
+                LoadMhtml(data, options);
             else
-                new HtmlImport(this, new Dictionary<string, byte[]>()).Run((new HtmlDocument().DetectEncodingHtml(text) ?? Encoding.UTF8).GetString(data));
+                new HtmlImport(this, new Dictionary<string, byte[]>(), options).Run((new HtmlDocument().DetectEncodingHtml(text) ?? Encoding.UTF8).GetString(data));
         }
 
         /// <summary>MHTML: the text/html part (else the text part) with the pictures of its cid: parts.</summary>
-        void LoadMhtml(byte[] data)
+        void LoadMhtml(byte[] data, LoadOptions options)
         {
             MimeMessage message = MimeMessage.Load(new MemoryStream(data));
             var images = new Dictionary<string, byte[]>();
@@ -118,7 +118,7 @@ namespace Aspose.Words
                 images["cid:" + part.ContentId] = content.ToArray();
             }
             string html = message.HtmlBody ?? "<p>" + WebUtility.HtmlEncode(message.TextBody ?? "").Replace("\n", "<br>") + "</p>";
-            new HtmlImport(this, images).Run(html);
+            new HtmlImport(this, images, options).Run(html);
         }
 
         internal MainDocumentPart Main { get { return word.MainDocumentPart; } }
@@ -412,20 +412,24 @@ namespace Aspose.Words
 
     /// <summary>
     /// HTML import: p, div, br, li, tr, h1-h6 and table start a paragraph; head, style and script are
-    /// skipped; an img with a cid: or data: source becomes an inline picture (external ones are not fetched).
+    /// skipped; an img with a cid: or data: source becomes an inline picture. An external one is asked
+    /// of the ResourceLoadingCallback, and read only from a local file (never fetched): one that can't
+    /// be read is left out with a warning.
     /// </summary>
     class HtmlImport
     {
         static readonly string[] Blocks = { "p", "div", "br", "li", "tr", "h1", "h2", "h3", "h4", "h5", "h6", "table" };
         readonly Document doc;
         readonly Dictionary<string, byte[]> images;
+        readonly LoadOptions options;
         readonly StringBuilder text = new StringBuilder();
         W.Paragraph paragraph = new W.Paragraph();
 
-        public HtmlImport(Document doc, Dictionary<string, byte[]> images)
+        public HtmlImport(Document doc, Dictionary<string, byte[]> images, LoadOptions options)
         {
             this.doc = doc;
             this.images = images;
+            this.options = options;
         }
 
         public void Run(string html)
@@ -464,7 +468,17 @@ namespace Aspose.Words
             if (src.StartsWith("data:"))
                 data = System.Convert.FromBase64String(src.Substring(src.IndexOf(',') + 1));
             else if (!images.TryGetValue(src, out data))
-                return;
+            {
+                if (options.ResourceLoadingCallback?.ResourceLoading(new ResourceLoadingArgs()) == ResourceLoadingAction.Skip)
+                    return;
+                string file = src.StartsWith("file:") ? new Uri(src).LocalPath : src;
+                if (!File.Exists(file))
+                {
+                    options.WarningCallback?.Warning(new WarningInfo());
+                    return;
+                }
+                data = File.ReadAllBytes(file);
+            }
             EndText();
             // width and height are CSS pixels, 0.75 pt each.
             W.Drawing drawing = doc.NewPicture(data, img.GetAttributeValue("width", 0) * 0.75, img.GetAttributeValue("height", 0) * 0.75);
@@ -1030,6 +1044,10 @@ namespace Aspose.Words.Loading
         public LoadFormat LoadFormat { get; set; }
 
         public Fonts.FontSettings FontSettings { get; set; }
+
+        public IWarningCallback WarningCallback { get; set; }
+
+        public IResourceLoadingCallback ResourceLoadingCallback { get; set; }
     }
 
     /// <summary>HTML input; external resources are never fetched, so the timeout is only kept.</summary>
@@ -1040,8 +1058,15 @@ namespace Aspose.Words.Loading
 
     public enum ResourceLoadingAction { Default, Skip }
 
+    public enum ResourceType { Image }
+
+    /// <summary>The HTML import asks only about external images.</summary>
     public class ResourceLoadingArgs
     {
+        public ResourceType ResourceType
+        {
+            get { return ResourceType.Image; }
+        }
     }
 
     public interface IResourceLoadingCallback

@@ -1,10 +1,11 @@
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using Aspose.Words.Loading;
+using UglyToad.PdfPig;
 using Xunit;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
@@ -51,12 +52,18 @@ namespace TelleTec.Tests
         [Fact]
         public void ExtractText_DocxAndHtml()
         {
-            string output = Path.Combine(dir, "out.txt"), html = Path.Combine(dir, "in.html");
+            string output = Path.Combine(dir, "out.txt"), html = Path.Combine(dir, "in.html"), png = Path.Combine(dir, "a.png"), pdf = Path.Combine(dir, "out.pdf");
             Assert.Equal(0, wordsUtils.ExtractText(Docx("in.docx", P(R("First")), P(R("Second"))), output, ref errmsg));
             Assert.Equal("First\r\nSecond\r\n", File.ReadAllText(output));
-            File.WriteAllText(html, "<html><head><title>T</title><style>p{}</style></head><body><p>Caf&eacute;  au lait</p><div>One <br> Two </div></body></html>");
+            using (var bitmap = new Bitmap(8, 8))
+                bitmap.Save(png);
+            File.WriteAllText(html, "<html><head><title>T</title><style>p{}</style></head><body><p>Caf&eacute;  au lait</p><div>One <br> Two </div><p><img src='" + png + "'></p></body></html>");
             Assert.Equal(0, wordsUtils.ExtractText(html, output, ref errmsg));
+            // ImageHandler skips the picture, so its paragraph gives no line; Convert draws it.
             Assert.Equal("Café au lait\r\nOne\r\nTwo\r\n", File.ReadAllText(output));
+            Assert.Equal(0, Convert(html, pdf, "", 0, -1));
+            using (PdfDocument document = PdfDocument.Open(pdf))
+                Assert.Single(document.GetPage(1).GetImages());
             Assert.Equal(1, wordsUtils.ExtractText(Path.Combine(dir, "missing.docx"), output, ref errmsg));
         }
 
@@ -156,12 +163,6 @@ namespace TelleTec.Tests
         public void Preload_Returns0()
         {
             Assert.Equal(0, wordsUtils.Preload(ref errmsg));
-        }
-
-        [Fact]
-        public void ImageHandler_SkipsEveryResource()
-        {
-            Assert.Equal(ResourceLoadingAction.Skip, new ImageHandler().ResourceLoading(new ResourceLoadingArgs()));
         }
     }
 }
