@@ -12,6 +12,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml;
 using Aspose.Words.Drawing;
 using Aspose.Words.Loading;
 using Aspose.Words.Markup;
@@ -100,13 +101,13 @@ namespace Aspose.Words
             else if (data.Length > 3 && data[0] == 0xD0 && data[1] == 0xCF && data[2] == 0x11 && data[3] == 0xE0)
                 throw new NotSupportedException("The binary .doc format is not read by this stand-in.");
             else if (options.LoadFormat == LoadFormat.Mhtml || !(options is HtmlLoadOptions) && !text.StartsWith("<"))
-                LoadMhtml(data);
+                LoadMhtml(data, options);
             else
-                new HtmlImport(this, new Dictionary<string, byte[]>()).Run((new HtmlDocument().DetectEncodingHtml(text) ?? Encoding.UTF8).GetString(data));
+                new HtmlImport(this, new Dictionary<string, byte[]>(), options).Run((new HtmlDocument().DetectEncodingHtml(text) ?? Encoding.UTF8).GetString(data));
         }
 
         /// <summary>MHTML: the text/html part (else the text part) with the pictures of its cid: parts.</summary>
-        void LoadMhtml(byte[] data)
+        void LoadMhtml(byte[] data, LoadOptions options)
         {
             MimeMessage message = MimeMessage.Load(new MemoryStream(data));
             var images = new Dictionary<string, byte[]>();
@@ -117,7 +118,7 @@ namespace Aspose.Words
                 images["cid:" + part.ContentId] = content.ToArray();
             }
             string html = message.HtmlBody ?? "<p>" + WebUtility.HtmlEncode(message.TextBody ?? "").Replace("\n", "<br>") + "</p>";
-            new HtmlImport(this, images).Run(html);
+            new HtmlImport(this, images, options).Run(html);
         }
 
         internal MainDocumentPart Main { get { return word.MainDocumentPart; } }
@@ -159,14 +160,56 @@ namespace Aspose.Words
             get { return new CompatibilityOptions(Main); }
         }
 
-        /// <summary>Every content control (body, headers, footers) or every picture of the body.</summary>
+        /// <summary>Every content control of the body, headers and footers.</summary>
+        IEnumerable<W.SdtElement> Controls
+        {
+            get
+            {
+                return new OpenXmlElement[] { Body }.Concat(Main.HeaderParts.Select(h => h.Header))
+                    .Concat(Main.FooterParts.Select(f => f.Footer)).SelectMany(r => r.Descendants<W.SdtElement>());
+            }
+        }
+
+        /// <summary>Every content control or every picture of the body.</summary>
         public NodeCollection GetChildNodes(NodeType nodeType, bool isDeep)
         {
             if (nodeType == NodeType.Shape)
                 return new NodeCollection(Body.Descendants<W.Drawing>().Select(d => new Shape(this, d)));
-            IEnumerable<OpenXmlElement> roots = new OpenXmlElement[] { Body }
-                .Concat(Main.HeaderParts.Select(h => h.Header)).Concat(Main.FooterParts.Select(f => f.Footer));
-            return new NodeCollection(roots.SelectMany(r => r.Descendants<W.SdtElement>()).Select(s => new StructuredDocumentTag(s)));
+            return new NodeCollection(Controls.Select(s => new StructuredDocumentTag(s)));
+        }
+
+        /// <summary>
+        /// Before a save, each control bound to a custom XML part shows the text of the node its XPath
+        /// selects in the part of its store item id; a missing part or node leaves it as it is.
+        /// </summary>
+        void UpdateBindings()
+        {
+            foreach (W.SdtElement sdt in Controls)
+            {
+                W.DataBinding binding = sdt.SdtProperties?.GetFirstChild<W.DataBinding>();
+                DocumentFormat.OpenXml.Packaging.CustomXmlPart part = binding == null ? null : Main.CustomXmlParts.FirstOrDefault(p => string.Equals(
+                    p.CustomXmlPropertiesPart?.DataStoreItem?.ItemId?.Value, binding.StoreItemId?.Value, StringComparison.OrdinalIgnoreCase));
+                OpenXmlElement content = sdt.Elements().FirstOrDefault(e => e.LocalName == "sdtContent");
+                if (part == null || content == null)
+                    continue;
+                var xml = new XmlDocument();
+                xml.Load(new MemoryStream(new Markup.CustomXmlPart(part).Data));
+                var prefixes = new XmlNamespaceManager(xml.NameTable);
+                foreach (Match mapping in Regex.Matches(binding.PrefixMappings?.Value ?? "", @"xmlns:(\w+)=['""]([^'""]*)['""]"))
+                    prefixes.AddNamespace(mapping.Groups[1].Value, mapping.Groups[2].Value);
+                XmlNode node = xml.SelectSingleNode(binding.XPath?.Value ?? "", prefixes);
+                if (node == null)
+                    continue;
+                List<W.Text> texts = content.Descendants<W.Text>().ToList();
+                if (texts.Count == 0)
+                {
+                    OpenXmlElement parent = content.Descendants<W.Paragraph>().FirstOrDefault() ?? (content is W.SdtContentBlock ? content.AppendChild(new W.Paragraph()) : content);
+                    texts.Add(parent.AppendChild(new W.Run(new W.Text())).GetFirstChild<W.Text>());
+                }
+                texts[0].Text = node.InnerText;
+                texts[0].Space = SpaceProcessingModeValues.Preserve;
+                texts.Skip(1).ToList().ForEach(t => t.Remove());
+            }
         }
 
         public bool HasRevisions
@@ -217,7 +260,7 @@ namespace Aspose.Words
         {
         }
 
-        /// <summary>By extension: .pdf the plain renderer, .txt the text, else the package.</summary>
+        /// <summary>By extension: .pdf the plain renderer, .txt the text, .htm/.html plain HTML, else the package.</summary>
         public void Save(string fileName)
         {
             string extension = Path.GetExtension(fileName).ToLowerInvariant();
@@ -225,6 +268,8 @@ namespace Aspose.Words
                 Save(fileName, new PdfSaveOptions());
             else if (extension == ".txt")
                 Save(fileName, SaveFormat.Text);
+            else if (extension == ".htm" || extension == ".html")
+                File.WriteAllText(fileName, "<html><head><meta charset=\"utf-8\"></head><body>\r\n" + Texts("<p>{0}</p>\r\n", WebUtility.HtmlEncode) + "</body></html>");
             else
                 File.WriteAllBytes(fileName, Package());
         }
@@ -233,14 +278,16 @@ namespace Aspose.Words
         public void Save(string fileName, SaveFormat saveFormat)
         {
             if (saveFormat != SaveFormat.Text)
-            {
                 File.WriteAllBytes(fileName, Package());
-                return;
-            }
-            var text = new StringBuilder();
-            foreach (W.Paragraph paragraph in Paragraphs)
-                text.Append(string.Concat(Items(paragraph).Select(i => i.Text))).Append("\r\n");
-            File.WriteAllText(fileName, text.ToString());
+            else
+                File.WriteAllText(fileName, Texts("{0}\r\n", t => t));
+        }
+
+        /// <summary>Each paragraph's text, escaped, through the format (pictures left out).</summary>
+        string Texts(string format, Func<string, string> escape)
+        {
+            UpdateBindings();
+            return string.Concat(Paragraphs.Select(p => string.Format(format, escape(string.Concat(Items(p).Select(i => i.Text))))));
         }
 
         /// <summary>The package; the compliance is kept as a setting (the markup stays transitional).</summary>
@@ -262,6 +309,7 @@ namespace Aspose.Words
 
         byte[] Package()
         {
+            UpdateBindings();
             using (var output = new MemoryStream())
             {
                 word.Clone(output).Dispose();
@@ -279,10 +327,13 @@ namespace Aspose.Words
         /// <summary>Each section laid out on pages of its own size and margins.</summary>
         List<RenderedPage> Layout()
         {
+            UpdateBindings();
             var pages = new List<RenderedPage>();
             var items = new List<PageItem>();
             foreach (W.Paragraph paragraph in Paragraphs)
             {
+                if (items.Count > 0 && PageBreakBefore(paragraph))
+                    items.Add(new PageItem { Break = true });
                 items.AddRange(Items(paragraph));
                 W.SectionProperties section = paragraph.ParagraphProperties?.SectionProperties;
                 if (section != null)
@@ -293,6 +344,18 @@ namespace Aspose.Words
             }
             pages.AddRange(PageRenderer.Layout(items, new PageSetup(LastSection).Format));
             return pages;
+        }
+
+        /// <summary>w:pageBreakBefore of the paragraph, else of its style (the default one when it names none) and those it is based on.</summary>
+        bool PageBreakBefore(W.Paragraph paragraph)
+        {
+            W.PageBreakBefore found = paragraph.ParagraphProperties?.PageBreakBefore;
+            string id = paragraph.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
+            IEnumerable<W.Style> styles = Main.StyleDefinitionsPart?.Styles?.Elements<W.Style>() ?? new W.Style[0];
+            W.Style style = styles.FirstOrDefault(s => id == null ? s.Default?.Value == true && s.Type?.Value == W.StyleValues.Paragraph : s.StyleId?.Value == id);
+            for (; found == null && style != null; style = styles.FirstOrDefault(s => s.StyleId?.Value == style.BasedOn?.Val?.Value))
+                found = style.StyleParagraphProperties?.PageBreakBefore;
+            return found != null && (found.Val == null || found.Val.Value);
         }
 
         /// <summary>A paragraph's text (deleted text left out), cut by its page breaks, and its pictures.</summary>
@@ -349,20 +412,24 @@ namespace Aspose.Words
 
     /// <summary>
     /// HTML import: p, div, br, li, tr, h1-h6 and table start a paragraph; head, style and script are
-    /// skipped; an img with a cid: or data: source becomes an inline picture (external ones are not fetched).
+    /// skipped; an img with a cid: or data: source becomes an inline picture. An external one is asked
+    /// of the ResourceLoadingCallback, and read only from a local file (never fetched): one that can't
+    /// be read is left out with a warning.
     /// </summary>
     class HtmlImport
     {
         static readonly string[] Blocks = { "p", "div", "br", "li", "tr", "h1", "h2", "h3", "h4", "h5", "h6", "table" };
         readonly Document doc;
         readonly Dictionary<string, byte[]> images;
+        readonly LoadOptions options;
         readonly StringBuilder text = new StringBuilder();
         W.Paragraph paragraph = new W.Paragraph();
 
-        public HtmlImport(Document doc, Dictionary<string, byte[]> images)
+        public HtmlImport(Document doc, Dictionary<string, byte[]> images, LoadOptions options)
         {
             this.doc = doc;
             this.images = images;
+            this.options = options;
         }
 
         public void Run(string html)
@@ -401,7 +468,17 @@ namespace Aspose.Words
             if (src.StartsWith("data:"))
                 data = System.Convert.FromBase64String(src.Substring(src.IndexOf(',') + 1));
             else if (!images.TryGetValue(src, out data))
-                return;
+            {
+                if (options.ResourceLoadingCallback?.ResourceLoading(new ResourceLoadingArgs()) == ResourceLoadingAction.Skip)
+                    return;
+                string file = src.StartsWith("file:") ? new Uri(src).LocalPath : src;
+                if (!File.Exists(file))
+                {
+                    options.WarningCallback?.Warning(new WarningInfo());
+                    return;
+                }
+                data = File.ReadAllBytes(file);
+            }
             EndText();
             // width and height are CSS pixels, 0.75 pt each.
             W.Drawing drawing = doc.NewPicture(data, img.GetAttributeValue("width", 0) * 0.75, img.GetAttributeValue("height", 0) * 0.75);
@@ -776,7 +853,8 @@ namespace Aspose.Words.Markup
 
         void WriteLock()
         {
-            Document.Child<W.Lock>(properties).Val = lockContents && lockControl ? W.LockingValues.SdtContentLocked
+            // Not Document.Child: w:sdtPr's schema is a choice, where AddChild drops the other children.
+            (properties.GetFirstChild<W.Lock>() ?? properties.AppendChild(new W.Lock())).Val = lockContents && lockControl ? W.LockingValues.SdtContentLocked
                 : lockContents ? W.LockingValues.ContentLocked : lockControl ? W.LockingValues.SdtLocked : W.LockingValues.Unlocked;
         }
     }
@@ -966,6 +1044,10 @@ namespace Aspose.Words.Loading
         public LoadFormat LoadFormat { get; set; }
 
         public Fonts.FontSettings FontSettings { get; set; }
+
+        public IWarningCallback WarningCallback { get; set; }
+
+        public IResourceLoadingCallback ResourceLoadingCallback { get; set; }
     }
 
     /// <summary>HTML input; external resources are never fetched, so the timeout is only kept.</summary>
@@ -976,8 +1058,15 @@ namespace Aspose.Words.Loading
 
     public enum ResourceLoadingAction { Default, Skip }
 
+    public enum ResourceType { Image }
+
+    /// <summary>The HTML import asks only about external images.</summary>
     public class ResourceLoadingArgs
     {
+        public ResourceType ResourceType
+        {
+            get { return ResourceType.Image; }
+        }
     }
 
     public interface IResourceLoadingCallback

@@ -1,10 +1,11 @@
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using Aspose.Words.Loading;
+using UglyToad.PdfPig;
 using Xunit;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
@@ -51,12 +52,18 @@ namespace TelleTec.Tests
         [Fact]
         public void ExtractText_DocxAndHtml()
         {
-            string output = Path.Combine(dir, "out.txt"), html = Path.Combine(dir, "in.html");
+            string output = Path.Combine(dir, "out.txt"), html = Path.Combine(dir, "in.html"), png = Path.Combine(dir, "a.png"), pdf = Path.Combine(dir, "out.pdf");
             Assert.Equal(0, wordsUtils.ExtractText(Docx("in.docx", P(R("First")), P(R("Second"))), output, ref errmsg));
             Assert.Equal("First\r\nSecond\r\n", File.ReadAllText(output));
-            File.WriteAllText(html, "<html><head><title>T</title><style>p{}</style></head><body><p>Caf&eacute;  au lait</p><div>One <br> Two </div></body></html>");
+            using (var bitmap = new Bitmap(8, 8))
+                bitmap.Save(png);
+            File.WriteAllText(html, "<html><head><title>T</title><style>p{}</style></head><body><p>Caf&eacute;  au lait</p><div>One <br> Two </div><p><img src='" + png + "'></p></body></html>");
             Assert.Equal(0, wordsUtils.ExtractText(html, output, ref errmsg));
+            // ImageHandler skips the picture, so its paragraph gives no line; Convert draws it.
             Assert.Equal("Café au lait\r\nOne\r\nTwo\r\n", File.ReadAllText(output));
+            Assert.Equal(0, Convert(html, pdf, "", 0, -1));
+            using (PdfDocument document = PdfDocument.Open(pdf))
+                Assert.Single(document.GetPage(1).GetImages());
             Assert.Equal(1, wordsUtils.ExtractText(Path.Combine(dir, "missing.docx"), output, ref errmsg));
         }
 
@@ -87,7 +94,7 @@ namespace TelleTec.Tests
         [Fact]
         public void SetDocValues_FillsPartAndLocksControls()
         {
-            W.SdtBlock Control(string tag) { return new W.SdtBlock(new W.SdtProperties(new W.Tag { Val = tag }), new W.SdtContentBlock(P(R(tag)))); }
+            W.SdtBlock Control(string tag) { return new W.SdtBlock(new W.SdtProperties(new W.Tag { Val = tag }, new W.DataBinding { XPath = "/x" }), new W.SdtContentBlock(P(R(tag)))); }
             string docx = Docx("in.docx", Control("MDTitle"), Control("Other"));
             wordsUtils.CreateModel(docx, "<MDXMLPart><TEMPLATE><MDName>T1</MDName></TEMPLATE><METADATA><G><MDTitle /><MDOther>x</MDOther></G></METADATA>"
                 + "<INFORMATIONS><MDAuthor /><MDDate>d</MDDate></INFORMATIONS><MDMODEL><Name>Contrat</Name></MDMODEL><ARRAYS><Old /></ARRAYS></MDXMLPart>", ref errmsg);
@@ -96,8 +103,9 @@ namespace TelleTec.Tests
                 + "<INFORMATIONS><MDAuthor>Dupont</MDAuthor><MDDate> </MDDate></INFORMATIONS><MDMODEL><Name>Contrat</Name></MDMODEL><ARRAYS><Row>1</Row></ARRAYS></MDXMLPart>", Parts(docx).Single());
             using (var word = WordprocessingDocument.Open(docx, false))
             {
-                var locks = word.MainDocumentPart.Document.Body.Descendants<W.SdtProperties>().Select(p => p.GetFirstChild<W.Lock>()?.Val?.Value);
-                Assert.Equal(new W.LockingValues?[] { W.LockingValues.SdtContentLocked, null }, locks);
+                var controls = word.MainDocumentPart.Document.Body.Descendants<W.SdtProperties>();
+                Assert.Equal(new W.LockingValues?[] { W.LockingValues.SdtContentLocked, null }, controls.Select(p => p.GetFirstChild<W.Lock>()?.Val?.Value));
+                Assert.Equal(new[] { "MDTitle/x", "Other/x" }, controls.Select(p => p.GetFirstChild<W.Tag>().Val.Value + p.GetFirstChild<W.DataBinding>().XPath.Value));
             }
             byte[] before = File.ReadAllBytes(docx);
             Assert.Equal(1, wordsUtils.SetDocValues(docx, "MDTitle", "", 1, ref errmsg));
@@ -107,8 +115,12 @@ namespace TelleTec.Tests
         [Fact]
         public void Convert_TextAndPageRange()
         {
-            var pages = Enumerable.Range(1, 5).Select(i => P(new W.Run(new W.Break { Type = i > 1 ? W.BreakValues.Page : W.BreakValues.TextWrapping }), R("Page " + i)));
+            var pages = Enumerable.Range(1, 5).Select(i => P(new W.ParagraphProperties(i == 4 ? (OpenXmlElement)new W.PageBreakBefore() : new W.ParagraphStyleId { Val = i % 4 == 1 ? "H1" : "N" }),
+                new W.Run(new W.Break { Type = i == 2 || i == 3 ? W.BreakValues.Page : W.BreakValues.TextWrapping }), R("Page " + i)));
             string docx = Docx("in.docx", pages.ToArray()), pdf = Path.Combine(dir, "out.pdf");
+            using (var word = WordprocessingDocument.Open(docx, true))
+                word.MainDocumentPart.AddNewPart<StyleDefinitionsPart>().Styles = new W.Styles(new W.Style(new W.BasedOn { Val = "B" }) { StyleId = "H1" },
+                    new W.Style(new W.StyleParagraphProperties(new W.PageBreakBefore())) { StyleId = "B" });
             Assert.Equal(0, Convert(docx, pdf, "", 1, 2));
             Assert.Equal(new[] { "Page 2", "Page 3" }, Fixtures.PdfPages(pdf));
             Assert.Equal(2, pdfStatus);
@@ -123,8 +135,11 @@ namespace TelleTec.Tests
             string docx = Docx("in.docx", P(R("Kept "), new W.InsertedRun(R("added")) { Id = "1", Author = "A" },
                 new W.DeletedRun(new W.Run(new W.DeletedText("removed"))) { Id = "2", Author = "A" })), pdf = Path.Combine(dir, "out.pdf");
             wordsUtils.CreateModel(docx, "<MDXMLPart><INFORMATIONS><MDAuthor /></INFORMATIONS></MDXMLPart>", ref errmsg);
+            using (var word = WordprocessingDocument.Open(docx, true))
+                word.MainDocumentPart.Document.Body.AppendChild(new W.SdtBlock(new W.SdtProperties(new W.Tag { Val = "MDAuthor" }, new W.DataBinding { XPath = "/MDXMLPart/INFORMATIONS/MDAuthor",
+                    StoreItemId = word.MainDocumentPart.CustomXmlParts.Single().CustomXmlPropertiesPart.DataStoreItem.ItemId }), new W.SdtContentBlock(P(R("old")))));
             Assert.Equal(0, Convert(docx, pdf, "MDAuthor=Dupont", 0, -1));
-            Assert.Equal(new[] { "Kept added" }, Fixtures.PdfPages(pdf));
+            Assert.Equal(new[] { "Kept added Dupont" }, Fixtures.PdfPages(pdf));
             Assert.Contains("<MDAuthor>Dupont</MDAuthor>", Parts(docx).Single());
         }
 
@@ -137,8 +152,9 @@ namespace TelleTec.Tests
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             foreach (string language in new[] { "", "zz-Unknown" })
             {
-                Assert.Equal(0, Convert(html, pdf, "", 0, -1, language, dir + Path.DirectorySeparatorChar));
+                Assert.Equal(0, Convert(html, pdf, "MDX=1", 0, -1, language, dir + Path.DirectorySeparatorChar));
                 Assert.Equal(new[] { "Café noir à bientôt Bye" }, Fixtures.PdfPages(pdf));
+                Assert.Contains("<p>Bye</p>", File.ReadAllText(html));
                 Assert.Same(culture, Thread.CurrentThread.CurrentCulture);
             }
         }
@@ -147,12 +163,6 @@ namespace TelleTec.Tests
         public void Preload_Returns0()
         {
             Assert.Equal(0, wordsUtils.Preload(ref errmsg));
-        }
-
-        [Fact]
-        public void ImageHandler_SkipsEveryResource()
-        {
-            Assert.Equal(ResourceLoadingAction.Skip, new ImageHandler().ResourceLoading(new ResourceLoadingArgs()));
         }
     }
 }
