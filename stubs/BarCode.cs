@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using ZXing;
+using ZXing.Common;
 
 namespace Aspose.BarCode
 {
@@ -82,19 +83,19 @@ namespace Aspose.BarCode.BarCodeRecognition
             Result[] results = reader.DecodeMultiple(bitmap) ?? new Result[0];
             if (type.Formats.Length == 0 || type.Formats.Contains(BarcodeFormat.DATA_MATRIX))
             {
-                // ZXing's DataMatrix detector looks out from the image's centre only, so parts of the page
-                // centred on a grid of points are decoded too.
+                // ZXing's DataMatrix detector reads a part of the page only when the part's centre lies
+                // inside the symbol. A symbol's L-shaped edge is one run of dark pixels as wide and as high
+                // as the symbol, so the part around each such run, with a margin, is decoded too.
                 reader.Options.PossibleFormats = new List<BarcodeFormat> { BarcodeFormat.DATA_MATRIX };
                 var page = new BitmapLuminanceSource(bitmap);
-                for (int i = 1; i < 8; i++)
-                    for (int j = 1; j < 8; j++)
-                    {
-                        int x = bitmap.Width * i / 8, y = bitmap.Height * j / 8;
-                        int w = Math.Min(x, bitmap.Width - x), h = Math.Min(y, bitmap.Height - y);
-                        Result part = reader.Decode(page.crop(x - w, y - h, 2 * w, 2 * h));
-                        if (part != null && results.All(r => r.Text != part.Text))
-                            results = results.Concat(new[] { part }).ToArray();
-                    }
+                foreach (Rectangle run in DarkRuns(new HybridBinarizer(page).BlackMatrix, 16))
+                {
+                    int margin = Math.Max(run.Width, run.Height) / 8 + 4;
+                    Rectangle area = Rectangle.Intersect(Rectangle.Inflate(run, margin, margin), new Rectangle(Point.Empty, bitmap.Size));
+                    Result part = reader.Decode(page.crop(area.X, area.Y, area.Width, area.Height));
+                    if (part != null && results.All(r => r.Text != part.Text))
+                        results = results.Concat(new[] { part }).ToArray();
+                }
             }
             var found = new List<BarCodeResult>();
             foreach (Result result in results)
@@ -111,6 +112,40 @@ namespace Aspose.BarCode.BarCodeRecognition
                 found.Add(new BarCodeResult { CodeText = text });
             }
             return found.ToArray();
+        }
+
+        /// <summary>The boxes of the connected runs of dark pixels at least min pixels wide and high, left to right.</summary>
+        static IEnumerable<Rectangle> DarkRuns(BitMatrix dark, int min)
+        {
+            int width = dark.Width, height = dark.Height;
+            var seen = new bool[width, height];
+            var todo = new Stack<Point>();
+            for (int x = 0; x < width; x++)
+                for (int y = 0; y < height; y++)
+                {
+                    if (seen[x, y] || !dark[x, y])
+                        continue;
+                    int left = x, right = x, top = y, bottom = y;
+                    seen[x, y] = true;
+                    todo.Push(new Point(x, y));
+                    while (todo.Count > 0)
+                    {
+                        Point p = todo.Pop();
+                        left = Math.Min(left, p.X);
+                        right = Math.Max(right, p.X);
+                        top = Math.Min(top, p.Y);
+                        bottom = Math.Max(bottom, p.Y);
+                        for (int nx = Math.Max(p.X - 1, 0); nx <= Math.Min(p.X + 1, width - 1); nx++)
+                            for (int ny = Math.Max(p.Y - 1, 0); ny <= Math.Min(p.Y + 1, height - 1); ny++)
+                                if (!seen[nx, ny] && dark[nx, ny])
+                                {
+                                    seen[nx, ny] = true;
+                                    todo.Push(new Point(nx, ny));
+                                }
+                    }
+                    if (right - left + 1 >= min && bottom - top + 1 >= min)
+                        yield return Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
+                }
         }
     }
 }

@@ -11,7 +11,8 @@ namespace TelleTec.Tests
     {
         readonly string dir = Fixtures.Dir();
 
-        /// <summary>A multi-page greyscale TIFF; each page holds the given symbols side by side (none: blank).</summary>
+        /// <summary>A multi-page greyscale TIFF; each page holds the given symbols side by side (none: blank),
+        /// but a first DataMatrix lies in the top left corner and a next one low on the right.</summary>
         string Tiff(string name, params (BarcodeFormat format, string text)[][] pages)
         {
             string path = Path.Combine(dir, name);
@@ -19,14 +20,15 @@ namespace TelleTec.Tests
             {
                 foreach (var symbols in pages)
                 {
-                    using (var page = new Bitmap(700, 300))
+                    using (var page = new Bitmap(700, 400))
                     using (Graphics g = Graphics.FromImage(page))
                     {
                         g.Clear(Color.White);
                         for (int i = 0; i < symbols.Length; i++)
                         {
                             var writer = new BarcodeWriter { Format = symbols[i].format, Options = { Width = 300, Height = 200, Margin = 10 } };
-                            g.DrawImage(writer.Write(symbols[i].text), 20 + 350 * i, 50);
+                            bool dm = symbols[i].format == BarcodeFormat.DATA_MATRIX;
+                            g.DrawImage(writer.Write(symbols[i].text), dm ? 550 * i - 100 : 20 + 350 * i, dm ? 235 * i - 60 : 50);
                         }
                         tiff.SetField(TiffTag.IMAGEWIDTH, page.Width);
                         tiff.SetField(TiffTag.IMAGELENGTH, page.Height);
@@ -67,15 +69,14 @@ namespace TelleTec.Tests
         [Fact]
         public void ReadBarCodeFromTIFFImages_ByCodeType()
         {
-            // The DataMatrix symbols lie left and right of the page's centre.
             string file = Tiff("two.tif", new[] { (BarcodeFormat.QR_CODE, "QR-TEXT") }, new[] { (BarcodeFormat.CODE_128, "C128-TEXT") },
-                new[] { (BarcodeFormat.DATA_MATRIX, "DM-LEFT"), (BarcodeFormat.DATA_MATRIX, "DM-RIGHT") });
+                new[] { (BarcodeFormat.DATA_MATRIX, "DM-LEFT"), (BarcodeFormat.DATA_MATRIX, "LOT A7/2024") });
             int ret;
-            Assert.Equal("DM-RIGHT\r\nDM-LEFT\r\nC128-TEXT\r\nQR-TEXT", Read(file, -1, out ret));
+            Assert.Equal("LOT A7/2024\r\nDM-LEFT\r\nC128-TEXT\r\nQR-TEXT", Read(file, -1, out ret));
             Assert.Equal(0, ret);
             Assert.Equal("QR-TEXT", Read(file, 0, out ret));
             Assert.Equal("C128-TEXT", Read(file, 5, out ret));
-            Assert.Equal("DM-RIGHT\r\nDM-LEFT", Read(file, 7, out ret));
+            Assert.Equal("LOT A7/2024\r\nDM-LEFT", Read(file, 7, out ret));
             Assert.Equal("Nothing found with the CodeType : 0", Read(Tiff("blank.tif", new (BarcodeFormat, string)[0]), 0, out ret));
             Assert.Equal(0, ret);
             Read(Path.Combine(dir, "missing.tif"), 0, out ret);
