@@ -80,14 +80,14 @@ namespace Aspose.BarCode.BarCodeRecognition
             reader.Options.TryHarder = QualitySettings.TryHarder;
             if (type.Formats.Length > 0)
                 reader.Options.PossibleFormats = type.Formats.ToList();
-            Result[] results = reader.DecodeMultiple(bitmap) ?? new Result[0];
+            var page = new BitmapLuminanceSource(bitmap);
+            Result[] results = reader.DecodeMultiple(page) ?? new Result[0];
             if (type.Formats.Length == 0 || type.Formats.Contains(BarcodeFormat.DATA_MATRIX))
             {
                 // ZXing's DataMatrix detector reads a part of the page only when the part's centre lies
                 // inside the symbol. A symbol's L-shaped edge is one run of dark pixels as wide and as high
                 // as the symbol, so the part around each such run, with a margin, is decoded too.
                 reader.Options.PossibleFormats = new List<BarcodeFormat> { BarcodeFormat.DATA_MATRIX };
-                var page = new BitmapLuminanceSource(bitmap);
                 foreach (Rectangle run in DarkRuns(new HybridBinarizer(page).BlackMatrix, 16))
                 {
                     int margin = Math.Max(run.Width, run.Height) / 8 + 4;
