@@ -261,7 +261,7 @@ namespace TelleTec
                 // afterwards.
                 if (inputCsvFile.EndsWith("csv-item"))
                 {
-                    projectFilesFirstSheet.Cells.DeleteColumns(1, 1, false);
+                    projectFilesFirstSheet.Cells.DeleteColumns(0, 1, false);
                     projectFilesFirstSheet.Cells.DeleteColumns(14, 20, false);
                 }
                 else
@@ -878,8 +878,8 @@ namespace TelleTec
 
         /// <summary>
         /// Builds one HTML line per history node, each ending in &lt;br/&gt;. Fields are
-        /// tab-separated and padded to fixed widths. Nodes with a blank first child are skipped. A
-        /// non-empty result gets two extra line breaks.
+        /// tab-separated and padded to fixed widths. Nodes with no or a blank first child are
+        /// skipped. A non-empty result gets two extra line breaks.
         /// </summary>
         private static string SetTexBoxDatas(XmlNodeList TableauXML)
         {
@@ -889,7 +889,7 @@ namespace TelleTec
             {
                 foreach (XmlNode node2 in TableauXML)
                 {
-                    if (node2.ChildNodes[0].InnerText.Trim() != "")
+                    if (node2.HasChildNodes && node2.ChildNodes[0].InnerText.Trim() != "")
                     {
                         for (int i = 0; i < node2.ChildNodes.Count; i++)
                         {

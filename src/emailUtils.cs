@@ -52,8 +52,8 @@ namespace TelleTec
 				offset.Append("+");
 			if (ts.Hours < 0)
 				offset.Append("-");
-			offset.Append(ts.Hours.ToString("00"));
-			offset.Append(ts.Minutes.ToString("00"));
+			offset.Append(Math.Abs(ts.Hours).ToString("00"));
+			offset.Append(Math.Abs(ts.Minutes).ToString("00"));
 			return offset.ToString();
 		}
 
@@ -375,13 +375,13 @@ namespace TelleTec
 					if (pageCount == -1 || firstPageIndex + pageCount > iTotalPageCount)
 						pageRange = new PageRange((firstPageIndex + 1 > iTotalPageCount) ? 0 : firstPageIndex, int.MaxValue);
 					else
-						pageRange =new PageRange((firstPageIndex + 1 > iTotalPageCount) ? 0 : firstPageIndex, pageCount);
+						pageRange =new PageRange((firstPageIndex + 1 > iTotalPageCount) ? 0 : firstPageIndex, firstPageIndex + pageCount - 1);
 					pdfPdfSaveOptions.PageSet = new PageSet(pageRange);
 					pdfPdfSaveOptions.ImageCompression = PdfImageCompression.Jpeg;
 					pdfPdfSaveOptions.JpegQuality = 75;
 					pdfPdfSaveOptions.TextCompression = PdfTextCompression.Flate;
 					// check outputed pages reduction if conversion is successfull
-					if (firstPageIndex > 0 || (pageCount != -1 && pageCount < iTotalPageCount))
+					if (firstPageIndex < iTotalPageCount && (firstPageIndex > 0 || (pageCount != -1 && pageCount < iTotalPageCount)))
 						pdfStatus = 2;
 					doc.Save(outputFile, pdfPdfSaveOptions);	
 					doc.Cleanup();
@@ -413,25 +413,27 @@ namespace TelleTec
 			errmsg = "";
 			try
 			{
-				StreamWriter my_output_ini_file = new StreamWriter(outputIniFile);
-				MailMessage mail_src = MailMessage.Load(inputMailFile);
-				my_output_ini_file.WriteLine("[EMAILMESSAGE]");
-				my_output_ini_file.WriteLine("SUBJECT=" + mail_src.Subject);
-				my_output_ini_file.WriteLine("SUBJECT_ENCODING=" + mail_src.SubjectEncoding?.ToString());
-				my_output_ini_file.WriteLine("TO=" + mail_src.To?.ToString());
-				my_output_ini_file.WriteLine("CC=" + mail_src.CC?.ToString());
-				my_output_ini_file.WriteLine("BCC=" + mail_src.Bcc?.ToString());
-				my_output_ini_file.WriteLine("FROM=" + mail_src.From?.ToString());
-				// The date is written in local time using the current culture's default format.
-				my_output_ini_file.WriteLine("DATE=" + mail_src.Date.ToLocalTime().ToString());
-				int index_attach = 1;
-				foreach (Attachment am in mail_src.Attachments)
+				using (StreamWriter my_output_ini_file = new StreamWriter(outputIniFile))
 				{
-					my_output_ini_file.WriteLine("ATTACHMENT" + index_attach.ToString() + "=" + am.Name);
-					index_attach++;
+					MailMessage mail_src = MailMessage.Load(inputMailFile);
+					my_output_ini_file.WriteLine("[EMAILMESSAGE]");
+					my_output_ini_file.WriteLine("SUBJECT=" + mail_src.Subject);
+					my_output_ini_file.WriteLine("SUBJECT_ENCODING=" + mail_src.SubjectEncoding?.ToString());
+					my_output_ini_file.WriteLine("TO=" + mail_src.To?.ToString());
+					my_output_ini_file.WriteLine("CC=" + mail_src.CC?.ToString());
+					my_output_ini_file.WriteLine("BCC=" + mail_src.Bcc?.ToString());
+					my_output_ini_file.WriteLine("FROM=" + mail_src.From?.ToString());
+					// The date is written in local time using the current culture's default format.
+					my_output_ini_file.WriteLine("DATE=" + mail_src.Date.ToLocalTime().ToString());
+					int index_attach = 1;
+					foreach (Attachment am in mail_src.Attachments)
+					{
+						my_output_ini_file.WriteLine("ATTACHMENT" + index_attach.ToString() + "=" + am.Name);
+						index_attach++;
+					}
+					my_output_ini_file.WriteLine("");
+					my_output_ini_file.Close();
 				}
-				my_output_ini_file.WriteLine("");
-				my_output_ini_file.Close();
 				System.GC.Collect();
 				return(0);
 			}

@@ -52,9 +52,11 @@ namespace TelleTec
 
                     // StreamWriter writes UTF-8 without a byte order mark by default, and
                     // WriteLine adds one trailing newline.
-                    System.IO.StreamWriter file = new System.IO.StreamWriter(outputFile);
-                    file.WriteLine(extractedText);
-                    file.Close();
+                    using (System.IO.StreamWriter file = new System.IO.StreamWriter(outputFile))
+                    {
+                        file.WriteLine(extractedText);
+                        file.Close();
+                    }
 
                     return 0;
                 }

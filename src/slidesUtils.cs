@@ -43,22 +43,23 @@ namespace TelleTec
                     // Arranged mode orders the extracted text by its position on the slide.
                     presentationText = factory.GetPresentationText(fstr, Aspose.Slides.TextExtractionArrangingMode.Arranged);
 
-                    TextWriter tw = new StreamWriter(outputFile);
-
-                    // Extract texts from all slides and write them to the output file.
-                    Aspose.Slides.ISlideText[] slgSt = presentationText.SlidesText;
-                    // Each slide writes four lines in a fixed order: slide text, layout text,
-                    // master text and notes. An empty part still produces a blank line, so a
-                    // reader can count lines per slide.
-                    foreach (Aspose.Slides.ISlideText slideText in slgSt)
+                    using (TextWriter tw = new StreamWriter(outputFile))
                     {
-                        tw.WriteLine(slideText.Text);
-                        tw.WriteLine(slideText.LayoutText);
-                        tw.WriteLine(slideText.MasterText);
-                        tw.WriteLine(slideText.NotesText);
-                    }
+                        // Extract texts from all slides and write them to the output file.
+                        Aspose.Slides.ISlideText[] slgSt = presentationText.SlidesText;
+                        // Each slide writes four lines in a fixed order: slide text, layout text,
+                        // master text and notes. An empty part still produces a blank line, so a
+                        // reader can count lines per slide.
+                        foreach (Aspose.Slides.ISlideText slideText in slgSt)
+                        {
+                            tw.WriteLine(slideText.Text);
+                            tw.WriteLine(slideText.LayoutText);
+                            tw.WriteLine(slideText.MasterText);
+                            tw.WriteLine(slideText.NotesText);
+                        }
 
-                    tw.Close();
+                        tw.Close();
+                    }
                     return 0;
                 }
             }
@@ -99,8 +100,8 @@ namespace TelleTec
                 }
 
                 using (FileStream fstr = new FileStream(inputFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (Presentation presentation = new Presentation(fstr))
                 {
-                    Presentation presentation = new Presentation(fstr);
 
                     if (fontsPath != "")
                     {
@@ -204,6 +205,7 @@ namespace TelleTec
                 MemoryStream oOut = new MemoryStream();
                 presentation.Save(oOut, SaveFormat.Pdf);
                 oOut.Dispose();
+                presentation.Dispose();
 
                 GC.Collect();
                 return 0;

@@ -353,12 +353,12 @@ namespace TelleTec
                         pageRange = new Aspose.Words.Saving.PageRange((firstPageIndex + 1 > _doc.PageCount ? 0 : firstPageIndex), int.MaxValue);
                     }
                     else
-                        pageRange = new Aspose.Words.Saving.PageRange((firstPageIndex + 1 > _doc.PageCount ? 0 : firstPageIndex), pageCount);
+                        pageRange = new Aspose.Words.Saving.PageRange((firstPageIndex + 1 > _doc.PageCount ? 0 : firstPageIndex), firstPageIndex + pageCount - 1);
 
                     ((FixedPageSaveOptions)pdfSaveOptions).PageSet = new Aspose.Words.Saving.PageSet(pageRange);
 
                     // pdfStatus 2 tells the caller that the PDF does not cover the whole document.
-                    if (firstPageIndex > 0 || (pageCount > -1 && pageCount < _doc.PageCount))
+                    if (firstPageIndex < _doc.PageCount && (firstPageIndex > 0 || (pageCount > -1 && pageCount < _doc.PageCount)))
                         pdfStatus = 2; // It's not a full word
 
                     pdfSaveOptions.ImageCompression = PdfImageCompression.Jpeg;
@@ -461,10 +461,12 @@ namespace TelleTec
 
                 if (File.Exists(inputFile))
                 {
-                    FileStream fstr = new FileStream(inputFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
-                    _doc = new Document(fstr);
-                    fstr.Close();
-                    fstr.Dispose();
+                    using (FileStream fstr = new FileStream(inputFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                    {
+                        _doc = new Document(fstr);
+                        fstr.Close();
+                        fstr.Dispose();
+                    }
                 }
                 else
                 {

@@ -81,7 +81,7 @@ namespace Aspose.Slides
         }
     }
 
-    public class Presentation
+    public class Presentation : IDisposable
     {
         const double Emu = 12700;
         readonly PageFormat format = new PageFormat { Width = 720, Height = 540 };
@@ -122,6 +122,9 @@ namespace Aspose.Slides
                 Slides = new SlideCollection(texts);
             }
         }
+
+        /// <summary>Nothing is held open: the .pptx was read whole when loaded.</summary>
+        public void Dispose() { }
 
         static P.PlaceholderShape Placeholder(P.Shape shape)
         {

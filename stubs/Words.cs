@@ -321,7 +321,7 @@ namespace Aspose.Words
         byte[] Pdf(PdfSaveOptions options)
         {
             PageRange range = options.PageSet.Range;
-            return PageRenderer.Write(Layout().Skip(range.From).Take(range.Count));
+            return PageRenderer.Write(Layout().Where((page, index) => index >= range.From && index <= range.To));
         }
 
         /// <summary>Each section laid out on pages of its own size and margins.</summary>
@@ -1078,17 +1078,18 @@ namespace Aspose.Words.Loading
 namespace Aspose.Words.Saving
 {
     /// <summary>Pages from From on, Count of them (int.MaxValue: to the end).</summary>
+    /// <summary>The 0-based pages from and to, both included.</summary>
     public class PageRange
     {
-        public PageRange(int from, int count)
+        public PageRange(int from, int to)
         {
             From = from;
-            Count = count;
+            To = to;
         }
 
         internal int From { get; }
 
-        internal int Count { get; }
+        internal int To { get; }
     }
 
     public class PageSet

@@ -145,7 +145,7 @@ namespace TelleTec.Tests
             }
             Assert.Equal(0, cellsUtils.CreateAudittrail(item, output, ref errmsg));
             using (var doc = SpreadsheetDocument.Open(output, false))
-                Assert.Equal(new[] { "Réf", "Col2", "Col14" }, new[] { "A1", "B1", "N1" }.Select(r => At(doc, r).InnerText));
+                Assert.Equal(new[] { "Col1", "Col2", "Col14" }, new[] { "A1", "B1", "N1" }.Select(r => At(doc, r).InnerText));
             File.WriteAllText(csv, header);
             Assert.Equal(1, cellsUtils.CreateAudittrail(csv, output, ref errmsg));
         }

@@ -166,7 +166,7 @@ namespace TelleTec.Tests
 
             // 150 paragraphs fill three pages; the 1500 px picture is shrunk to the text width (10 mm margins).
             string big = Eml("big.eml", 1500, 150);
-            Assert.Equal(0, emailUtils.Convert(big, pdf, "", ref errmsg, ref pdfStatus, 1, 1, 1, "fr-FR"));
+            Assert.Equal(0, emailUtils.Convert(big, pdf, "", ref errmsg, ref pdfStatus, 2, 1, 1, "fr-FR"));
             Assert.Single(Fixtures.PdfPages(pdf));
             Assert.Equal(2, pdfStatus);
             Assert.Equal(0, emailUtils.Convert(big, pdf, "", ref errmsg, ref pdfStatus, 0, -1, 1, "fr-FR"));

@@ -121,8 +121,8 @@ namespace TelleTec.Tests
             using (var word = WordprocessingDocument.Open(docx, true))
                 word.MainDocumentPart.AddNewPart<StyleDefinitionsPart>().Styles = new W.Styles(new W.Style(new W.BasedOn { Val = "B" }) { StyleId = "H1" },
                     new W.Style(new W.StyleParagraphProperties(new W.PageBreakBefore())) { StyleId = "B" });
-            Assert.Equal(0, Convert(docx, pdf, "", 1, 2));
-            Assert.Equal(new[] { "Page 2", "Page 3" }, Fixtures.PdfPages(pdf));
+            Assert.Equal(0, Convert(docx, pdf, "", 2, 2));
+            Assert.Equal(new[] { "Page 3", "Page 4" }, Fixtures.PdfPages(pdf));
             Assert.Equal(2, pdfStatus);
             Assert.Equal(0, Convert(docx, pdf, "", 0, -1));
             Assert.Equal(5, Fixtures.PdfPages(pdf).Length);
