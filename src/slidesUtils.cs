@@ -102,7 +102,6 @@ namespace TelleTec
                 using (FileStream fstr = new FileStream(inputFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (Presentation presentation = new Presentation(fstr))
                 {
-
                     if (fontsPath != "")
                     {
                         // Load external fonts from the desired folder.

@@ -1077,8 +1077,7 @@ namespace Aspose.Words.Loading
 
 namespace Aspose.Words.Saving
 {
-    /// <summary>Pages from From on, Count of them (int.MaxValue: to the end).</summary>
-    /// <summary>The 0-based pages from and to, both included.</summary>
+    /// <summary>The 0-based pages from and to, both included (int.MaxValue: to the end).</summary>
     public class PageRange
     {
         public PageRange(int from, int to)
