@@ -133,10 +133,10 @@ namespace TelleTec
                         XmlDocument _ctrlxml = new XmlDocument();
                         _ctrlxml.LoadXml(Encoding.UTF8.GetString(myPart.Data));
 
-                        XmlNode sun = _ctrlxml.DocumentElement;
+                        XmlNode root = _ctrlxml.DocumentElement;
                         // Selects the grandchildren of the root. Under METADATA these are groups,
                         // and their own children hold the values.
-                        XmlNodeList _nodes = sun?.SelectNodes("/MDXMLPart/*/*");
+                        XmlNodeList _nodes = root?.SelectNodes("/MDXMLPart/*/*");
                         if (_nodes != null)
                         {
                             foreach (XmlNode myNode in _nodes)
@@ -186,7 +186,7 @@ namespace TelleTec
                         // empty string leaves it unchanged.
                         if (arraysXmlData != "")
                         {
-                            XmlNodeList _nodes2 = sun?.SelectNodes("/MDXMLPart/*");
+                            XmlNodeList _nodes2 = root?.SelectNodes("/MDXMLPart/*");
                             if (_nodes2 != null)
                             {
                                 foreach (XmlNode myNode in _nodes2)
@@ -291,8 +291,8 @@ namespace TelleTec
                     // The folder is added after the existing font sources, and true makes it scan
                     // subfolders too.
                     ArrayList fontSources = new ArrayList(fontsettings.GetFontsSources());
-                    FolderFontSource papyrus = new FolderFontSource(fontsPath, true);
-                    fontSources.Add(papyrus);
+                    FolderFontSource fontSource = new FolderFontSource(fontsPath, true);
+                    fontSources.Add(fontSource);
                     FontSourceBase[] updatedFontSources = (FontSourceBase[])fontSources.ToArray(typeof(FontSourceBase));
                     fontsettings.SetFontsSources(updatedFontSources);
                 }
@@ -355,7 +355,7 @@ namespace TelleTec
                     else
                         pageRange = new Aspose.Words.Saving.PageRange((firstPageIndex + 1 > _doc.PageCount ? 0 : firstPageIndex), firstPageIndex + pageCount - 1);
 
-                    ((FixedPageSaveOptions)pdfSaveOptions).PageSet = new Aspose.Words.Saving.PageSet(pageRange);
+                    pdfSaveOptions.PageSet = new Aspose.Words.Saving.PageSet(pageRange);
 
                     // pdfStatus 2 tells the caller that the PDF does not cover the whole document.
                     if (firstPageIndex < _doc.PageCount && (firstPageIndex > 0 || (pageCount > -1 && pageCount < _doc.PageCount)))
@@ -431,7 +431,7 @@ namespace TelleTec
                 Aspose.Words.Saving.PdfSaveOptions pdfSaveOptions = new Aspose.Words.Saving.PdfSaveOptions();
 
                 Aspose.Words.Saving.PageRange pageRange = new Aspose.Words.Saving.PageRange(0, int.MaxValue);
-                ((FixedPageSaveOptions)pdfSaveOptions).PageSet = new Aspose.Words.Saving.PageSet(pageRange);
+                pdfSaveOptions.PageSet = new Aspose.Words.Saving.PageSet(pageRange);
                 _doc.Save(oOut, pdfSaveOptions);
                 _doc.Cleanup();
                 oOut.Dispose();
