@@ -155,10 +155,10 @@ namespace TelleTec
 				case BodyContentType.Html:
 					if (att.Properties.ContainsKey(MapiPropertyTag.PR_ATTACH_FLAGS))
 					{
-						long attachFlages = att.GetPropertyLong(MapiPropertyTag.PR_ATTACH_FLAGS) ?? 0;
+						long attachFlags = att.GetPropertyLong(MapiPropertyTag.PR_ATTACH_FLAGS) ?? 0;
 						// With flag value 4 set, the attachment counts as inline only if the HTML
 						// body references its content id or it carries an extension property.
-						if ((attachFlages & 4L) == 4L)
+						if ((attachFlags & 4L) == 4L)
 						{
 							if (att.Properties.ContainsKey(MapiPropertyTag.PR_ATTACH_CONTENT_ID) ||
 								att.Properties.ContainsKey(MapiPropertyTag.PR_ATTACH_CONTENT_ID_W))
@@ -231,7 +231,6 @@ namespace TelleTec
 					load_options.LoadFormat=LoadFormat.Mhtml;
 					Document doc = new Document(html, load_options); 
 					// conversion html vers PDF via aspose.words
-					int pageCount=doc.PageCount;
 					doc.Save(outputFile, new PdfSaveOptions());
 					return(0);
 				}
@@ -330,6 +329,7 @@ namespace TelleTec
 					if (fontsPath != "")
 					{
 						StreamReader sr;
+						string line;
 						// fontsPath is concatenated directly, so it must end with a directory
 						// separator for the file to be found.
 						string filename = fontsPath + "substitution.conf";
@@ -339,9 +339,9 @@ namespace TelleTec
 							char[] carray = {'='};
 							// Each line has the form "font=substitute". Lines without '=' are
 							// skipped, and anything after a second '=' is ignored.
-							while ((filename = sr.ReadLine()) != null)
+							while ((line = sr.ReadLine()) != null)
 							{
-								string[] result = filename.Split(carray);
+								string[] result = line.Split(carray);
 								if (result.Length >= 2)
 								{
 									fontSetting.SubstitutionSettings.TableSubstitution.AddSubstitutes(result[0], new string[]{result[1]});
@@ -366,7 +366,7 @@ namespace TelleTec
 					// Reading PageCount lays out the document. This happens after the margin and
 					// image changes, so the count matches the saved PDF.
 					int iTotalPageCount = doc.PageCount;
-					PdfSaveOptions pdfPdfSaveOptions = new PdfSaveOptions();
+					PdfSaveOptions pdfSaveOptions = new PdfSaveOptions();
 					PageRange pageRange;
 					// If firstPageIndex is beyond the last page, output starts at page 0. For
 					// example, with 5 pages and firstPageIndex 7 the range becomes (0,
@@ -376,14 +376,14 @@ namespace TelleTec
 						pageRange = new PageRange((firstPageIndex + 1 > iTotalPageCount) ? 0 : firstPageIndex, int.MaxValue);
 					else
 						pageRange =new PageRange((firstPageIndex + 1 > iTotalPageCount) ? 0 : firstPageIndex, firstPageIndex + pageCount - 1);
-					pdfPdfSaveOptions.PageSet = new PageSet(pageRange);
-					pdfPdfSaveOptions.ImageCompression = PdfImageCompression.Jpeg;
-					pdfPdfSaveOptions.JpegQuality = 75;
-					pdfPdfSaveOptions.TextCompression = PdfTextCompression.Flate;
+					pdfSaveOptions.PageSet = new PageSet(pageRange);
+					pdfSaveOptions.ImageCompression = PdfImageCompression.Jpeg;
+					pdfSaveOptions.JpegQuality = 75;
+					pdfSaveOptions.TextCompression = PdfTextCompression.Flate;
 					// check outputed pages reduction if conversion is successfull
 					if (firstPageIndex < iTotalPageCount && (firstPageIndex > 0 || (pageCount != -1 && pageCount < iTotalPageCount)))
 						pdfStatus = 2;
-					doc.Save(outputFile, pdfPdfSaveOptions);	
+					doc.Save(outputFile, pdfSaveOptions);	
 					doc.Cleanup();
 					html.Dispose();
 					return(0);
@@ -533,10 +533,10 @@ namespace TelleTec
 				// load the mht in aspose.words
 				Document doc = new Document(ms);
 				// save as pdf
-				PdfSaveOptions pdfPdfSaveOptions = new PdfSaveOptions();
+				PdfSaveOptions pdfSaveOptions = new PdfSaveOptions();
 				PageRange pageRange = new PageRange(0, Int32.MaxValue);
-				pdfPdfSaveOptions.PageSet = new PageSet(pageRange);
-				doc.Save(ms, pdfPdfSaveOptions);	
+				pdfSaveOptions.PageSet = new PageSet(pageRange);
+				doc.Save(ms, pdfSaveOptions);	
 				doc.Cleanup();
 				ms.Dispose();
 				System.GC.Collect();
