@@ -394,8 +394,8 @@ namespace TelleTec
                 {
                     // ASCII decoding is enough here because only the ASCII marker text is searched
                     // for.
-                    var utfData = System.Text.Encoding.ASCII.GetString(workbook.CustomXmlParts[i].Data);
-                    if (utfData.Contains("<MDXMLPart>"))
+                    var partText = System.Text.Encoding.ASCII.GetString(workbook.CustomXmlParts[i].Data);
+                    if (partText.Contains("<MDXMLPart>"))
                     {
                         workbook.CustomXmlParts.RemoveAt(i);
                         break;

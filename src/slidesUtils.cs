@@ -46,11 +46,11 @@ namespace TelleTec
                     using (TextWriter tw = new StreamWriter(outputFile))
                     {
                         // Extract texts from all slides and write them to the output file.
-                        Aspose.Slides.ISlideText[] slgSt = presentationText.SlidesText;
+                        Aspose.Slides.ISlideText[] slidesText = presentationText.SlidesText;
                         // Each slide writes four lines in a fixed order: slide text, layout text,
                         // master text and notes. An empty part still produces a blank line, so a
                         // reader can count lines per slide.
-                        foreach (Aspose.Slides.ISlideText slideText in slgSt)
+                        foreach (Aspose.Slides.ISlideText slideText in slidesText)
                         {
                             tw.WriteLine(slideText.Text);
                             tw.WriteLine(slideText.LayoutText);
