@@ -646,8 +646,8 @@ namespace TelleTec
                 string ArraysState = "";
                 string ArraysCycle = "";
 
-                ArraysState = SetTexBoxDatas(root2?.SelectNodes("/MDXMLPart/ARRAYS/MAVersion"));
-                ArraysCycle = SetTexBoxDatas(root2?.SelectNodes("/MDXMLPart/ARRAYS/MACycle"));
+                ArraysState = GetTextBoxDatas(root2?.SelectNodes("/MDXMLPart/ARRAYS/MAVersion"));
+                ArraysCycle = GetTextBoxDatas(root2?.SelectNodes("/MDXMLPart/ARRAYS/MACycle"));
 
                 foreach (Worksheet ws in sheets)
                 {
@@ -881,7 +881,7 @@ namespace TelleTec
         /// tab-separated and padded to fixed widths. Nodes with no or a blank first child are
         /// skipped. A non-empty result gets two extra line breaks.
         /// </summary>
-        private static string SetTexBoxDatas(XmlNodeList TableauXML)
+        private static string GetTextBoxDatas(XmlNodeList TableauXML)
         {
             string Contenu = "";
 

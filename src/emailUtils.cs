@@ -44,7 +44,7 @@ namespace TelleTec
 		/// Appends a numeric offset in hours and minutes, e.g. a +2h offset gives "&lt;date&gt;
 		/// +0200" and a zero offset gives "&lt;date&gt; 0000" with no sign.
 		/// </summary>
-		private static string ResetUTCOffset(string date, TimeSpan ts)
+		private static string AppendUTCOffset(string date, TimeSpan ts)
 		{
 			StringBuilder offset = new StringBuilder(date);
 			offset.Append(" ");
